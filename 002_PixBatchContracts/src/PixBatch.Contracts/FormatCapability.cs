@@ -1,0 +1,3 @@
+namespace PixBatch.Contracts;
+
+public sealed record FormatCapability(string Key, bool CanRead, bool CanWrite, string Note = "");

@@ -1,0 +1,7 @@
+namespace PixBatch.Core.Discovery;
+
+public enum DiscoveryPlatformFilter
+{
+    CurrentPlatform,
+    AllPlatforms,
+}
