@@ -11,7 +11,7 @@ internal static class Deblur
         var radius=Math.Clamp(settings.DeblurRadius,.3,5);
         var amount=Math.Clamp(settings.DeblurAmount,0,100)/100f;
         if(amount==0)return;
-        if(settings.Deblur==DeblurMode.Standard){image.UnsharpMask(0,radius,amount*2,Math.Clamp(settings.DeblurNoise,0,100)/1000d);return;}
+        if(settings.Deblur==DeblurMode.Fast){image.UnsharpMask(0,radius,amount*2,Math.Clamp(settings.DeblurNoise,0,100)/1000d);return;}
         var width=(int)image.Width;var height=(int)image.Height;
         if((long)width*height>16_000_000)throw new IOException("Iterative deblur supports up to 16 million pixels.");
         byte[] before;using(var pixels=image.GetPixels())before=pixels.ToByteArray(PixelMapping.RGBA);

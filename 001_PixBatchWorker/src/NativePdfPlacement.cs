@@ -80,14 +80,14 @@ internal static class NativePdfPlacement
             case PdfScale.Fit:
                 scaleX = scaleY = fit;
                 break;
-            case PdfScale.ShrinkToFit:
+            case PdfScale.ShrinkOnly:
                 scaleX = scaleY = Math.Min(1d, fit);
                 break;
             case PdfScale.Stretch:
                 scaleX = printableW / inchesW;
                 scaleY = printableH / inchesH;
                 break;
-            case PdfScale.PrintDpi:
+            case PdfScale.AutoFitImage:
                 int dpi = fit > 4.166666666666667 ? 300 : fit > 2.7777777777777777 ? 200 : fit > 1.4166666666666667 ? 150 : 72;
                 scaleX = scaleY = Math.Min((pageW / dpi - margin * 2d) / inchesW, (pageH / dpi - margin * 2d) / inchesH);
                 break;

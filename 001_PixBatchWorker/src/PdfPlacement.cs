@@ -11,7 +11,7 @@ internal readonly record struct PdfPlacement(double PageWidth, double PageHeight
     {
         if (!Enum.IsDefined(layout.Paper) || !Enum.IsDefined(layout.Scaling) || !Enum.IsDefined(layout.Alignment))
             throw new ArgumentException("Unknown PDF layout option.");
-        if (layout.Scaling == PdfScale.PrintDpi)
+        if (layout.Scaling == PdfScale.AutoFitImage)
         {
             NativePdfLayout native = NativePdfPlacement.Resolve(width, height, new PdfSourceDensity(72d, 72d), layout, false);
             return native.Placement with { ClockwiseRotation = native.ImageRotation };
@@ -56,7 +56,7 @@ internal readonly record struct PdfPlacement(double PageWidth, double PageHeight
         double scale = layout.Scaling switch
         {
             PdfScale.Fit => Math.Min(printableWidth / width, printableHeight / height),
-            PdfScale.ShrinkToFit => Math.Min(1d, Math.Min(printableWidth / width, printableHeight / height)),
+            PdfScale.ShrinkOnly => Math.Min(1d, Math.Min(printableWidth / width, printableHeight / height)),
             _ => 1d
         };
         double placedWidth = layout.Scaling == PdfScale.Stretch ? printableWidth : width * scale;

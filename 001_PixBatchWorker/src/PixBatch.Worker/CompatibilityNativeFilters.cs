@@ -16,19 +16,19 @@ internal static class CompatibilityNativeFilters
         ArgumentNullException.ThrowIfNull(image);
         if (!double.IsFinite(strength) || strength is < 0 or > 100) throw new ArgumentOutOfRangeException(nameof(strength));
         if (!double.IsFinite(brightness) || brightness is < 0 or > 100) throw new ArgumentOutOfRangeException(nameof(brightness));
-        if (type is not (FilterPreset.Retro or FilterPreset.Dj or FilterPreset.BlackAndWhite or FilterPreset.AutoLevels or FilterPreset.Electric or FilterPreset.Aqua or FilterPreset.FilmIII or FilterPreset.Amber or FilterPreset.Nocturnal))
+        if (type is not (FilterPreset.BlackAndWhite or FilterPreset.Negative or FilterPreset.Sepia or FilterPreset.AutoLevels or FilterPreset.Electric or FilterPreset.Aqua or FilterPreset.ColorBoost or FilterPreset.Amber or FilterPreset.Nocturnal))
             return false;
         if (!Admit(image)) return false;
         image.Evaluate(Channels.All, EvaluateOperator.Add, 0);
         if (type == FilterPreset.AutoLevels) { AutoLevels(image); return true; }
         float weight = (float)(strength / 100);
-        if (type is FilterPreset.Retro or FilterPreset.Dj or FilterPreset.BlackAndWhite)
+        if (type is FilterPreset.BlackAndWhite or FilterPreset.Negative or FilterPreset.Sepia)
         {
             double scalar = strength / 100;
             Transform(image, (r, g, b) => type switch
             {
-                FilterPreset.Dj => ((byte)(r + (int)Math.Round((255 - 2 * r) * scalar, MidpointRounding.AwayFromZero)), (byte)(g + (int)Math.Round((255 - 2 * g) * scalar, MidpointRounding.AwayFromZero)), (byte)(b + (int)Math.Round((255 - 2 * b) * scalar, MidpointRounding.AwayFromZero))),
-                FilterPreset.Retro => ((byte)(r + (int)((76 * r + 155 * g + 25 * b >> 8) - r) * scalar), (byte)(g + (int)((76 * r + 155 * g + 25 * b >> 8) - g) * scalar), (byte)(b + (int)((76 * r + 155 * g + 25 * b >> 8) - b) * scalar)),
+                FilterPreset.Negative => ((byte)(r + (int)Math.Round((255 - 2 * r) * scalar, MidpointRounding.AwayFromZero)), (byte)(g + (int)Math.Round((255 - 2 * g) * scalar, MidpointRounding.AwayFromZero)), (byte)(b + (int)Math.Round((255 - 2 * b) * scalar, MidpointRounding.AwayFromZero))),
+                FilterPreset.BlackAndWhite => ((byte)(r + (int)((76 * r + 155 * g + 25 * b >> 8) - r) * scalar), (byte)(g + (int)((76 * r + 155 * g + 25 * b >> 8) - g) * scalar), (byte)(b + (int)((76 * r + 155 * g + 25 * b >> 8) - b) * scalar)),
                 _ => ((byte)(r + (Math.Min(255, g * .623 + r * .311 + b * .156) - r) * scalar), (byte)(g + (Math.Min(255, b * .160 + g * .560 + r * .240) - g) * scalar), (byte)(b + (Math.Min(255, g * .394 + r * .237 + b * .079) - b) * scalar)),
             });
             return true;
@@ -40,7 +40,7 @@ internal static class CompatibilityNativeFilters
         {
             float brightnessValue = (float)(1 - (float)(brightness / 100));
             byte[] gamma = CompatibilityCurveBuilder.Levels(0, 255, brightnessValue, 0, 255);
-            if (type == FilterPreset.FilmIII)
+            if (type == FilterPreset.ColorBoost)
             {
                 Transform(image, (r, g, b) => (gamma[r], gamma[g], gamma[b]));
                 int ColorWeight = (int)Math.Round(strength / 100 * 255, MidpointRounding.AwayFromZero);

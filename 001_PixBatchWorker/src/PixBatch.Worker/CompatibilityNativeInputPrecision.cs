@@ -10,7 +10,7 @@ internal static class CompatibilityNativeInputPrecision
     internal static bool TryPrepare(IMagickImage<ushort> image, EffectSettings effects, EncodeSettings encoding)
     {
         ArgumentNullException.ThrowIfNull(image); ArgumentNullException.ThrowIfNull(effects); ArgumentNullException.ThrowIfNull(encoding);
-        if (!OperatingSystem.IsWindows() || effects.Behavior != BehaviorProfile.RendererA || encoding.BitDepth != 8 || image.Format != MagickFormat.Png48 || image.Depth != 16 ||
+        if (!OperatingSystem.IsWindows() || effects.Behavior != BehaviorProfile.Pixillion13_02 || encoding.BitDepth != 8 || image.Format != MagickFormat.Png48 || image.Depth != 16 ||
             image.ColorSpace != ColorSpace.sRGB || image.Width is < 1 or > 65535 || image.Height is < 1 or > 65535 || (long)image.Width * image.Height > MaxPixels) return false;
         var profile = image.GetColorProfile();
         if (profile != null && !CompatibilityResampler32.IsNativeSrgbProfile(profile.ToByteArray())) return false;

@@ -11,7 +11,7 @@ internal static class PdfPreserver
  public static async Task<WorkerResponse> Convert(WorkerRequest request,Func<string,Task<MagickImageCollection>> readImages)
  {
   var effects=request.Effects;GeometryResolver.Order(effects);FilterState.Resolve(effects);if(effects.Rotation%90!=0) throw new ArgumentException("Rotation must be a multiple of 90 degrees.");
-  var nativePdf=effects.Behavior==BehaviorProfile.BatchV6&&request.Inputs.All(IsPdf);if(nativePdf&&(!double.IsFinite(effects.Brightness)||effects.Brightness<-100||effects.Brightness>100||!double.IsFinite(effects.Saturation)||effects.Saturation<-100||effects.Saturation>100)) throw new ArgumentException("Native brightness and saturation must be between -100 and 100.");var vectorEffects=!nativePdf?effects:effects with{Brightness=0,Saturation=0};
+  var nativePdf=effects.Behavior==BehaviorProfile.Pixillion13_02&&request.Inputs.All(IsPdf);if(nativePdf&&(!double.IsFinite(effects.Brightness)||effects.Brightness<-100||effects.Brightness>100||!double.IsFinite(effects.Saturation)||effects.Saturation<-100||effects.Saturation>100)) throw new ArgumentException("Native brightness and saturation must be between -100 and 100.");var vectorEffects=!nativePdf?effects:effects with{Brightness=0,Saturation=0};
   if(!(vectorEffects with{Rotation=0,FlipHorizontal=false,FlipVertical=false,Crop=null,CropSquare=false,CropX=0,CropY=0,CropWidth=0,CropHeight=0,Resize=ResizeMode.None,Percentage=100,Width=0,Height=0,LongSide=0,NearestNeighbor=false,OutputDpi=0}).IsEmpty)throw new NotSupportedException("PDF vector mode supports page layout, crop, resize, rotation and flip. Enable Render PDF pages as images for pixel effects and watermarks.");
   if(effects.Resize==ResizeMode.SuperResolution)throw new NotSupportedException("Super resolution requires PDF image-page mode.");
   var output=new List<PdfDocument>();
@@ -23,7 +23,7 @@ internal static class PdfPreserver
    foreach(var input in request.Inputs)
    {
     var effectivePath=input;
-    if(!IsPdf(input)){using var images=await readImages(input);var converted=Path.Combine(request.StageDirectory,"pdf-import-"+Guid.NewGuid().ToString("N")+".pdf");temporaryFiles.Add(converted);PdfWriter.Write(converted,images,request.Encoding.PdfLayout!=null?request.Encoding with{PdfLayout=null,PdfA4=false}:request.Encoding,effects.Behavior==BehaviorProfile.BatchV6);effectivePath=converted;}
+    if(!IsPdf(input)){using var images=await readImages(input);var converted=Path.Combine(request.StageDirectory,"pdf-import-"+Guid.NewGuid().ToString("N")+".pdf");temporaryFiles.Add(converted);PdfWriter.Write(converted,images,request.Encoding.PdfLayout!=null?request.Encoding with{PdfLayout=null,PdfA4=false}:request.Encoding,effects.Behavior==BehaviorProfile.Pixillion13_02);effectivePath=converted;}
     await WindowsCodecs.EnsureUnprotectedPdf(effectivePath);
     var document=PdfReader.Open(effectivePath,PdfDocumentOpenMode.Import);output.Add(document);
     if(document.SecuritySettings.IsEncrypted)throw new NotSupportedException("Encrypted PDFs must be unlocked with an authorized tool before editing.");
@@ -31,7 +31,7 @@ internal static class PdfPreserver
     if(document.PageCount+pages.Count>MaxVectorPages)throw new IOException($"Vector PDF page budget is {MaxVectorPages} pages.");
     for(var page=0;page<document.PageCount;page++)pages.Add((document.Pages[page],effectivePath,page+1));
    }
-   var virtualFrames=request.Encoding.Frames==FrameMode.PageArray;var separateFrames=request.Encoding.Frames==FrameMode.Multiple;var outputPageCount=virtualFrames?1:pages.Count;var artifacts=new List<StagedArtifact>();
+   var virtualFrames=request.Encoding.Frames==FrameMode.Preserve;var separateFrames=request.Encoding.Frames==FrameMode.Split;var outputPageCount=virtualFrames?1:pages.Count;var artifacts=new List<StagedArtifact>();
    var effectsWithoutDpiEquivalent=vectorEffects with{OutputDpi=0};
    var noPdfEffects=effectsWithoutDpiEquivalent.IsEmpty&&request.Encoding.PdfLayout==null&&request.Encoding.PreserveMetadata;
    if(request.Inputs.Length==1&&IsPdf(request.Inputs[0])&&!separateFrames&&!virtualFrames&&noPdfEffects)
@@ -60,7 +60,7 @@ internal static class PdfPreserver
    var transform=new Matrix(1,0,0,1,0,0);var sourceClip=new XRect(0,0,width,height);
    foreach(var kind in GeometryResolver.Order(effects))
    {
-    if(kind==EffectKind.Cropping)
+    if(kind==EffectKind.Crop)
      for(var phase=0;phase<2;phase++)
      {
       PixelRectangle? crop=null;
@@ -76,17 +76,17 @@ internal static class PdfPreserver
        transform=transform.Then(new Matrix(1,0,0,1,-value.X,-value.Y));width=value.Width;height=value.Height;
       }
      }
-    if(kind==EffectKind.Resizing&&effects.Resize!=ResizeMode.None)
+    if(kind==EffectKind.Resize&&effects.Resize!=ResizeMode.None)
     {
      var (targetWidth,targetHeight)=GeometryResolver.Resize(effects,GeometryResolver.Round(width),GeometryResolver.Round(height));
      transform=transform.Then(new Matrix(targetWidth/width,0,0,targetHeight/height,0,0));width=targetWidth;height=targetHeight;
     }
-    if(kind==EffectKind.Flipping)
+    if(kind==EffectKind.Flip)
     {
      if(effects.FlipHorizontal)transform=transform.Then(new Matrix(-1,0,0,1,width,0));
      if(effects.FlipVertical)transform=transform.Then(new Matrix(1,0,0,-1,0,height));
     }
-    if(kind==EffectKind.Rotating)
+    if(kind==EffectKind.Rotation)
     {
      var rotation=((effects.Rotation%360)+360)%360;
      if(rotation==90){transform=transform.Then(new Matrix(0,1,-1,0,height,0));(width,height)=(height,width);}
@@ -124,7 +124,7 @@ internal static class PdfPreserver
   var sourceHeight=pageRotation%180==0?rotatedSourceHeight:rotatedSourceWidth;
   var visualSourceHeight=pageRotation%180==0?mediaHeight:mediaWidth;
   var geometry=VectorGeometry.Resolve(PixillionCliResizeGeometry.WithSourceDpi(effects,72),sourceWidth,sourceHeight);
-  var layout=encoding.PdfLayout??new PdfLayoutSettings{Paper=PdfPaper.Content};
+  var layout=encoding.PdfLayout??new PdfLayoutSettings{Paper=PdfPaper.Original};
   var placement=PdfPlacement.Resolve(geometry.Width,geometry.Height,layout);
   var transform=new Matrix(1,0,0,1,-visibleX,-visibleY).Then(geometry.Transform);
   var placedWidth=geometry.Width;var placedHeight=geometry.Height;

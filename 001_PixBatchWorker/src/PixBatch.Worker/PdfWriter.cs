@@ -33,7 +33,7 @@ internal static class PdfWriter
                 ? sourceDensities[imageIndex]
                 : PdfSourceDensity.Capture(sourceImage);
             imageIndex++;
-            PdfLayoutSettings? nativeLayout = nativePixelsAsPoints || settings.PdfLayout?.Scaling == PdfScale.Native
+            PdfLayoutSettings? nativeLayout = nativePixelsAsPoints || settings.PdfLayout?.Scaling == PdfScale.AutoFitImage
                 ? settings.PdfLayout ?? (settings.PdfA4
                     ? new PdfLayoutSettings()
                     : new PdfLayoutSettings { Paper = PdfPaper.A4, Scaling = PdfScale.Fit })

@@ -15,7 +15,7 @@ internal static partial class ImageEffects
         {
             case EffectKind.Crop: Crop(image,e);break;
             case EffectKind.Resize: Resize(image,e);break;
-            case EffectKind.Rotate:
+            case EffectKind.Rotation:
             {
                 if(e.Rotation%90!=0)throw new ArgumentException("Rotation must be a multiple of 90 degrees.");
                 if(e.Rotation%360!=0)image.Rotate(e.Rotation);image.ResetPage();break;
@@ -23,7 +23,7 @@ internal static partial class ImageEffects
             case EffectKind.Flip:
             {if(e.FlipHorizontal)image.Flop();if(e.FlipVertical)image.Flip();break;}
             case EffectKind.AutoColor:if(e.AutoColor)image.AutoLevel();break;
-            case EffectKind.Exposure:
+            case EffectKind.BrightnessContrast:
                 if(e.Brightness!=0)CompatibilityColor.Brightness(image,e.Brightness);
                 if(e.Contrast!=0)image.BrightnessContrast(new Percentage(0),new Percentage(e.Contrast));break;
             case EffectKind.Saturation: if(e.Saturation!=0)CompatibilityColor.Saturation(image,e.Saturation);break;
@@ -47,8 +47,8 @@ internal static partial class ImageEffects
             case EffectKind.Sharpen: if(e.Sharpen>0)image.UnsharpMask(0,1,Math.Clamp(e.Sharpen,0.1,5),0.02);break;
             case EffectKind.Vignette: if(e.Vignette>0)image.Vignette(0,3.0,(int)(image.Width*Math.Clamp(e.Vignette,0,100)/200),(int)(image.Height*Math.Clamp(e.Vignette,0,100)/200));break;
             case EffectKind.Border: if(e.Border>0){image.BorderColor=new MagickColor(e.BorderColor);image.Border((uint)Math.Clamp(e.Border,1,1000));}break;
-            case EffectKind.ImageWatermark: if(e.ImageEnabled&&!string.IsNullOrWhiteSpace(e.WatermarkImage))AddImageWatermark(image,e);break;
-            case EffectKind.TextWatermark: if(e.TextEnabled&&!string.IsNullOrEmpty(e.WatermarkText))AddTextWatermark(image,e);break;
+            case EffectKind.WatermarkImage: if(e.ImageEnabled&&!string.IsNullOrWhiteSpace(e.WatermarkImage))AddImageWatermark(image,e);break;
+            case EffectKind.WatermarkText: if(e.TextEnabled&&!string.IsNullOrEmpty(e.WatermarkText))AddTextWatermark(image,e);break;
             case EffectKind.OutputDpi: if(e.OutputDpi>0)image.Density=new Density(e.OutputDpi,e.OutputDpi,DensityUnit.PixelsPerInch);break;
         }
 
@@ -83,20 +83,20 @@ internal static partial class ImageEffects
 
     static void Resize(IMagickImage<ushort> image,EffectSettings e)
     {
-        int NativeMode(ResamplingMode mode)=>mode switch{ResamplingMode.Auto=>e.NearestNeighbor?0:1,ResamplingMode.Bilinear=>0,ResamplingMode.Bicubic=>1,_=>throw new ArgumentException("Unknown resampling mode.")};
+        int NativeMode(ResamplingMode mode)=>mode switch{ResamplingMode.Inherit=>e.NearestNeighbor?0:1,ResamplingMode.Sharp=>0,ResamplingMode.Smooth=>1,_=>throw new ArgumentException("Unknown resampling mode.")};
         (int width,int height)=GeometryResolver.Resize(e,(int)image.Width,(int)image.Height);
         if(e.Resize==ResizeMode.None)return;
         if(e.Resize==ResizeMode.SuperResolution){SuperResolution.Apply(image,e.SuperResolutionScale);return;}
-        if(e.Behavior==BehaviorProfile.V10Expected)
+        if(e.Behavior==BehaviorProfile.Pixillion13_02)
         {
             var native=CompatibilityResampler32.ResolveNativeSampler((int)image.Width,(int)image.Height,width,height,NativeMode(e.UpscaleSampler),NativeMode(e.DownscaleSampler));
             if(CompatibilityResampler32.TryResizeNative(image,width,height,native))return;
         }
         var mode=width>image.Width||height>image.Height?e.UpscaleSampler:e.DownscaleSampler;
         if(!Enum.IsDefined(mode))throw new ArgumentException("Unknown resampling mode.");
-        bool useFourByFourSampler=mode==ResamplingMode.Bicubic||(mode==ResamplingMode.Auto&&!e.NearestNeighbor);
-        if(e.Resize==ResizeMode.Scale&&useFourByFourSampler&&CompatibilityResampler32.TryResize(image,width,height))return;
-        image.FilterType=mode==ResamplingMode.Bilinear||(mode==ResamplingMode.Auto&&e.NearestNeighbor)?FilterType.Point:FilterType.Lanczos;
+        bool useFourByFourSampler=mode==ResamplingMode.Smooth||(mode==ResamplingMode.Inherit&&!e.NearestNeighbor);
+        if(e.Resize==ResizeMode.Percentage&&useFourByFourSampler&&CompatibilityResampler32.TryResize(image,width,height))return;
+        image.FilterType=mode==ResamplingMode.Sharp||(mode==ResamplingMode.Inherit&&e.NearestNeighbor)?FilterType.Point:FilterType.Lanczos;
         image.Resize(new MagickGeometry((uint)width,(uint)height){IgnoreAspectRatio=true});
     }
 
@@ -108,19 +108,19 @@ internal static partial class ImageEffects
         if(CompatibilityNativeFilters.TryApply(image,filter,FilterState.NativeDefaultStrength(filter),50))return;
         switch(filter)
         {
-            case FilterPreset.Grayscale:CompatibilityColor.Grayscale(image);break;
-            case FilterPreset.Invert:image.Negate();break;
+            case FilterPreset.BlackAndWhite:CompatibilityColor.Grayscale(image);break;
+            case FilterPreset.Negative:image.Negate();break;
             case FilterPreset.Sepia:CompatibilityColor.Sepia(image);break;
-            case FilterPreset.Normalize:image.AutoLevel();break;
+            case FilterPreset.AutoLevels:image.AutoLevel();break;
             case FilterPreset.Vintage:if(!CompatibilityVintage.TryApply(image)){image.SepiaTone(new Percentage(45));image.Modulate(new Percentage(105),new Percentage(70));}break;
-            case FilterPreset.Vivid:image.Modulate(new Percentage(100),new Percentage(140));break;
+            case FilterPreset.ColorBoost:image.Modulate(new Percentage(100),new Percentage(140));break;
             case FilterPreset.OldPhoto:if(!CompatibilityOldPhoto.TryApply(image,null)){image.SepiaTone(new Percentage(65));image.BrightnessContrast(new Percentage(5),new Percentage(-15));}break;
             case FilterPreset.Sunglow:if(!CompatibilitySunglow.TryApply(image))image.Colorize(new MagickColor("#ffbc42"),new Percentage(14));break;
             case FilterPreset.Redwood:if(!CompatibilityRedwood.TryApply(image,100))image.Colorize(new MagickColor("#b34932"),new Percentage(18));break;
-            case FilterPreset.Lagoon:CompatibilityColor.Preset(image,2126);break;
-            case FilterPreset.Glacier:CompatibilityColor.Preset(image,2127);break;
+            case FilterPreset.Aqua:CompatibilityColor.Preset(image,2126);break;
+            case FilterPreset.Electric:CompatibilityColor.Preset(image,2127);break;
             case FilterPreset.Orchid:if(!CompatibilityOrchid.TryApply(image))image.Colorize(new MagickColor("#c071c9"),new Percentage(17));break;
-            case FilterPreset.Smoky:CompatibilityColor.Preset(image,2129);break;
+            case FilterPreset.Amber:CompatibilityColor.Preset(image,2129);break;
             case FilterPreset.Nocturnal:CompatibilityColor.Nocturnal(image);break;
         }
     }
@@ -156,7 +156,7 @@ internal static partial class ImageEffects
         if(!File.Exists(e.WatermarkImage))throw new FileNotFoundException("水印图片不存在。",e.WatermarkImage);
         using var watermark=new MagickImage(e.WatermarkImage);watermark.AutoOrient();
         if(!Enum.IsDefined(e.ImageSampler))throw new ArgumentException("Unknown watermark sampler.");
-        if(e.ImageSampler!=ResamplingMode.Auto)watermark.FilterType=e.ImageSampler==ResamplingMode.Bilinear?FilterType.Point:FilterType.Lanczos;
+        if(e.ImageSampler!=ResamplingMode.Inherit)watermark.FilterType=e.ImageSampler==ResamplingMode.Sharp?FilterType.Point:FilterType.Lanczos;
         watermark.Resize(Math.Max(1,(uint)(image.Width*Math.Clamp(e.ImageScale,1,400)/100.0)),0);
         watermark.Alpha(AlphaAction.Set);
         watermark.Evaluate(Channels.Alpha,EvaluateOperator.Multiply,Math.Clamp(e.ImageOpacity,0,100)/100.0);
@@ -179,7 +179,7 @@ internal static partial class ImageEffects
         var lines=e.WatermarkText.Replace("\r","").Split('\n');
         double MaximumLine()=>lines.Max(line=>(layer.FontTypeMetrics(string.IsNullOrEmpty(line)?" ":line)??throw new IOException("Font metrics unavailable.")).TextWidth);
         double maximumWidth=MaximumLine(),height=lines.Length*fontSize*1.2;
-        if(e.TextSizeDimension!=TextSizeDimension.FontSize||e.TextSizeUnit!=MeasureUnit.Pixel)
+        if(e.TextSizeDimension!=TextSizeDimension.FontHeight||e.TextSizeUnit!=MeasureUnit.Pixels)
         {
             uint reference=e.TextSizeDimension==TextSizeDimension.Width?image.Width:image.Height;
             var dpi=Density(image);var dimension=GeometryResolver.Pixels(e.TextSize,e.TextSizeUnit,reference,dpi);
@@ -225,7 +225,7 @@ internal static partial class ImageEffects
     {
         if(!image.HasAlpha)return;
         using var background=new MagickImage(new MagickColor(settings.BackgroundColor),image.Width,image.Height);
-        if(settings.BackgroundMode==BackgroundMode.Transparency)
+        if(settings.BackgroundMode==BackgroundMode.Checker)
         {
             using var board=new MagickImage(MagickColors.White,16,16);new Drawables().FillColor(new MagickColor("#cccccc")).Rectangle(0,0,7,7).Rectangle(8,8,15,15).Draw(board);
             background.Texture(board);

@@ -22,7 +22,7 @@ internal static class WindowsCodecs
         EffectSettings effects,
         string format)
     {
-        if (format != "tiff" || effects.Behavior != BehaviorProfile.Precise || effects.OutputDpi <= 0)
+        if (format != "tiff" || effects.Behavior != BehaviorProfile.Pixillion13_02 || effects.OutputDpi <= 0)
             return;
 
         var inches = Math.Floor(effects.OutputDpi * 39.37007874015748 + 0.5) * 0.0254;
@@ -35,7 +35,7 @@ internal static class WindowsCodecs
         IReadOnlyList<EffectSettings> frameEffects)
     {
         if (format != "tiff" || frameEffects.All(static dh =>
-            dh.Behavior != BehaviorProfile.Precise || dh.OutputDpi <= 0))
+            dh.Behavior != BehaviorProfile.Pixillion13_02 || dh.OutputDpi <= 0))
         {
             return;
         }
@@ -89,7 +89,7 @@ internal static class WindowsCodecs
             var expectedEffects = frameEffects[directoryCount - 1];
             var expectedInches = Math.Floor(expectedEffects.OutputDpi * 39.37007874015748 + 0.5) * 0.0254;
             var rational = Math.Floor((float)expectedInches * 1000.0 + 0.5);
-            var densityActive = expectedEffects.Behavior == BehaviorProfile.Precise && expectedEffects.OutputDpi > 0;
+            var densityActive = expectedEffects.Behavior == BehaviorProfile.Pixillion13_02 && expectedEffects.OutputDpi > 0;
             if (densityActive && (rational < 1 || rational > uint.MaxValue))
                 throw new IOException("Native TIFF density exceeds the rational metadata range.");
             for (var i = 0; i < count; i++)
@@ -388,14 +388,14 @@ internal static class WindowsCodecs
         if (!Enum.IsDefined(mode))
             throw new ArgumentException("Unknown metafile mode.");
         if (mode == MetafileMode.Auto)
-            mode = wmf ? MetafileMode.WmfPlaceable : MetafileMode.Emf;
-        var outputIsWmf = mode is MetafileMode.Wmf or MetafileMode.WmfPlaceable;
+            mode = wmf ? MetafileMode.PlaceableWmf : MetafileMode.Emf;
+        var outputIsWmf = mode is MetafileMode.Wmf or MetafileMode.PlaceableWmf;
         if (wmf != outputIsWmf)
             throw new ArgumentException("Metafile subtype and output format disagree.");
         var emfType = mode switch
         {
-            MetafileMode.EmfWmf => System.Drawing.Imaging.EmfType.EmfPlusOnly,
-            MetafileMode.EmfWmfExtended => System.Drawing.Imaging.EmfType.EmfPlusDual,
+            MetafileMode.EmfPlus => System.Drawing.Imaging.EmfType.EmfPlusOnly,
+            MetafileMode.EmfPlusDual => System.Drawing.Imaging.EmfType.EmfPlusDual,
             _ => System.Drawing.Imaging.EmfType.EmfOnly
         };
         var bytes = image.ToByteArray(MagickFormat.Png);
@@ -435,7 +435,7 @@ internal static class WindowsCodecs
                         throw new IOException("WMF 编码失败。");
                     using var wmfOutput = File.Create(path);
                     using var writer = new BinaryWriter(wmfOutput);
-                    if (mode == MetafileMode.WmfPlaceable)
+                    if (mode == MetafileMode.PlaceableWmf)
                     {
                         writer.Write(0x9AC6CDD7u);
                         writer.Write((ushort)0);

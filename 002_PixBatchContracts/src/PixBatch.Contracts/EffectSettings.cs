@@ -165,8 +165,8 @@ public sealed record EffectSettings
         FilterState.Resolve(this).Length == 0 &&
         !AutoColor && Border <= 0 &&
         Sharpen <= 0 && Pixelate <= 1 && NoiseReduction <= 0 &&
-        Deblur == DeblurMode.Off &&
-        OilPaint <= 0 && Vignette <= 0 && Brick == BrickStyle.Off &&
+        Deblur == DeblurMode.None &&
+        OilPaint <= 0 && Vignette <= 0 && Brick == BrickStyle.None &&
         (TextEnabled == false || string.IsNullOrEmpty(WatermarkText)) &&
         (ImageEnabled == false || string.IsNullOrWhiteSpace(WatermarkImage)) &&
         OutputDpi <= 0;

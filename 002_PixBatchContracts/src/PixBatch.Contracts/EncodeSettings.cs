@@ -2,12 +2,12 @@ using System.Text.Json.Serialization;
 
 namespace PixBatch.Contracts;
 
-public sealed record EncodeSettings
+public sealed partial record EncodeSettings
 {
     public PngOptions Png { get; init; } = new();
     public BmpOptions Bmp { get; init; } = new();
     public TiffOptions Tiff { get; init; } = new();
-    public MetafileMode Metafile { get; init; } = MetafileMode.RasterizeFrame;
+    public MetafileMode Metafile { get; init; } = MetafileMode.Auto;
     public IconEntrySettings[] IconEntries { get; init; } = [];
     public PnmVariant Pnm { get; init; } = PnmVariant.Auto;
     public PdfLayoutSettings PdfLayout { get; init; } = new();
@@ -25,7 +25,7 @@ public sealed record EncodeSettings
     public int PdfDpi { get; init; } = 300;
     public int PdfPixelWidth { get; init; }
     public FrameMode Frames { get; init; } = FrameMode.First;
-    public BackgroundMode BackgroundMode { get; init; } = BackgroundMode.Keep;
+    public BackgroundMode BackgroundMode { get; init; } = BackgroundMode.Solid;
     public string BackgroundColor { get; init; } = "#000000";
     public string BackgroundImage { get; init; } = "";
     public SvgMode SvgMode { get; init; } = SvgMode.Color;
@@ -34,8 +34,8 @@ public sealed record EncodeSettings
     public int AsciiWidth { get; init; } = 150;
     public bool AsciiInvert { get; init; }
     public string AsciiFontFamily { get; init; } = "Courier New";
-    public AsciiCharacterSet AsciiCharacterSet { get; init; } = AsciiCharacterSet.Classic;
-    public AsciiDetail AsciiDetail { get; init; } = AsciiDetail.Normal;
+    public AsciiCharacterSet AsciiCharacterSet { get; init; } = AsciiCharacterSet.AllPrintable;
+    public AsciiDetail AsciiDetail { get; init; } = AsciiDetail.Medium;
     public string AsciiCharacters { get; init; } = " .,:;ox%#@";
     public bool PdfA4 { get; init; } = true;
     public bool PdfRenderPages { get; init; } = true;

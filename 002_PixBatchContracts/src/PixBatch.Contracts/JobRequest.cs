@@ -7,7 +7,8 @@ public enum Operation
     Convert,
     Combine,
     Capabilities,
-    Ascii
+    Ascii,
+    MetadataStrip
 }
 
 public enum BmpPixelFormat

@@ -4,11 +4,8 @@ using System.Text.Json.Serialization;
 
 namespace PixBatch.Contracts;
 
-/// <summary>Determines how a staged output file is promoted onto its final destination.</summary>
-public enum OverwriteMode { None, Overwrite, Rename }
-
 /// <summary>Destination-encoding settings carried from the GUI into the engine.</summary>
-public sealed record EncodeSettings
+public sealed partial record EncodeSettings
 {
     public int? Depth { get; init; }
     public int? Precision { get; init; }
@@ -60,7 +57,7 @@ public sealed record OutputSettings
     public bool SameFolder { get; init; }
     public bool MirrorFolders { get; init; }
     public string MirrorRoot { get; init; } = "";
-    public OverwriteMode Overwrite { get; init; } = OverwriteMode.None;
+    public OverwriteMode Overwrite { get; init; } = OverwriteMode.AppendNumber;
     public string NumberTemplate { get; init; } = "%filename%-%number%";
     public string FileName { get; init; } = "";
     public bool DeleteOriginal { get; init; }
@@ -81,6 +78,3 @@ public sealed record WorkerRequest
     public bool OriginalPreview { get; init; }
     public int PreviewSize { get; init; } = 1000;
 }
-
-/// <summary>What a staged file is: final target, preview, or both from one image read.</summary>
-public enum Operation { Convert, Preview, PreviewAndStageAll, InfoBatch }

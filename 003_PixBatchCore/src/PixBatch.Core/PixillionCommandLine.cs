@@ -32,7 +32,7 @@ public static class PixillionCommandLine
         var properties = initialState?.Properties.Copy() ?? new PixillionCliProperties();
         var inheritedOutput = initialState?.Output ?? new OutputSettings { Folder = cwd };
         string format = initialState?.Format ?? "png";
-        OverwriteMode overwrite = initialState?.Overwrite ?? OverwriteMode.Append;
+        OverwriteMode overwrite = initialState?.Overwrite ?? OverwriteMode.AppendNumber;
         bool dryRun = false, exit = false;
         int snapshots = 0;
         string Arg(ref int index)
@@ -94,7 +94,7 @@ public static class PixillionCommandLine
                 case "-overwrite":
                     overwrite = EnumValue(Arg(ref i), flag) switch
                     {
-                        0 => OverwriteMode.Skip, 1 => OverwriteMode.Replace, 2 => OverwriteMode.Append,
+                        0 => OverwriteMode.Skip, 1 => OverwriteMode.Replace, 2 => OverwriteMode.AppendNumber,
                         _ => throw new ArgumentException("-overwrite must be 0 (skip), 1 (replace), or 2 (append).", nameof(args)),
                     };
                     break;
@@ -241,7 +241,7 @@ public static class PixillionCommandLine
                     if (batch.Conversions.Any(x => !Paths.Equals(x.OutputFolder, first.OutputFolder)))
                         throw new ArgumentException("One HTML gallery requires a common output folder; choose -outputfolder for inputs from different folders.");
                     outcome = await runner.ConvertAsync(first.Source, first.ToEncoding() with { Frames = FrameMode.First }, first.ToEffects(),
-                        first.ToOutput() with { DeleteOriginal = false }, token, Operation.SaveAs,
+                        first.ToOutput() with { DeleteOriginal = false }, token, Operation.Convert,
                         items: [.. batch.Conversions.Select(x => x.Source)], itemEffects: [.. batch.Conversions.Select(x => x.ToEffects())]
                     ).ConfigureAwait(false);
                     outcome = outcome with { Warning = string.Join(" ", new[] { outcome.Warning, "HTML gallery batch retains every source file." }.Where(x => x.Length > 0)) };

@@ -429,7 +429,7 @@ public sealed class MainViewModel : Observable
         var items = (ordered ?? (_selection.Count > 0 ? _selection : Items.ToArray())).ToArray();
         if (operation != Operation.MetadataStrip && !SelectedFormat.Available) { Status = FormatNote; return; }
         var html5 = operation != Operation.MetadataStrip && SelectedFormat.Key == "html5" && items.Length > 1;
-        var encoding = (operation == Operation.Contact || html5)
+        var encoding = (operation == Operation.Combine || html5)
             ? Encoding with { Frames = FrameMode.First } : Encoding;
         var output = outputName is null ? Output : Output with { FileName = outputName };
         IsBusy = true;
@@ -442,7 +442,7 @@ public sealed class MainViewModel : Observable
         var converted = 0; var failed = 0; var skipped = 0;
         try
         {
-            if (operation == Operation.Contact || html5)
+            if (operation == Operation.Combine || html5)
             {
                 foreach (var item in items) item.Status = ItemStatus.Converting;
                 var effects = html5 ? items.Select(i => JsonSerializer.Deserialize<EffectSettings>(JsonSerializer.Serialize(i.Effects, Protocol.Json), Protocol.Json)!).ToArray() : null;

@@ -19,7 +19,7 @@ internal static class BrickEffect
             {
                 double centerX, centerY;
                 bool grout;
-                if (effect.Brick == BrickStyle.Bricks)
+                if (effect.Brick == BrickStyle.Rectangular)
                 {
                     int rowHeight = Math.Max(2, brickSize / 2), course = y / rowHeight;
                     double offset = (course & 1) * brickSize / 2d;

@@ -22,8 +22,8 @@ internal static class CompatibilityAscii
         if (settings.AsciiFontFamily is not("Courier New" or "Lucida Console" or "Consolas")) throw new ArgumentException("Select Courier New, Lucida Console or Consolas for ASCII output.");
         string? characters = settings.AsciiCharacterSet switch
         {
-            AsciiCharacterSet.Standard => string.Concat(Enumerable.Range(32, 95).Select(i => (char)i)),
-            AsciiCharacterSet.Simple => " .,:;ox%#@",
+            AsciiCharacterSet.AllPrintable => string.Concat(Enumerable.Range(32, 95).Select(i => (char)i)),
+            AsciiCharacterSet.Simplified => " .,:;ox%#@",
             _ => settings.AsciiCharacters
         };
         if (characters is null || characters.Length is < 5 or > 256 || characters.Distinct().Count() != characters.Length ||
@@ -38,7 +38,7 @@ internal static class CompatibilityAscii
         int width = settings.AsciiWidth;
         int pixelAspect = (int)(source.Width * 1.8);
         int height = checked((int)(width * (long)source.Height / pixelAspect));
-        bool quadrant = settings.AsciiDetail == AsciiDetail.Advanced;
+        bool quadrant = settings.AsciiDetail == AsciiDetail.High;
         int scale = quadrant ? 2 : 1;
         int sampleWidth = width * scale;
         if (height < 1 || (long)width * height > MaxCells || height * scale > ushort.MaxValue)

@@ -15,22 +15,22 @@ internal static class FormatOptions
             throw new ArgumentException("Unknown encoder subtype.");
         if (settings.Format == "png") switch (settings.Png.ColorMode)
         {
-            case PngColorMode.Truecolor16:
+            case PngColorMode.TrueColor:
                 ImageEffects.Flatten(image, settings);
                 image.ColorType = ColorType.TrueColor;
                 image.Settings.SetDefine(MagickFormat.Png, "color-type", "2");
                 break;
-            case PngColorMode.TruecolorAlpha16:
+            case PngColorMode.TrueColorAlpha:
                 image.Alpha(AlphaAction.Set);
                 image.ColorType = ColorType.TrueColorAlpha;
                 image.Settings.SetDefine(MagickFormat.Png, "color-type", "6");
                 break;
-            case PngColorMode.Grayscale16:
+            case PngColorMode.Grayscale:
                 image.ColorSpace = ColorSpace.Gray;
                 image.ColorType = image.HasAlpha ? ColorType.GrayscaleAlpha : ColorType.Grayscale;
                 image.Settings.SetDefine(MagickFormat.Png, "color-type", image.HasAlpha ? "4" : "0");
                 break;
-            case PngColorMode.IndexedVariable:
+            case PngColorMode.Palette:
                 Quantize(image, settings.Png.PaletteColors, settings.Png.Dither);
                 image.Depth = 8;
                 image.ColorType = image.HasAlpha ? ColorType.PaletteAlpha : ColorType.Palette;
@@ -45,10 +45,10 @@ internal static class FormatOptions
             image.ColorType = ColorType.Palette;
         }
         var format = settings.Format;
-        if ((format is "pbm" or "pgm" or "ppm" or "pnm") && settings.Pnm != PnmVariant.Automatic)
+        if ((format is "pbm" or "pgm" or "ppm" or "pnm") && settings.Pnm != PnmVariant.Auto)
         {
-            var needed = settings.Pnm is PnmVariant.ASCIIBitmap or PnmVariant.BinaryBitmap ? "pbm"
-                : settings.Pnm is PnmVariant.ASCIIGraymap or PnmVariant.BinaryGraymap ? "pgm" : "ppm";
+            var needed = settings.Pnm is PnmVariant.P1 or PnmVariant.P4 ? "pbm"
+                : settings.Pnm is PnmVariant.P2 or PnmVariant.P5 ? "pgm" : "ppm";
             if (settings.Format != "pnm" && settings.Format != needed)
                 throw new ArgumentException($"{settings.Pnm} requires the {needed} output format.");
             if (settings.Format == "pnm")
@@ -57,8 +57,8 @@ internal static class FormatOptions
                 if (needed == "pbm") image.ColorType = ColorType.Bilevel;
                 if (needed == "pgm") image.ColorSpace = ColorSpace.Gray;
             }
-            image.Settings.Compression = settings.Pnm is PnmVariant.ASCIIBitmap or PnmVariant.ASCIIGraymap
-                or PnmVariant.ASCIIPixmap ? CompressionMethod.NoCompression : CompressionMethod.Undefined;
+            image.Settings.Compression = settings.Pnm is PnmVariant.P1 or PnmVariant.P2
+                or PnmVariant.P3 ? CompressionMethod.NoCompression : CompressionMethod.Undefined;
         }
     }
 
@@ -75,12 +75,12 @@ internal static class FormatOptions
         image.ColorSpace = ColorSpace.sRGB;
         int bits = format switch
         {
-            BmpPixelFormat.Bilevel1 => 1,
+            BmpPixelFormat.Indexed1 => 1,
             BmpPixelFormat.Indexed4 => 4,
-            BmpPixelFormat.IndexedVariable8 => 8,
-            BmpPixelFormat.Truecolor16X555 => 16,
-            BmpPixelFormat.Truecolor24 => 24,
-            BmpPixelFormat.TruecolorAlpha32 => 32,
+            BmpPixelFormat.Indexed8 => 8,
+            BmpPixelFormat.Rgb565 => 16,
+            BmpPixelFormat.Rgb24 => 24,
+            BmpPixelFormat.Rgba32 => 32,
             _ => throw new ArgumentException("Explicit BMP pixel format required."),
         };
         int colors = bits <= 8 ? 1 << bits : 0;

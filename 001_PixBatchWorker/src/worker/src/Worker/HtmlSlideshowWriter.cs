@@ -30,10 +30,10 @@ internal static class HtmlSlideshowWriter
             var pngSettings = settings with
             {
                 Format = "png",
-                Png = settings.Png with { ColorMode = settings.Png.ColorMode == PngColorMode.Indexed ? PngColorMode.Indexed : PngColorMode.RgbAlpha }
+                Png = settings.Png with { ColorMode = settings.Png.ColorMode == PngColorMode.Palette ? PngColorMode.Palette : PngColorMode.TrueColorAlpha }
             };
             FormatOptions.Prepare(image, pngSettings);
-            if (pngSettings.Png.ColorMode == PngColorMode.Indexed)
+            if (pngSettings.Png.ColorMode == PngColorMode.Palette)
             {
                 image.Settings.SetDefine(MagickFormat.Png, "bit-depth", "8");
             }

@@ -6,22 +6,22 @@ namespace PixBatch.Contracts;
 public static class SettingsContract
 {
     public static bool RequiresVersion2(EncodeSettings encoding, EffectSettings e) =>
-        e.Behavior != BehaviorProfile.Pixillion04 || e.Filters.Length != 0 || e.Crop is not null ||
-        e.UpscaleSampler != ResamplingFilter.NearestNeighbor || e.DownscaleSampler != ResamplingFilter.NearestNeighbor ||
+        e.Behavior != BehaviorProfile.PixBatch04 || e.Filters.Length != 0 || e.Crop is not null ||
+        e.UpscaleSampler != ResamplingMode.Inherit || e.DownscaleSampler != ResamplingMode.Inherit ||
         !e.TextEnabled || !e.ImageEnabled || e.Italic || e.Underline || e.TextBackgroundEnabled ||
         e.TextBackgroundColor != "#ffffff" || e.TextSizeDimension != TextSizeDimension.Height ||
         e.TextSizeUnit != MeasureUnit.Pixels || e.TextSize != 24 || e.TextOffsetUnit != MeasureUnit.Pixels ||
-        e.ImageOffsetUnit != MeasureUnit.Pixels || e.ImageSampler != ResamplingFilter.NearestNeighbor ||
+        e.ImageOffsetUnit != MeasureUnit.Pixels || e.ImageSampler != ResamplingMode.Inherit ||
         encoding.Png != new PngOptions() || encoding.Bmp != new BmpOptions() ||
-        encoding.Tiff != new TiffOptions() || encoding.Pnm != PnmFormat.Plain || encoding.PdfLayout is not null ||
-        encoding.Metafile != MetafileType.Emf || encoding.IconEntries.Length != 0;
+        encoding.Tiff != new TiffOptions() || encoding.Pnm != PnmVariant.Auto || encoding.PdfLayout is not null ||
+        encoding.Metafile != MetafileMode.Auto || encoding.IconEntries.Length != 0;
 }
 public sealed record IconEntrySettings
 {
     [JsonExtensionData] public Dictionary<string, JsonElement> AdditionalSettings { get; init; } = [];
     public int Size { get; init; } = 32;
     public int BitsPerPixel { get; init; } = 32;
-    public IconPayload Payload { get; init; } = new(0, new byte[0], [], new byte[0], []);
+    public IconPayload Payload { get; init; }
 }
 public sealed record OutputFormat(string Key, string Label, string Description, bool Popular = false);
 public static class FormatCatalog
@@ -145,7 +145,7 @@ public static class GeometryResolver
     {
         if (!Enum.IsDefined(e.Behavior)) throw new ArgumentException("Unknown behavior profile.");
         var order = EffectOrder.Resolve(e.Order);
-        if (e.Behavior == BehaviorProfile.Pixillion04) return order;
+        if (e.Behavior == BehaviorProfile.PixBatch04) return order;
         if (e.Order.Length != 0) throw new ArgumentException("Custom order requires the PixBatch04 behavior profile.");
         return [EffectKind.Resize, EffectKind.Flip, EffectKind.Crop, EffectKind.Rotation, EffectKind.Filter,
             EffectKind.OilPaint, EffectKind.Vignette, EffectKind.AutoColor, EffectKind.Brick, EffectKind.Border,

@@ -40,7 +40,7 @@ internal sealed class ImageEngine
         if (request.ProtocolVersion != 2 && request.ProtocolVersion != 1) throw new InvalidOperationException("工作进程协议版本不一致。");
         if (request.ProtocolVersion == 1 && SettingsContract.RequiresVersion2(request.Encoding, request.Effects))
             throw new InvalidOperationException("New alignment settings require worker protocol version 2.");
-        if (request.Operation == Operation.Version)
+        if (request.Operation == Operation.Capabilities)
             return new WorkerResponse { Id = request.Id, Success = true, Capabilities = Capabilities(), EngineVersion = MagickNET.Version };
         if (request.Inputs.Length == 0) throw new ArgumentException("没有输入文件。");
         if (request.InputEffects is { } inputEffects)
@@ -57,19 +57,19 @@ internal sealed class ImageEngine
         {
             if (Path.GetExtension(request.Inputs[0]).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
                 return new WorkerResponse { Id = request.Id, Success = true, Probe = await WindowsCodecs.ProbePdf(request.Inputs[0]) };
-            using var probeSet = await Read(request.Inputs[0], request.Encoding, false, true, request.Effects.Behavior == BehaviorProfile.PixillionCompatible);
+            using var probeSet = await Read(request.Inputs[0], request.Encoding, false, true, request.Effects.Behavior == BehaviorProfile.Pixillion13_02);
             var probeImage = probeSet[0];
             probeImage.AutoOrient();
             return new WorkerResponse { Id = request.Id, Success = true, Probe = Probe(request.Inputs[0], probeImage, probeSet.Count) };
         }
         if (!Path.IsPathFullyQualified(request.StageDirectory)) throw new ArgumentException("临时目录必须是完整路径。");
         Directory.CreateDirectory(request.StageDirectory);
-        if (request.Operation is Operation.ConvertFolder or Operation.Combine && FormatCatalog.Normalize(request.Encoding.Format) == "pdf"
+        if (request.Operation is Operation.Convert or Operation.Combine && FormatCatalog.Normalize(request.Encoding.Format) == "pdf"
             && !request.Encoding.PdfRenderPages && request.Inputs.Any(PdfPreserver.IsPdf))
         {
             return await PdfPreserver.Convert(request, async input =>
             {
-                var set = await Read(input, request.Encoding, false, false, request.Effects.Behavior == BehaviorProfile.PixillionCompatible);
+                var set = await Read(input, request.Encoding, false, false, request.Effects.Behavior == BehaviorProfile.Pixillion13_02);
                 try
                 {
                     foreach (var image in set)
@@ -86,8 +86,8 @@ internal sealed class ImageEngine
         }
         var format = FormatCatalog.Normalize(request.Encoding.Format);
         bool animationCapable = format is "gif" or "tiff" or "pdf" or "apng" or "docx" or "html5";
-        if (request.Operation is Operation.ConvertFolder or Operation.ExtractText && request.Inputs.Length == 1 && PdfPreserver.IsPdf(request.Inputs[0])
-            && (request.Operation == Operation.ExtractText || !animationCapable || request.Encoding.Frames is FrameMode.Split or FrameMode.First))
+        if (request.Operation is Operation.Convert or Operation.Ascii && request.Inputs.Length == 1 && PdfPreserver.IsPdf(request.Inputs[0])
+            && (request.Operation == Operation.Ascii || !animationCapable || request.Encoding.Frames is FrameMode.Split or FrameMode.First))
         {
             return await ConvertPdfPages(request, format);
         }
@@ -99,7 +99,7 @@ internal sealed class ImageEngine
             for (int i = 0; i < request.Inputs.Length; i++)
             {
                 var inputSettings = request.InputEffects?[i] ?? request.Effects;
-                var read = await Read(request.Inputs[i], request.Encoding, request.Operation == Operation.GeneratePreview, false, inputSettings.Behavior == BehaviorProfile.PixillionCompatible);
+                var read = await Read(request.Inputs[i], request.Encoding, request.Operation == Operation.Preview, false, inputSettings.Behavior == BehaviorProfile.Pixillion13_02);
                 try
                 {
                     if (images.Count + read.Count > 256) throw new IOException("单个任务最多处理 256 页或帧。");
@@ -132,7 +132,7 @@ internal sealed class ImageEngine
                     WindowsCodecs.EnsureNativeTiffOutputDensity(image, imageEffect, format);
                 }
             }
-            if (request.Operation == Operation.GeneratePreview)
+            if (request.Operation == Operation.Preview)
             {
                 var first = images[0]; var sourceW=first.Width; var sourceH=first.Height;
                 if (!request.OriginalPreview && request.Encoding.Format is "jpeg" or "wbmp" or "bmp" or "dib" or "pbm" or "pgm" or "ppm")
@@ -143,7 +143,7 @@ internal sealed class ImageEngine
                 PngTextMetadata.Write(preview, first); ImageValidation.ValidatePng(preview);
                 return new WorkerResponse { Id = request.Id, Success = true, PreviewPath = preview, Probe = new ImageProbe(request.Inputs[0], FormatLabel(request.Inputs[0], first), (int)sourceW, (int)sourceH, images.Count, (int)first.Depth, new FileInfo(request.Inputs[0]).Length, Dpi(first.Density.X, first.Density.Units), Dpi(first.Density.Y, first.Density.Units), first.HasAlpha) };
             }
-            if (request.Operation == Operation.ExtractText)
+            if (request.Operation == Operation.Ascii)
             {
                 var textArtifacts = new List<StagedArtifact>();
                 for (int index = 0; index < images.Count; index++)
@@ -165,7 +165,7 @@ internal sealed class ImageEngine
             if (saveAnimated)
             {
                 var output = Path.Combine(request.StageDirectory, "output." + FormatCatalog.Extension(format));
-                Write(output, images, effective, request.Effects.Behavior == BehaviorProfile.PixillionCompatible, sourceDensities);
+                Write(output, images, effective, request.Effects.Behavior == BehaviorProfile.Pixillion13_02, sourceDensities);
                 WindowsCodecs.FinalizeNativeTiffOutputDensity(output, format, [.. imageEffects.Take(images.Count)]);
                 Validate(output, format, images.Count);
                 artifacts.Add(new StagedArtifact(output, "", FormatCatalog.Extension(format), (int)images[0].Width,(int)images[0].Height, images.Count, format == "html5"));
@@ -177,7 +177,7 @@ internal sealed class ImageEngine
                     var output = Path.Combine(request.StageDirectory, $"output-{index + 1:D4}.{FormatCatalog.Extension(format)}");
                     using var single = new MagickImageCollection();
                     single.Add(images[index].Clone());
-                    Write(output, single, effective, request.Effects.Behavior == BehaviorProfile.PixillionCompatible, sourceDensities is null ? null : [sourceDensities[index]]); WindowsCodecs.FinalizeNativeTiffOutputDensity(output, format, new[] { imageEffects[index] }); Validate(output, format, 1);
+                    Write(output, single, effective, request.Effects.Behavior == BehaviorProfile.Pixillion13_02, sourceDensities is null ? null : [sourceDensities[index]]); WindowsCodecs.FinalizeNativeTiffOutputDensity(output, format, new[] { imageEffects[index] }); Validate(output, format, 1);
                     artifacts.Add(new StagedArtifact(output, images.Count > 1 ? $"-page{index + 1}" : "", FormatCatalog.Extension(format), (int)images[index].Width, (int)images[index].Height, 1, format == "html5"));
                 }
             }
@@ -187,7 +187,7 @@ internal sealed class ImageEngine
     }
     static async Task<WorkerResponse> ConvertPdfPages(WorkerRequest request, string format)
     {
-        if (request.Operation != Operation.ExtractText && !Capabilities().Any(c => c.Key == format && c.CanWrite))
+        if (request.Operation != Operation.Ascii && !Capabilities().Any(c => c.Key == format && c.CanWrite))
             throw new NotSupportedException("Unsupported output format: " + format);
         var settings = request.Encoding with { Format = format };
         var artifacts = new List<StagedArtifact>();
@@ -207,10 +207,10 @@ internal sealed class ImageEngine
                 WindowsCodecs.EnsureExplicitOutputDensity(image, request.Effects.OutputDpi);
             }
             WindowsCodecs.EnsureNativeTiffOutputDensity(image, request.Effects, format);
-            var extension = request.Operation == Operation.ExtractText ? "txt" : FormatCatalog.Extension(format);
+            var extension = request.Operation == Operation.Ascii ? "txt" : FormatCatalog.Extension(format);
             var path = Path.Combine(request.StageDirectory, $"output-{++index:D4}.{extension}");
-            if (request.Operation == Operation.ExtractText) DocumentWriters.Ascii(path, image, settings, request.Effects.Behavior);
-            else { Prepare(image, settings); using var single = new MagickImageCollection(); single.Add(image.Clone()); Write(path, single, settings, request.Effects.Behavior == BehaviorProfile.PixillionCompatible, sourceDensities); WindowsCodecs.FinalizeNativeTiffOutputDensity(path, format, [request.Effects]); Validate(path, format, 1); }
+            if (request.Operation == Operation.Ascii) DocumentWriters.Ascii(path, image, settings, request.Effects.Behavior);
+            else { Prepare(image, settings); using var single = new MagickImageCollection(); single.Add(image.Clone()); Write(path, single, settings, request.Effects.Behavior == BehaviorProfile.Pixillion13_02, sourceDensities); WindowsCodecs.FinalizeNativeTiffOutputDensity(path, format, [request.Effects]); Validate(path, format, 1); }
             bytes += Directory.Exists(path)
                 ? Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories).Sum(p => new FileInfo(p).Length)
                 : new FileInfo(path).Length;
@@ -296,7 +296,7 @@ internal sealed class ImageEngine
         image.Quality = (uint)Math.Clamp(settings.Quality, 1, 100);
         image.ResetPage();
         if (settings.Format is "jpeg" or "wbmp" or "bmp" or "dib" or "pbm" or "pgm" or "ppm" or "eps" or "wmf" &&
-            (settings.Format is not ("bmp" or "dib") || settings.Bmp.PixelFormat!=BmpPixelFormat.Argb32))
+            (settings.Format is not ("bmp" or "dib") || settings.Bmp.PixelFormat!=BmpPixelFormat.Rgba32))
             ImageEffects.Flatten(image, settings);
         if (settings.Format is "png" or "apng") { image.ColorType = image.HasAlpha ? ColorType.TrueColorAlpha : ColorType.TrueColor; image.Settings.SetDefine(MagickFormat.Png, "color-type", image.HasAlpha ? "6" : "2"); }
         if (settings.Format == "tiff") image.Settings.Compression = CompressionMethod.LZW;
@@ -314,7 +314,7 @@ internal sealed class ImageEngine
         switch (settings.Format)
         {
             case "png": PngTextMetadata.Write(path, images[0]); return;
-            case "bmp" or "dib": if (settings.Bmp.PixelFormat!=BmpPixelFormat.Automatic) { FormatOptions.WriteBmp(path, images[0], settings.Bmp.PixelFormat); return; } break;
+            case "bmp" or "dib": if (settings.Bmp.PixelFormat!=BmpPixelFormat.Auto) { FormatOptions.WriteBmp(path, images[0], settings.Bmp.PixelFormat); return; } break;
             case "heif": HeifCodec.Write(path, images[0], settings); return;
             case "pgf": PgfCodec.Write(path, images[0], settings); return;
             case "iff":
@@ -336,9 +336,9 @@ internal sealed class ImageEngine
         if (settings.Format=="gif") { uint w=images.Max(i=>i.Width),h=images.Max(i=>i.Height); foreach(var i in images) { i.BackgroundColor=MagickColors.Transparent; if(i.Width!=w || i.Height!=h) i.Extent(w,h,Gravity.Northwest); i.GifDisposeMethod=GifDisposeMethod.Background;} }
         if (settings.Format=="gif") images.Quantize(new QuantizeSettings { Colors=256, DitherMethod=DitherMethod.No });
         var format=Native[settings.Format];
-        if (settings.Format=="pnm" && settings.Pnm!=PnmVariant.SanePnm)
-            format=settings.Pnm is PnmVariant.Pbm or PnmVariant.RawPbm ? MagickFormat.Pbm :
-            settings.Pnm is PnmVariant.Pgm or PnmVariant.RawPgm ? MagickFormat.Pgm : MagickFormat.Ppm;
+        if (settings.Format=="pnm" && settings.Pnm!=PnmVariant.Auto)
+            format=settings.Pnm is PnmVariant.P1 or PnmVariant.P4 ? MagickFormat.Pbm :
+            settings.Pnm is PnmVariant.P2 or PnmVariant.P5 ? MagickFormat.Pgm : MagickFormat.Ppm;
         images.Write(path,format);
         if (settings.Format=="gif") PngTextMetadata.FinishGif(path, images[0]);
     }
