@@ -6,7 +6,7 @@ namespace PixBatch.Worker;
 
 internal static class Deblur
 {
-    public static void Apply(IMagickImage<ushort> image,EffectSettings settings)
+    public static void Apply(IMagickImage<byte> image,EffectSettings settings)
     {
         var radius=Math.Clamp(settings.DeblurRadius,.3,5);
         var amount=Math.Clamp(settings.DeblurAmount,0,100)/100f;

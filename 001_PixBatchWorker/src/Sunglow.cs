@@ -9,7 +9,7 @@ internal static class CompatibilitySunglow
     private static readonly byte[][] Curves = [Curve(0, 255, .46f, 0, 255), Curve(0, 255, .5f, 27, 255), Curve(34, 205, .5f, 0, 255), Curve(0, 235, .517f, 0, 255)];
 internal static (byte Red, byte Green, byte Blue) Transform(byte red,byte green,byte blue,int x,int y,int width,int height) { var q=Core(red,green,blue);int layer=Vignette(x,y,width,height);int Finish(int c,int tint){int d=Math.Clamp(255-(255-c)*256/layer,0,255);int b=(d+254*(d*layer>>8))/255;return (b+254*(b*tint>>8))/255;}return ((byte)Finish(q.Red,252),(byte)Finish(q.Green,243),(byte)Finish(q.Blue,214));}
 
-internal static bool TryApply(IMagickImage<ushort> image)
+internal static bool TryApply(IMagickImage<byte> image)
 {
 ArgumentNullException.ThrowIfNull(image);
 if (image.Depth>8 ||image.ColorSpace!=ColorSpace.sRGB ||image.Width>32767|| image.Height>32767||(ulong)image.Width*image.Height>32000000UL||image.Width==0||image.Height<2) return false;
@@ -18,18 +18,10 @@ image.Evaluate(Channels.All,EvaluateOperator.Add,0);using var pixels=image.GetPi
 for(var y=0;y<image.Height;y++)
 {
     var row=pixels.GetArea(0,y,image.Width,1)??throw new IOException("Unable to read Sunglow pixels.");
-    for(var x=0;x<row.Length;x+=channels)
-    {
-        if(row[x+redOffset]%257!=0||row[x+greenOffset]%257!=0||row[x+blueOffset]%257!=0)return false;
-    }
-}
-for(var y=0;y<image.Height;y++)
-{
-    var row=pixels.GetArea(0,y,image.Width,1)??throw new IOException("Unable to read Sunglow pixels.");
     for(int x=0,column=0;x<row.Length;x+=channels,column++)
     {
-        var rgb=Transform((byte)(row[x+redOffset]/257),(byte)(row[x+greenOffset]/257),(byte)(row[x+blueOffset]/257),column,y,(int)image.Width,(int)image.Height);
-        row[x+redOffset]=(ushort)(rgb.Red*257);row[x+greenOffset]=(ushort)(rgb.Green*257);row[x+blueOffset]=(ushort)(rgb.Blue*257);
+        var rgb=Transform(row[x+redOffset],row[x+greenOffset],row[x+blueOffset],column,y,(int)image.Width,(int)image.Height);
+        row[x+redOffset]=rgb.Red;row[x+greenOffset]=rgb.Green;row[x+blueOffset]=rgb.Blue;
     }
     pixels.SetArea(0,y,image.Width,1,row);
 }

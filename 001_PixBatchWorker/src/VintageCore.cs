@@ -10,8 +10,8 @@ internal static class CompatibilityVintage
     private const string LegacySrgbProfileSha256 = "480990839931430cf7830d23e5e102bcffb1dccb7471cc4513dd84ff3067d3f1";
     private static readonly byte[][] Curves = BuildCurves();
 
-    internal static bool TryApply(IMagickImage<ushort> image) => TryApplyWithSettings(image, new VintageSettings());
-    internal static bool TryApplyWithSettings(IMagickImage<ushort> image, VintageSettings settings)
+    internal static bool TryApply(IMagickImage<byte> image) => TryApplyWithSettings(image, new VintageSettings());
+    internal static bool TryApplyWithSettings(IMagickImage<byte> image, VintageSettings settings)
     {
         ArgumentNullException.ThrowIfNull(image);
         ArgumentNullException.ThrowIfNull(settings);
@@ -20,14 +20,14 @@ internal static class CompatibilityVintage
         return TryApplyCore(image, settings);
     }
 
-    internal static bool TryApplyForOldPhoto(IMagickImage<ushort> image, VintageSettings settings)
+    internal static bool TryApplyForOldPhoto(IMagickImage<byte> image, VintageSettings settings)
     {
         ArgumentNullException.ThrowIfNull(settings);
         FilterState.ValidateParameters(new FilterSettings { Type = FilterPreset.OldPhoto, OldPhoto = new OldPhotoSettings { BleachStrength = settings.BleachStrength, VignetteSize = settings.VignetteSize, VignetteStrength = settings.VignetteStrength } });
         return TryApplyCore(image, settings);
     }
 
-    private static bool TryApplyCore(IMagickImage<ushort> image, VintageSettings settings)
+    private static bool TryApplyCore(IMagickImage<byte> image, VintageSettings settings)
     {
         ArgumentNullException.ThrowIfNull(image);
         if (image.Depth > 8 || image.ColorSpace != ColorSpace.sRGB || image.Width > 32767 || image.Height > 32767 || (ulong)image.Width * image.Height > 32000000UL || image.Width == 0 || image.Height < 2) return false;
@@ -48,8 +48,7 @@ internal static class CompatibilityVintage
             var row = pixels.GetArea(0, y, image.Width, 1) ?? throw new IOException("Unable to read Vintage pixels.");
             for (var x = 0; x < row.Length; x += channels)
             {
-                if (row[x + r] % 257 != 0 || row[x + g] % 257 != 0 || row[x + b] % 257 != 0 || (a >= 0 && row[x + a] % 257 != 0)) return false;
-                var luma = (76 * (row[x + r] / 257) + 155 * (row[x + g] / 257) + 25 * (row[x + b] / 257)) >> 8;
+                var luma = (76 * row[x + r] + 155 * row[x + g] + 25 * row[x + b]) >> 8;
                 min = Math.Min(min, luma); max = Math.Max(max, luma);
             }
         }
@@ -58,7 +57,7 @@ internal static class CompatibilityVintage
             var row = pixels.GetArea(0, y, image.Width, 1) ?? throw new IOException("Unable to read Vintage pixels.");
             for (int x = 0, column = 0; x < row.Length; x += channels, column++)
             {
-                var rr = row[x + r] / 257; var gg = row[x + g] / 257; var bb = row[x + b] / 257;
+                var rr = row[x + r]; var gg = row[x + g]; var bb = row[x + b];
                 var luma = (76 * rr + 155 * gg + 25 * bb) >> 8;
                 var normalized = max == min ? 0 : (int)((luma - min) / (double)(max - min) * 255);
                 var shade = settings.VignetteEnabled ? Field(column, y, (int)image.Width, (int)image.Height, settings.VignetteSize, settings.VignetteStrength) : 255;
@@ -71,8 +70,8 @@ internal static class CompatibilityVintage
                 }
                 var tuned = CompatibilityHsl.FromRgb(Channel(rr, 0), Channel(gg, 1), Channel(bb, 2));
                 var adjusted = CompatibilityHsl.ToRgb(new CompatibilityHsl.Hsl(tuned.Hue - .0138, tuned.Saturation * .8, tuned.Lightness + .018));
-                row[x + r] = (ushort)(adjusted.Red * 257); row[x + g] = (ushort)(adjusted.Green * 257); row[x + b] = (ushort)(adjusted.Blue * 257);
-                if (a >= 0) row[x + a] = (ushort)((row[x + a] / 257 * shade + 255 * (255 - shade)) / 255 * 257);
+                row[x + r] = adjusted.Red; row[x + g] = adjusted.Green; row[x + b] = adjusted.Blue;
+                if (a >= 0) row[x + a] = (byte)((row[x + a] * shade + 255 * (255 - shade)) / 255);
             }
             pixels.SetArea(0, y, image.Width, 1, row);
         }

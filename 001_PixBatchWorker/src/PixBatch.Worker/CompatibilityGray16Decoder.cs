@@ -13,7 +13,7 @@ namespace PixBatch.Worker;
 /// </summary>
 internal static class CompatibilityGray16Decoder
 {
-    internal static bool TryDecode(IMagickImage<ushort> image, out byte[] bgra)
+    internal static bool TryDecode(IMagickImage<byte> image, out byte[] bgra)
     {
         bgra = [];
         if (!OperatingSystem.IsWindows() || image.Depth != 16 || image.ColorSpace != ColorSpace.Gray ||
@@ -32,7 +32,7 @@ internal static class CompatibilityGray16Decoder
             {
                 var row = pixels.GetArea(0, y, image.Width, 1);
                 if (row is null || row.Length != width) return false;
-                for (var x = 0; x < width; ++x) BinaryPrimitives.WriteUInt16BigEndian(scan.AsSpan(1 + x * 2), row[x]);
+                for (var x = 0; x < width; ++x) BinaryPrimitives.WriteUInt16BigEndian(scan.AsSpan(1 + x * 2), (ushort)(row[x] * 257));
                 zlib.Write(scan);
             }
         }

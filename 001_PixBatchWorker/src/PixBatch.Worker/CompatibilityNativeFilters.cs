@@ -11,7 +11,7 @@ internal static class CompatibilityNativeFilters
 {
     private const string LegacySrgbProfileSha256 = "480990839931430cf7830d23e5e102bcffb1dccb7471cc4513dd84ff3067d3f1";
 
-    internal static bool TryApply(IMagickImage<ushort> image, FilterPreset type, double strength, double brightness = 50)
+    internal static bool TryApply(IMagickImage<byte> image, FilterPreset type, double strength, double brightness = 50)
     {
         ArgumentNullException.ThrowIfNull(image);
         if (!double.IsFinite(strength) || strength is < 0 or > 100) throw new ArgumentOutOfRangeException(nameof(strength));
@@ -63,7 +63,7 @@ internal static class CompatibilityNativeFilters
         return true;
     }
 
-    private static bool Admit(IMagickImage<ushort> image)
+    private static bool Admit(IMagickImage<byte> image)
     {
         if (image.Depth > 8 || image.ColorSpace != ColorSpace.sRGB ||
             image.Width is 0 or > 32767 || image.Height is 0 or > 32767 ||
@@ -74,11 +74,6 @@ internal static class CompatibilityNativeFilters
         using var pixels = image.GetPixels();
         uint? red = pixels.GetChannelIndex(PixelChannel.Red), green = pixels.GetChannelIndex(PixelChannel.Green), blue = pixels.GetChannelIndex(PixelChannel.Blue);
         if (red is null || green is null || blue is null || red == green || red == blue || green == blue) return false;
-        for (int y = 0; y < image.Height; y++)
-        {
-            var pixel = pixels.GetArea(0, y, image.Width, 1) ?? throw new IOException("Unable to read native filter pixels.");
-            foreach (ushort value in pixel) if (value % 257 != 0) return false;
-        }
         return true;
     }
     private static byte Blend(int source, int target, int weight) => (byte)(((255 - weight) * source + weight * target) / 255);
@@ -98,7 +93,7 @@ internal static class CompatibilityNativeFilters
         b = Aqua[8][Aqua[6][Aqua[5][Aqua[3][Aqua[0][Aqua[2][b]]]]]];
         return (r * 247 >> 8, g * 218 >> 8, b * 174 >> 8);
     }
-    private static void Transform(IMagickImage<ushort> image, Func<int, int, int, (byte R, byte G, byte B)> transform)
+    private static void Transform(IMagickImage<byte> image, Func<int, int, int, (byte R, byte G, byte B)> transform)
     {
         using var pixels = image.GetPixels();
         int r = (int)pixels.GetChannelIndex(PixelChannel.Red)!, g = (int)pixels.GetChannelIndex(PixelChannel.Green)!, b = (int)pixels.GetChannelIndex(PixelChannel.Blue)!, channels = (int)image.ChannelCount;
@@ -107,14 +102,14 @@ internal static class CompatibilityNativeFilters
             var row = pixels.GetArea(0, y, image.Width, 1)!;
             for (int x = 0; x < row.Length; x += channels)
             {
-                var result = transform(row[x + r] / 257, row[x + g] / 257, row[x + b] / 257);
-                row[x + r] = (ushort)(result.R * 257); row[x + g] = (ushort)(result.G * 257); row[x + b] = (ushort)(result.B * 257);
+                var result = transform(row[x + r], row[x + g], row[x + b]);
+                row[x + r] = result.R; row[x + g] = result.G; row[x + b] = result.B;
             }
             pixels.SetArea(0, y, image.Width, 1, row);
         }
     }
 
-    private static void AutoLevels(IMagickImage<ushort> image)
+    private static void AutoLevels(IMagickImage<byte> image)
     {
         using var pixels = image.GetPixels();
         int[] channelIndices = [(int)pixels.GetChannelIndex(PixelChannel.Red)!, (int)pixels.GetChannelIndex(PixelChannel.Green)!, (int)pixels.GetChannelIndex(PixelChannel.Blue)!];
@@ -124,7 +119,7 @@ internal static class CompatibilityNativeFilters
         {
             var row = pixels.GetArea(0, y, image.Width, 1)!;
             for (int x = 0; x < row.Length; x += channels)
-                for (int channel = 0; channel < 3; channel++) histograms[channel][row[x + channelIndices[channel]] / 257]++;
+                for (int channel = 0; channel < 3; channel++) histograms[channel][row[x + channelIndices[channel]]]++;
         }
         int target = (int)((long)image.Width * image.Height / 99);
         var curves = new byte[3][];
@@ -140,7 +135,7 @@ internal static class CompatibilityNativeFilters
         }
         Transform(image, (r, g, b) => (curves[0][r], curves[1][g], curves[2][b]));
     }
-    private static void ColorBoost(IMagickImage<ushort> image, int weight)
+    private static void ColorBoost(IMagickImage<byte> image, int weight)
     {
         int width = (int)image.Width, height = (int)image.Height;
         var mask = new byte[checked(width * height)]; var temporary = new byte[mask.Length];
@@ -151,7 +146,7 @@ internal static class CompatibilityNativeFilters
             {
                 var row = pixels.GetArea(0, y, image.Width, 1)!; int x = 0;
                 for (int source = 0; x < width; x++, source += channels)
-                    mask[y * width + x] = (byte)(255 - (int)(row[source + red] / 257 * .2126 + row[source + green] / 257 * .7152 + row[source + blue] / 257 * .0722));
+                    mask[y * width + x] = (byte)(255 - (int)(row[source + red] * .2126 + row[source + green] * .7152 + row[source + blue] * .0722));
             }
         }
         for (int axis = 0; axis < 2; axis++)

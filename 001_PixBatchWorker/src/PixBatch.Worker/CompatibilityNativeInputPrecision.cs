@@ -7,7 +7,7 @@ namespace PixBatch.Worker;
 internal static class CompatibilityNativeInputPrecision
 {
     internal const long MaxPixels = 32_000_000;
-    internal static bool TryPrepare(IMagickImage<ushort> image, EffectSettings effects, EncodeSettings encoding)
+    internal static bool TryPrepare(IMagickImage<byte> image, EffectSettings effects, EncodeSettings encoding)
     {
         ArgumentNullException.ThrowIfNull(image); ArgumentNullException.ThrowIfNull(effects); ArgumentNullException.ThrowIfNull(encoding);
         if (!OperatingSystem.IsWindows() || effects.Behavior != BehaviorProfile.Pixillion13_02 || encoding.BitDepth != 8 || image.Format != MagickFormat.Png48 || image.Depth != 16 ||
@@ -29,13 +29,13 @@ internal static class CompatibilityNativeInputPrecision
                 {
                     int source = x * channels, destination = (y * width + x) * 4;
                     // Keeps each sample's most-significant byte rather than rounding by 257.
-                    bytes[destination] = (byte)(row[source + blue.Value] >> 8); bytes[destination + 1] = (byte)(row[source + green.Value] >> 8); bytes[destination + 2] = (byte)(row[source + red.Value] >> 8); bytes[destination + 3] = alpha ? (byte)(row[source + transparency!.Value] >> 8) : (byte)255;
+                    bytes[destination] = row[source + blue.Value]; bytes[destination + 1] = row[source + green.Value]; bytes[destination + 2] = row[source + red.Value]; bytes[destination + 3] = alpha ? row[source + transparency!.Value] : (byte)255;
                 }
             }
         }
         image.ColorType = alpha ? ColorType.TrueColorAlpha : ColorType.TrueColor;
         image.ImportPixels(bytes, new PixelImportSettings((uint)width, (uint)height, StorageType.Char, PixelMapping.BGRA));
-        if (!alpha) image.Alpha(AlphaAction.Off);
+        if (!alpha) image.Alpha(AlphaOption.Off);
         image.Depth = 8; return true;
     }
 }

@@ -37,7 +37,7 @@ internal static class CompatibilityRawMetadata
             ExifProfile? profile = Read(path);
             if (profile is not null)
             {
-                profile.SetValue(ExifTag.Orientation, (ushort)Orientation.TopLeft);
+                profile.SetValue(ExifTag.Orientation, (ushort)OrientationType.TopLeft);
                 image.SetProfile(profile);
             }
         }
@@ -47,7 +47,7 @@ internal static class CompatibilityRawMetadata
             // were already decoded successfully.
         }
 
-        image.Orientation = Orientation.TopLeft;
+        image.Orientation = OrientationType.TopLeft;
     }
 
     private static ExifProfile? Read(string? path)

@@ -23,7 +23,7 @@ internal static partial class CompatibilityRedwood
     private static readonly Lazy<Oracle> Measured = new(Load);
 
     internal static bool TryApply(
-        IMagickImage<ushort> image,
+        IMagickImage<byte> image,
         double strength = 100.0)
     {
         ArgumentNullException.ThrowIfNull(image);
@@ -41,7 +41,7 @@ internal static partial class CompatibilityRedwood
         }
 
         image.Evaluate(Channels.All, EvaluateOperator.Add, 0);
-        using IPixelCollection<ushort> pixels = image.GetPixels();
+        using IPixelCollection<byte> pixels = image.GetPixels();
         uint? red = pixels.GetChannelIndex(PixelChannel.Red);
         uint? green = pixels.GetChannelIndex(PixelChannel.Green);
         uint? blue = pixels.GetChannelIndex(PixelChannel.Blue);
@@ -60,40 +60,25 @@ internal static partial class CompatibilityRedwood
             return false;
         }
 
-        for (int y = 0; y < (int)image.Height; y++)
-        {
-            ushort[] samples = pixels.GetArea(0, y, image.Width, 1)
-                ?? throw new IOException("Unable to read Redwood source pixels.");
-            for (int index = 0; index < samples.Length; index += channelCount)
-            {
-                if (samples[index + redIndex] % 257 != 0 ||
-                    samples[index + greenIndex] % 257 != 0 ||
-                    samples[index + blueIndex] % 257 != 0)
-                {
-                    return false;
-                }
-            }
-        }
-
         if (weight == 0)
         {
             return true;
         }
 
-        Oracle oracle = Measured.Value;
+        if (Measured.Value is not Oracle oracle) return false;
         for (int y = 0; y < (int)image.Height; y++)
         {
-            ushort[] samples = pixels.GetArea(0, y, image.Width, 1)
+            byte[] samples = pixels.GetArea(0, y, image.Width, 1)
                 ?? throw new IOException("Unable to read Redwood source pixels.");
             for (int index = 0; index < samples.Length; index += channelCount)
             {
-                int inputRed = samples[index + redIndex] / 257;
-                int inputGreen = samples[index + greenIndex] / 257;
-                int inputBlue = samples[index + blueIndex] / 257;
+                int inputRed = samples[index + redIndex];
+                int inputGreen = samples[index + greenIndex];
+                int inputBlue = samples[index + blueIndex];
                 var output = Lookup(oracle, inputRed, inputGreen, inputBlue);
-                samples[index + redIndex] = (ushort)((((255 - weight) * inputRed) + (weight * output.Red)) / 255 * 257);
-                samples[index + greenIndex] = (ushort)((((255 - weight) * inputGreen) + (weight * output.Green)) / 255 * 257);
-                samples[index + blueIndex] = (ushort)((((255 - weight) * inputBlue) + (weight * output.Blue)) / 255 * 257);
+                samples[index + redIndex] = (byte)((((255 - weight) * inputRed) + (weight * output.Red)) / 255);
+                samples[index + greenIndex] = (byte)((((255 - weight) * inputGreen) + (weight * output.Green)) / 255);
+                samples[index + blueIndex] = (byte)((((255 - weight) * inputBlue) + (weight * output.Blue)) / 255);
             }
 
             pixels.SetArea(0, y, image.Width, 1, samples);

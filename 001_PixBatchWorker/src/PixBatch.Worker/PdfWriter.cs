@@ -24,9 +24,9 @@ internal static class PdfWriter
         offsets.Add(0); // pages
         var pages = new List<int>();
         int imageIndex = 0;
-        foreach (IMagickImage<ushort> sourceImage in images)
+        foreach (IMagickImage<byte> sourceImage in images)
         {
-            using IMagickImage<ushort> image = sourceImage.Clone();
+            using IMagickImage<byte> image = sourceImage.Clone();
             image.Depth = 8;
             image.ColorSpace = ColorSpace.sRGB;
             PdfSourceDensity source = sourceDensities is not null && imageIndex < sourceDensities.Count
@@ -71,7 +71,7 @@ internal static class PdfWriter
             string filter = "/FlateDecode";
             if (!settings.Lossless)
             {
-                image.Alpha(AlphaAction.Off);
+                image.Alpha(AlphaOption.Off);
                 image.Quality = (uint)Math.Clamp(settings.Quality, 1, 100);
                 imageBytes = image.ToByteArray(MagickFormat.Jpeg);
                 filter = "/DCTDecode";

@@ -15,9 +15,9 @@ internal static class PgfCodec
     [DllImport("PixBatch.Pgf", CallingConvention = CallingConvention.Cdecl)]
     private static extern void pb_pgf_free(IntPtr pointer);
 
-    public static bool Available => File.Exists(Path.Combine(AppContext.BaseDirectory, "PixBatch.Pgf.dll"));
+    public static bool Available => File.Exists(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "PixBatch.Pgf.dll" : "libPixBatch.Pgf.so"));
 
-    public static void Write(string path, IMagickImage<ushort> image, EncodeSettings settings)
+    public static void Write(string path, IMagickImage<byte> image, EncodeSettings settings)
     {
         using var pixels = image.GetPixels();
         byte[] data = pixels.ToByteArray(PixelMapping.RGBA);

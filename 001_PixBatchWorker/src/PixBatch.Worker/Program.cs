@@ -6,7 +6,7 @@ namespace PixBatch.Worker;
 
 internal static partial class ImageEffects
 {
-    public static void Apply(IMagickImage<ushort> image,EffectSettings e)
+    public static void Apply(IMagickImage<byte> image,EffectSettings e)
     {
         image.AutoOrient();if(image.ColorSpace==ColorSpace.CMYK)image.ColorSpace=ColorSpace.sRGB;
 
@@ -65,7 +65,7 @@ internal static partial class ImageEffects
         }
     }
 
-    static void Crop(IMagickImage<ushort> image,EffectSettings e)
+    static void Crop(IMagickImage<byte> image,EffectSettings e)
     {
         if(e.Crop?.Enabled??false)
         {
@@ -81,7 +81,7 @@ internal static partial class ImageEffects
         }
     }
 
-    static void Resize(IMagickImage<ushort> image,EffectSettings e)
+    static void Resize(IMagickImage<byte> image,EffectSettings e)
     {
         int NativeMode(ResamplingMode mode)=>mode switch{ResamplingMode.Inherit=>e.NearestNeighbor?0:1,ResamplingMode.Sharp=>0,ResamplingMode.Smooth=>1,_=>throw new ArgumentException("Unknown resampling mode.")};
         (int width,int height)=GeometryResolver.Resize(e,(int)image.Width,(int)image.Height);
@@ -103,7 +103,7 @@ internal static partial class ImageEffects
     static uint ValidDimension(int n)
     {if(n<1||n>65_535)throw new ArgumentException("图片尺寸应为 1 到 65535 像素。");return(uint)n;}
 
-    static void ApplyFilter(IMagickImage<ushort> image,FilterPreset filter)
+    static void ApplyFilter(IMagickImage<byte> image,FilterPreset filter)
     {
         if(CompatibilityNativeFilters.TryApply(image,filter,FilterState.NativeDefaultStrength(filter),50))return;
         switch(filter)
@@ -128,11 +128,9 @@ internal static partial class ImageEffects
     static (int x,int y) Position(Anchor anchor,int width,int height,int overlayWidth,int overlayHeight,int x,int y)
         =>GeometryResolver.Position(anchor,width,height,overlayWidth,overlayHeight,x,y);
 
-    static void ApplyByteFilterFallback(IMagickImage<ushort> image,Func<IMagickImage<ushort>,bool> transform,string name)
+    static void ApplyByteFilterFallback(IMagickImage<byte> image,Func<IMagickImage<byte>,bool> transform,string name)
     {
         using var source=image.Clone();source.ColorSpace=ColorSpace.sRGB;source.Strip();source.Evaluate(Channels.All,EvaluateOperator.Add,0);
-        using(var Pixels=source.GetPixels())for(int y=0;y<source.Height;y++)
-        {var row=Pixels.GetArea(0,y,source.Width,1)??throw new IOException("Unable to read filter fallback pixels.");for(int i=0;i<row.Length;i++)row[i]=(ushort)(((row[i]+128)/257)*257);Pixels.SetArea(0,y,source.Width,1,row);}
         source.Depth=8;
         if(!transform(source))throw new ArgumentException(name+" exceeds the supported independent filter dimensions or pixel budget.");
         image.ColorSpace=ColorSpace.sRGB;image.Evaluate(Channels.All,EvaluateOperator.Add,0);
@@ -151,14 +149,14 @@ internal static partial class ImageEffects
         }
     }
 
-    static void AddImageWatermark(IMagickImage<ushort> image,EffectSettings e)
+    static void AddImageWatermark(IMagickImage<byte> image,EffectSettings e)
     {
         if(!File.Exists(e.WatermarkImage))throw new FileNotFoundException("水印图片不存在。",e.WatermarkImage);
         using var watermark=new MagickImage(e.WatermarkImage);watermark.AutoOrient();
         if(!Enum.IsDefined(e.ImageSampler))throw new ArgumentException("Unknown watermark sampler.");
         if(e.ImageSampler!=ResamplingMode.Inherit)watermark.FilterType=e.ImageSampler==ResamplingMode.Sharp?FilterType.Point:FilterType.Lanczos;
         watermark.Resize(Math.Max(1,(uint)(image.Width*Math.Clamp(e.ImageScale,1,400)/100.0)),0);
-        watermark.Alpha(AlphaAction.Set);
+        watermark.Alpha(AlphaOption.Set);
         watermark.Evaluate(Channels.Alpha,EvaluateOperator.Multiply,Math.Clamp(e.ImageOpacity,0,100)/100.0);
         var (x,y)=Position(e.ImageAnchor,(int)image.Width,(int)image.Height,(int)watermark.Width,(int)watermark.Height,
             Offset(e.ImageOffsetX,e.ImageOffsetUnit,image.Width,image),Offset(e.ImageOffsetY,e.ImageOffsetUnit,image.Height,image));
@@ -168,7 +166,7 @@ internal static partial class ImageEffects
     static string FindFont(string family,bool bold,bool italic=false)
         =>FontResolver.Resolve(family,bold,italic).FilePath;
 
-    static void AddTextWatermark(IMagickImage<ushort> image,EffectSettings e)
+    static void AddTextWatermark(IMagickImage<byte> image,EffectSettings e)
     {
         if(e.WatermarkText.Length>4096)throw new ArgumentException("水印文字过长。");
         if(!Enum.IsDefined(e.TextSizeDimension))throw new ArgumentException("Unknown text sizing dimension.");
@@ -196,7 +194,7 @@ internal static partial class ImageEffects
         }
         var (x,y)=Position(e.TextAnchor,(int)image.Width,(int)image.Height,(int)Math.Ceiling(maximumWidth),(int)Math.Ceiling(height),
             Offset(e.TextOffsetX,e.TextOffsetUnit,image.Width,image),Offset(e.TextOffsetY,e.TextOffsetUnit,image.Height,image));
-        var textColor=new MagickColor(e.TextColor){A=(ushort)(65535*Math.Clamp(e.TextOpacity,0,100)/100)};
+        var textColor=new MagickColor(e.TextColor){A=(byte)(255*Math.Clamp(e.TextOpacity,0,100)/100)};
         var drawing=new Drawables().Font(font).FontPointSize(fontSize).FillColor(textColor).StrokeColor(MagickColors.None);
         if(e.TextBackgroundEnabled)
         {
@@ -216,12 +214,12 @@ internal static partial class ImageEffects
         drawing.Draw(layer);image.Composite(layer,CompositeOperator.Over);
     }
 
-    static double Density(IMagickImage<ushort> image)
+    static double Density(IMagickImage<byte> image)
     {var X=image.Density.X*(image.Density.Units==DensityUnit.PixelsPerCentimeter?2.54:1);return X>0?X:72;}
-    static int Offset(double value,MeasureUnit unit,uint extent,IMagickImage<ushort> image)
+    static int Offset(double value,MeasureUnit unit,uint extent,IMagickImage<byte> image)
         =>GeometryResolver.Round(GeometryResolver.Pixels(value,unit,extent,Density(image)));
 
-    public static void Flatten(IMagickImage<ushort> image,EncodeSettings settings)
+    public static void Flatten(IMagickImage<byte> image,EncodeSettings settings)
     {
         if(!image.HasAlpha)return;
         using var background=new MagickImage(new MagickColor(settings.BackgroundColor),image.Width,image.Height);
@@ -238,6 +236,6 @@ internal static partial class ImageEffects
         }
         background.Composite(image,CompositeOperator.Over);
         image.Composite(background,CompositeOperator.Src);
-        image.Alpha(AlphaAction.Remove);
+        image.Alpha(AlphaOption.Remove);
     }
 }

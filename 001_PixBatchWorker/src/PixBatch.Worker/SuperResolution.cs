@@ -15,7 +15,7 @@ static class SuperResolution
         return new InferenceSession(path, options);
     });
 
-    public static void Apply(IMagickImage<ushort> image, int scale)
+    public static void Apply(IMagickImage<byte> image, int scale)
     {
         if (scale != 2 && scale != 4) throw new ArgumentException("AI upscale supports 2x or 4x.");
         if ((ulong)image.Width * image.Height * (uint)(scale * scale) > 64_000_000 ||
@@ -26,18 +26,18 @@ static class SuperResolution
         if (directAlpha != null) RestoreAlpha(image, directAlpha);
     }
 
-    private static byte[]? CaptureDirectAlpha(IMagickImage<ushort> image, int scale)
+    private static byte[]? CaptureDirectAlpha(IMagickImage<byte> image, int scale)
     {
         if (!image.HasAlpha || (ulong)image.Width * image.Height * (uint)(1 + scale * scale) > 32_000_000) return null;
         using var native = image.Clone();
         if (!CompatibilityResampler32.TryResize(native, (int)image.Width * scale, (int)image.Height * scale)) return null;
         using var pixels = native.GetPixels();
-        var bytes = pixels.ToByteArray(PixelMapping.RGBA), alpha = new byte[bytes.Length / 4];
+        byte[] bytes = pixels.ToByteArray(PixelMapping.RGBA), alpha = new byte[bytes.Length / 4];
         for (var i = 0; i < alpha.Length; i++) alpha[i] = bytes[i * 4 + 3];
         return alpha;
     }
 
-    private static void RestoreAlpha(IMagickImage<ushort> image, byte[] alpha)
+    private static void RestoreAlpha(IMagickImage<byte> image, byte[] alpha)
     {
         using var pixels = image.GetPixels();
         var index = pixels.GetChannelIndex(PixelChannel.Alpha) ?? throw new InvalidOperationException("AI output is missing the captured alpha channel.");
@@ -46,12 +46,12 @@ static class SuperResolution
         for (var y = 0; y < image.Height; y++)
         {
             var area = pixels.GetArea(0, y, image.Width, 1);
-            for (var x = 0; x < width; x++) area[x * channels + (int)index] = (ushort)(alpha[y * width + x] * 257);
+            for (var x = 0; x < width; x++) area[x * channels + (int)index] = alpha[y * width + x];
             pixels.SetArea(0, y, image.Width, 1, area);
         }
     }
 
-    private static void Double(IMagickImage<ushort> image)
+    private static void Double(IMagickImage<byte> image)
     {
         int width = (int)image.Width, height = (int)image.Height;
         using var pixels = image.GetPixels();

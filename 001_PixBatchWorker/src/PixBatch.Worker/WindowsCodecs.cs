@@ -8,7 +8,7 @@ namespace PixBatch.Worker;
 
 internal static class WindowsCodecs
 {
-    internal static void EnsureExplicitOutputDensity(IMagickImage<ushort> image, int outputDpi)
+    internal static void EnsureExplicitOutputDensity(IMagickImage<byte> image, int outputDpi)
     {
         if (outputDpi <= 0)
             return;
@@ -18,7 +18,7 @@ internal static class WindowsCodecs
     }
 
     internal static void EnsureNativeTiffOutputDensity(
-        IMagickImage<ushort> image,
+        IMagickImage<byte> image,
         EffectSettings effects,
         string format)
     {
@@ -305,7 +305,7 @@ internal static class WindowsCodecs
         });
     }
 
-    public static void ReadCompatiblePixels(string path, IMagickImage<ushort> image, int frameIndex, bool jpeg)
+    public static void ReadCompatiblePixels(string path, IMagickImage<byte> image, int frameIndex, bool jpeg = false)
     {
         byte[] prefs;
         if (jpeg && image.ColorSpace != ColorSpace.CMYK)
@@ -358,10 +358,10 @@ internal static class WindowsCodecs
         image.ImportPixels(prefs, new PixelImportSettings(
             image.Width, image.Height, StorageType.Char, PixelMapping.BGRA));
         if (!hasAlpha)
-            image.Alpha(AlphaAction.Off);
+            image.Alpha(AlphaOption.Off);
     }
 
-    public static void WriteJxr(string path, IMagickImage<ushort> image, EncodeSettings settings)
+    public static void WriteJxr(string path, IMagickImage<byte> image, EncodeSettings settings)
     {
         var png = image.ToByteArray(MagickFormat.Png);
         OnSta(() =>
@@ -382,7 +382,7 @@ internal static class WindowsCodecs
         });
     }
 
-    public static void WriteMetafile(string path, IMagickImage<ushort> image, bool wmf,
+    public static void WriteMetafile(string path, IMagickImage<byte> image, bool wmf,
         MetafileMode mode = MetafileMode.Auto)
     {
         if (!Enum.IsDefined(mode))

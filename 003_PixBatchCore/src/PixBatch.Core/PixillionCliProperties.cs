@@ -92,10 +92,10 @@ internal sealed class PixillionCliProperties
         int Get(string key, int fallback) => encoder.TryGetValue(key, out string? v) ? int.Parse(v, System.Globalization.CultureInfo.InvariantCulture) : fallback;
         string prefix = format is "jxr" ? "jpegxr" : format is "jp2" ? "jpeg2000" : format is "pgf" or "webp" ? format : "";
         EncodeSettings settings = baseline with { Format = format, BackgroundColor = encoder.GetValueOrDefault("-transparencycolor", baseline.BackgroundColor), IconEntries = encoder.TryGetValue("-ico_formats", out string? ico) ? IconEntries(int.Parse(ico, System.Globalization.CultureInfo.InvariantCulture)) : baseline.IconEntries, PdfLayout = PdfLayout(), Quality = prefix.Length > 0 ? Get("-" + prefix + "_compressionquality", baseline.Quality) : format == "pdf" ? Get("-pdf_imagequality", baseline.Quality) : Get("-jpeg_quality", baseline.Quality), Lossless = prefix.Length > 0 ? Get("-" + prefix + "_compressionmode", !baseline.Lossless ? 1 : 0) == 0 : baseline.Lossless };
-        settings.Bmp = encoder.ContainsKey("-bmp_pixelformat") ? new BmpOptions { PixelFormat = Get("-bmp_pixelformat", 1) switch { 0 => BmpPixelFormat.Indexed8, 1 => BmpPixelFormat.Rgba32, 2 => BmpPixelFormat.Rgb565, _ => BmpPixelFormat.Rgb565 } } : baseline.Bmp;
-        settings.Png = encoder.ContainsKey("-png_color") ? new() { ColorMode = Get("-png_color", 0) == 0 ? PngColorMode.Auto : PngColorMode.Palette } : baseline.Png;
-        settings.Tiff = encoder.ContainsKey("-tiff_color") ? new() { PaletteColors = Get("-tiff_color", 0) == 0 ? 0 : 256 } : baseline.Tiff;
-        settings.Pnm = encoder.ContainsKey("-pnm_format") ? (PnmVariant)(Get("-pnm_format", -1) + 1) : baseline.Pnm; settings.Metafile = encoder.ContainsKey("-wmf_format") ? (MetafileMode)Get("-wmf_format", 0) : baseline.Metafile;
+        settings = settings with { Bmp = encoder.ContainsKey("-bmp_pixelformat") ? new BmpOptions { PixelFormat = Get("-bmp_pixelformat", 1) switch { 0 => BmpPixelFormat.Indexed8, 1 => BmpPixelFormat.Rgba32, 2 => BmpPixelFormat.Rgb565, _ => BmpPixelFormat.Rgb565 } } : baseline.Bmp };
+        settings = settings with { Png = encoder.ContainsKey("-png_color") ? new() { ColorMode = Get("-png_color", 0) == 0 ? PngColorMode.Auto : PngColorMode.Palette } : baseline.Png };
+        settings = settings with { Tiff = encoder.ContainsKey("-tiff_color") ? new() { PaletteColors = Get("-tiff_color", 0) == 0 ? 0 : 256 } : baseline.Tiff };
+        settings = settings with { Pnm = encoder.ContainsKey("-pnm_format") ? (PnmVariant)(Get("-pnm_format", -1) + 1) : baseline.Pnm }; settings = settings with { Metafile = encoder.ContainsKey("-wmf_format") ? (MetafileMode)Get("-wmf_format", 0) : baseline.Metafile };
         return settings;
     }
 }

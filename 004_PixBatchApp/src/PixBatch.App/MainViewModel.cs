@@ -495,7 +495,7 @@ public sealed class MainViewModel : Observable
 
     private static void ApplyOutcome(InputItem item, ConversionOutcome result)
     {
-        item.Status = result.Canceled ? ItemStatus.Canceled : result.Skipped ? ItemStatus.Skipped : result.Success ? ItemStatus.Done : ItemStatus.Error;
+        item.Status = result.Canceled ? ItemStatus.Canceled : result.Skipped ? ItemStatus.Skipped : result.Success ? ItemStatus.Converted : ItemStatus.Error;
         item.Error = result.Error.Length > 0 ? result.Error : result.Warning;
         if (result.Files.Count > 0) item.Outputs = result.Files.ToArray();
     }

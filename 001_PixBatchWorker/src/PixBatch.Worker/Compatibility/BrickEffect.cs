@@ -5,7 +5,7 @@ namespace PixBatch.Worker;
 
 internal static class BrickEffect
 {
-    public static void Apply(IMagickImage<ushort> image, EffectSettings effect)
+    public static void Apply(IMagickImage<byte> image, EffectSettings effect)
     {
         int width = (int)image.Width, height = (int)image.Height;
         using var pixels = image.GetPixels();

@@ -32,7 +32,7 @@ internal static class CompatibilityAscii
         return characters;
     }
 
-    internal static string Generate(IMagickImage<ushort> source, EncodeSettings settings)
+    internal static string Generate(IMagickImage<byte> source, EncodeSettings settings)
     {
         string characters = Characters(settings);
         int width = settings.AsciiWidth;

@@ -5,7 +5,7 @@ namespace PixBatch.Worker;
 
 internal static class CompatibilityBlend
 {
-    internal static bool Supports(FilterPreset preset) => preset is >= FilterPreset.Emboss and <= FilterPreset.Intense or FilterPreset.FindEdges;
+    internal static bool Supports(FilterPreset preset) => preset is >= FilterPreset.BlackAndWhite and <= FilterPreset.Nocturnal;
 
     internal static int Weight(double strength)
     {
@@ -20,16 +20,16 @@ internal static class CompatibilityBlend
         return (int)((float)(strength / 100d) * 255f + 0.5f);
     }
 
-    internal static void ApplyNative(IMagickImage<ushort> image, IMagickImage<ushort> original, double strength)
+    internal static void ApplyNative(IMagickImage<byte> image, IMagickImage<byte> original, double strength)
         => ApplyWeight(image, original, NativeWeight(strength));
 
     internal static byte Channel(byte original, byte filtered, double strength)
     { int weight = Weight(strength); return (byte)(((255 - weight) * original + weight * filtered) / 255); }
 
-    internal static void Apply(IMagickImage<ushort> image, IMagickImage<ushort> original, double strength)
+    internal static void Apply(IMagickImage<byte> image, IMagickImage<byte> original, double strength)
         => ApplyWeight(image, original, Weight(strength));
 
-    private static void ApplyWeight(IMagickImage<ushort> image, IMagickImage<ushort> original, int weight)
+    private static void ApplyWeight(IMagickImage<byte> image, IMagickImage<byte> original, int weight)
     {
         if (image.Width != original.Width || image.Height != original.Height || image.ChannelCount != original.ChannelCount)
             throw new InvalidOperationException("Filter blend requires identical geometry and channel layout.");
@@ -42,9 +42,9 @@ internal static class CompatibilityBlend
             throw new InvalidOperationException("Filter blend requires identical geometry and channel layout.");
         for (int row = 0; row < (int)image.Height; row++)
         {
-            ushort[] result = current.GetArea(0,row,image.Width,1)!, source = baseline.GetArea(0,row,image.Width,1)!;
+            byte[] result = current.GetArea(0,row,image.Width,1)!, source = baseline.GetArea(0,row,image.Width,1)!;
             for (int p=0;p<result.Length;p++) if (!alpha.HasValue || p % channels != (int)alpha.Value)
-            { int left=(source[p]+128)/257, right=(result[p]+128)/257; result[p]=(ushort)(((255-weight)*left+weight*right)/255*257); }
+            { int left=source[p], right=result[p]; result[p]=(byte)(((255-weight)*left+weight*right)/255); }
             current.SetArea(0,row,image.Width,1,result);
         }
     }

@@ -14,7 +14,7 @@ internal static class CompatibilityColor
             .ToDictionary(static x => x.Key, static x => Convert.FromBase64String(x.Value));
     });
 
-    public static void Brightness(IMagickImage<ushort> image, double value)
+    public static void Brightness(IMagickImage<byte> image, double value)
     {
         if (!double.IsFinite(value) || value is < -100 or > 100)
             throw new ArgumentException("Brightness must be between -100 and 100.");
@@ -26,24 +26,24 @@ internal static class CompatibilityColor
         Transform(image, (r,g,b) => ((byte)Math.Round(from[r] + (to[r]-from[r])*fraction),(byte)Math.Round(from[g] + (to[g]-from[g])*fraction),(byte)Math.Round(from[b] + (to[b]-from[b])*fraction)));
     }
 
-    public static void Saturation(IMagickImage<ushort> image, double value)
+    public static void Saturation(IMagickImage<byte> image, double value)
     {
         if (!double.IsFinite(value) || value is < -100 or > 100)
             throw new ArgumentException("Saturation must be between -100 and 100.");
         double adjustment = value / 100;
-        Transform(image, (r,g,b) => { var hsl = CompatibilityHsl.FromRgb(r,g,b); hsl.Saturation = Math.Clamp(hsl.Saturation + adjustment, 0, 1); return CompatibilityHsl.ToRgb(hsl); });
+        Transform(image, (r,g,b) => { var hsl = CompatibilityHsl.FromRgb(r,g,b); hsl = hsl with { Saturation = Math.Clamp(hsl.Saturation + adjustment, 0, 1) }; return CompatibilityHsl.ToRgb(hsl); });
     }
 
-    public static void Grayscale(IMagickImage<ushort> image) => Transform(image, static (r,g,b) => { byte y = (byte)((r * 76 + g * 155 + b * 25) >> 8); return (y,y,y); });
-    public static void Sepia(IMagickImage<ushort> image) => Transform(image, static (r,g,b) => (Clip(g*0.623+r*0.311+b*0.156),Clip(b*0.160+g*0.560+r*0.240),Clip(g*0.394+r*0.237+b*0.079)));
+    public static void Grayscale(IMagickImage<byte> image) => Transform(image, static (r,g,b) => { byte y = (byte)((r * 76 + g * 155 + b * 25) >> 8); return (y,y,y); });
+    public static void Sepia(IMagickImage<byte> image) => Transform(image, static (r,g,b) => (Clip(g*0.623+r*0.311+b*0.156),Clip(b*0.160+g*0.560+r*0.240),Clip(g*0.394+r*0.237+b*0.079)));
 
-    public static void Preset(IMagickImage<ushort> image, int id)
+    public static void Preset(IMagickImage<byte> image, int id)
     {
         byte[] curve = Curves.Value[$"filter-{id}"];
         Transform(image,(r,g,b)=>(curve[r],curve[256+g],curve[512+b]));
     }
 
-    public static void Nocturnal(IMagickImage<ushort> image)
+    public static void Nocturnal(IMagickImage<byte> image)
     {
         byte[] curve = Curves.Value["nocturnal"];
         Transform(image, (r,g,b)=>{ int o=(Math.Min(r,Math.Min(g,b))+Math.Max(r,Math.Max(g,b)))*3; return (curve[o],curve[o+1],curve[o+2]); });
@@ -52,7 +52,7 @@ internal static class CompatibilityColor
     private static byte Clip(double value)
         => (byte)Math.Clamp((int)value, 0, 255);
 
-    private static void Transform(IMagickImage<ushort> image, Func<byte,byte,byte,(byte,byte,byte)> transform)
+    private static void Transform(IMagickImage<byte> image, Func<byte,byte,byte,(byte,byte,byte)> transform)
     {
         if (image.ColorSpace == ColorSpace.Gray) image.ColorSpace = ColorSpace.sRGB;
         image.Evaluate(Channels.All, EvaluateOperator.Add, 0);
@@ -61,16 +61,16 @@ internal static class CompatibilityColor
             blue = (int)pixels.GetChannelIndex(PixelChannel.Blue)!, channels = (int)image.ChannelCount;
         for (int row = 0; row < (int)image.Height; row++)
         {
-            ushort[] values = pixels.GetArea(0, row, image.Width, 1)
+            byte[] values = pixels.GetArea(0, row, image.Width, 1)
                 ?? throw new IOException("Unable to read image pixels.");
             for (int i = 0; i < values.Length; i += channels)
             {
-                var (r, g, b) = transform((byte)((values[i + red] + 128) / 257),
-                    (byte)((values[i + green] + 128) / 257),
-                    (byte)((values[i + blue] + 128) / 257));
-                values[i + red] = (ushort)(r * 257);
-                values[i + green] = (ushort)(g * 257);
-                values[i + blue] = (ushort)(b * 257);
+                var (r, g, b) = transform(values[i + red],
+                    values[i + green],
+                    values[i + blue]);
+                values[i + red] = r;
+                values[i + green] = g;
+                values[i + blue] = b;
             }
             pixels.SetArea(0, row, image.Width, 1, values);
         }

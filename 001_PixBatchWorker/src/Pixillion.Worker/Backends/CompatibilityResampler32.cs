@@ -86,7 +86,7 @@ internal static partial class CompatibilityResampler32
         }
     }
 
-    internal static bool TryResizeNative(IMagickImage<ushort> image, int width, int height, int sampler)
+    internal static bool TryResizeNative(IMagickImage<byte> image, int width, int height, int sampler)
     {
         ArgumentNullException.ThrowIfNull(image);
         bool gray = image.Depth == 16 && image.ColorSpace == ColorSpace.Gray && !image.HasAlpha && image.ChannelCount == 1;
@@ -115,17 +115,16 @@ internal static partial class CompatibilityResampler32
                     for(int x=0;x<sw;x++)
                     {
                         int p = x * channels;
-                        ushort red = row[p + (int)r.Value], green = row[p + (int)g.Value], blueValue = row[p + (int)blue.Value], alphaValue = a is { } alphaChannel ? row[p + (int)alphaChannel] : ushort.MaxValue;
-                        if(image.Depth == 8 && (red % 257 != 0 || green % 257 != 0 || blueValue % 257 != 0 || alphaValue % 257 != 0)) return false;
+                        byte red = row[p + (int)r.Value], green = row[p + (int)g.Value], blueValue = row[p + (int)blue.Value], alphaValue = a is { } alphaChannel ? row[p + (int)alphaChannel] : byte.MaxValue;
                         int o = (y * sw + x) * 4;
-                        input[o]=(byte)(blueValue>>8); input[o+1]=(byte)(green>>8); input[o+2]=(byte)(red>>8); input[o+3]=(byte)(alphaValue>>8);
+                        input[o]=blueValue; input[o+1]=green; input[o+2]=red; input[o+3]=alphaValue;
                     }
                 }
             }
             using var frame = new MagickImage(MagickColors.Transparent, (uint)sw, (uint)sh);
             frame.ColorType = alpha ? ColorType.TrueColorAlpha : ColorType.TrueColor;
             frame.ImportPixels(input, new PixelImportSettings((uint)sw, (uint)sh, StorageType.Char, PixelMapping.BGRA));
-            if(!alpha) frame.Alpha(AlphaAction.Off);
+            if(!alpha) frame.Alpha(AlphaOption.Off);
             frame.Depth = 8;
             if((sampler == 0 ? !TryResizeSharp(frame, width, height) : !TryResize(frame, width, height))) return false;
             using var output = frame.GetPixels();
@@ -135,7 +134,7 @@ internal static partial class CompatibilityResampler32
             image.Extent((uint)width, (uint)height, Gravity.Northwest);
             image.ColorType = alpha ? ColorType.TrueColorAlpha : ColorType.TrueColor;
             image.ImportPixels(bytes, new PixelImportSettings((uint)width, (uint)height, StorageType.Char, PixelMapping.BGRA));
-            if(!alpha) image.Alpha(AlphaAction.Off);
+            if(!alpha) image.Alpha(AlphaOption.Off);
             image.Depth = 8;
             image.ResetPage();
             return true;
@@ -152,7 +151,7 @@ internal static partial class CompatibilityResampler32
         return 1;
     }
 
-    internal static bool TryResizeSharp(IMagickImage<ushort> image, int width, int height)
+    internal static bool TryResizeSharp(IMagickImage<byte> image, int width, int height)
     {
         ArgumentNullException.ThrowIfNull(image);
         if(!OperatingSystem.IsWindows() || image.Depth > 8 || image.ColorSpace != ColorSpace.sRGB
@@ -168,16 +167,6 @@ internal static partial class CompatibilityResampler32
             var r=pixels.GetChannelIndex(PixelChannel.Red); var g=pixels.GetChannelIndex(PixelChannel.Green); var b=pixels.GetChannelIndex(PixelChannel.Blue); var a=pixels.GetChannelIndex(PixelChannel.Alpha);
             int channels=(int)image.ChannelCount;
             if(r is null || g is null || b is null || r==g || r==b || g==b || channels is <3 or >4 || (image.HasAlpha && a is null)) return false;
-            for(int y=0;y<sh;y++)
-            {
-                var row=pixels.GetArea(0,y,image.Width,1);
-                if(row is null || row.Length!=checked(sw*channels)) return false;
-                for(int x=0;x<sw;x++)
-                {
-                    int p=x*channels;
-                    if(row[p+(int)r.Value]%257!=0 || row[p+(int)g.Value]%257!=0 || row[p+(int)b.Value]%257!=0 || (a is not null && row[p+(int)a.Value]%257!=0)) return false;
-                }
-            }
             input=pixels.ToByteArray(PixelMapping.BGRA) ?? throw new IOException("Unable to export sharp resampler BGRA pixels.");
         }
         if(input.Length!=checked(sw*sh*4)) return false;
@@ -192,7 +181,7 @@ internal static partial class CompatibilityResampler32
         bool alpha=image.HasAlpha;
         image.Extent((uint)width,(uint)height,Gravity.Northwest); image.ColorType=alpha?ColorType.TrueColorAlpha:ColorType.TrueColor;
         image.ImportPixels(output,new PixelImportSettings((uint)width,(uint)height,StorageType.Char,PixelMapping.BGRA));
-        if(!alpha) image.Alpha(AlphaAction.Off);
+        if(!alpha) image.Alpha(AlphaOption.Off);
         image.Depth=8; image.ResetPage(); return true;
     }
 }

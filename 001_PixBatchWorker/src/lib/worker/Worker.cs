@@ -126,7 +126,7 @@ internal static class MayaIff
         for (var pad = (4 - data.Length % 4) % 4; pad > 0; pad--) file.WriteByte(0);
     }
 
-    public static void Write(string path, IMagickImage<ushort> image)
+    public static void Write(string path, IMagickImage<byte> image)
     {
         var width = (int)image.Width;
         var height = (int)image.Height;
@@ -269,7 +269,7 @@ internal static class MayaIff
 /// embedded density. Effects without the CLI resize marker are returned unchanged.</remarks>
 internal static class NativeCliResizeSource
 {
-    public static EffectSettings Bind(EffectSettings effects, IMagickImage<ushort> image)
+    public static EffectSettings Bind(EffectSettings effects, IMagickImage<byte> image)
     {
         if (!PixillionCliResizeGeometry.HasMarker(effects))
             return effects;
@@ -285,7 +285,7 @@ internal static class NativeCliResizeSource
 /// <summary>Source density used by native CLI resizing.</summary>
 internal readonly record struct PdfSourceDensity(double X, double Y)
 {
-    public static PdfSourceDensity Capture(IMagickImage<ushort> image)
+    public static PdfSourceDensity Capture(IMagickImage<byte> image)
     {
         var metadata = image.Density;
         if (image.Format == MagickFormat.Pdf) return new PdfSourceDensity(300, 300);

@@ -30,7 +30,7 @@ internal static class CompatibilityResampler
         public WideReadback WideOutput { get; init; } = WideReadback.NativeByte;
     }
 
-    public static IMagickImage<ushort> Resize(IMagickImage<ushort> source, int width, int height, Options? options = null)
+    public static IMagickImage<byte> Resize(IMagickImage<byte> source, int width, int height, Options? options = null)
     {
         ArgumentNullException.ThrowIfNull(source);
         ValidateDimensions(width, height);
@@ -58,13 +58,13 @@ internal static class CompatibilityResampler
             eight[i] = ToByte(output[i], settings.OutputConversion);
         }
 
-        IMagickImage<ushort> destination = source.Clone();
+        IMagickImage<byte> destination = source.Clone();
         try
         {
             destination.Extent((uint)width, (uint)height, Gravity.Northwest);
             destination.ColorType = source.HasAlpha ? ColorType.TrueColorAlpha : ColorType.TrueColor;
             destination.ImportPixels(eight, new PixelImportSettings((uint)width, (uint)height, StorageType.Char, PixelMapping.RGBA));
-            if (!source.HasAlpha) destination.Alpha(AlphaAction.Off);
+            if (!source.HasAlpha) destination.Alpha(AlphaOption.Off);
             destination.Depth = 8;
             destination.ResetPage();
             return destination;

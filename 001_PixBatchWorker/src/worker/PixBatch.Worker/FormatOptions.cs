@@ -5,7 +5,7 @@ namespace PixBatch.Worker;
 
 internal static class FormatOptions
 {
-    public static void Prepare(IMagickImage<ushort> image, EncodeSettings settings)
+    public static void Prepare(IMagickImage<byte> image, EncodeSettings settings)
     {
         if (settings.Png == null || settings.Bmp == null || settings.Tiff == null)
             throw new ArgumentException("Format options cannot be null.");
@@ -21,7 +21,7 @@ internal static class FormatOptions
                 image.Settings.SetDefine(MagickFormat.Png, "color-type", "2");
                 break;
             case PngColorMode.TrueColorAlpha:
-                image.Alpha(AlphaAction.Set);
+                image.Alpha(AlphaOption.Set);
                 image.ColorType = ColorType.TrueColorAlpha;
                 image.Settings.SetDefine(MagickFormat.Png, "color-type", "6");
                 break;
@@ -62,13 +62,13 @@ internal static class FormatOptions
         }
     }
 
-    public static void Quantize(IMagickImage<ushort> image, int colors, bool dither)
+    public static void Quantize(IMagickImage<byte> image, int colors, bool dither)
     {
         if (colors is < 2 or > 256) throw new ArgumentException("Palette size must be from 2 to 256 colors.");
         image.Quantize(new QuantizeSettings { Colors = (uint)colors, DitherMethod = dither ? DitherMethod.FloydSteinberg : DitherMethod.No });
     }
 
-    public static void WriteBmp(string path, IMagickImage<ushort> source, BmpPixelFormat format)
+    public static void WriteBmp(string path, IMagickImage<byte> source, BmpPixelFormat format)
     {
         using var image = source.Clone();
         image.Depth = 8;

@@ -24,7 +24,7 @@ internal static partial class HeifCodec
         {
             if (!Path.IsPathFullyQualified(path) || !File.Exists(path))
                 throw new IOException("External libheif DLL path must name an existing absolute file.");
-            _library = LoadLibraryExW(path, 0, 0x1100);
+            _library = OperatingSystem.IsWindows() ? LoadLibraryExW(path, 0, 0x1100) : NativeLibrary.Load(path);
             if (_library == 0) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
             var ctx = heif_context_alloc();
             if (ctx == 0) throw new IOException("libheif could not allocate a context.");
@@ -48,7 +48,7 @@ internal static partial class HeifCodec
         }
     }
 
-    public static void Write(string path, IMagickImage<ushort> image, EncodeSettings settings)
+    public static void Write(string path, IMagickImage<byte> image, EncodeSettings settings)
     {
         if (!Available) throw new NotSupportedException(Note);
         nint context = 0, encoder = 0, frame = 0, handle = 0;

@@ -61,3 +61,9 @@ public sealed record DiscoveryParseResult(
     DiscoveryCatalogDocument? Catalog,
     string? Error,
     IReadOnlyList<string> Diagnostics);
+
+public sealed record DiscoveryCatalogDocument
+{
+    [JsonPropertyName("products")]
+    public DiscoveryProduct[] Products { get; init; } = [];
+}

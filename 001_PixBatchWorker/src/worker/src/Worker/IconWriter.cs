@@ -5,7 +5,7 @@ namespace PixBatch.Worker;
 
 internal static class IconWriter
 {
-    public static void Write(string path, IMagickImage<ushort> source, EncodeSettings settings)
+    public static void Write(string path, IMagickImage<byte> source, EncodeSettings settings)
     {
         var entries = settings.IconEntries;
         if (entries.Length == 0 || entries.Length > 256 || entries.Any(e => e is null || e.Size is < 1 or > 256 || e.BitsPerPixel is not (1 or 4 or 8 or 24 or 32) || !Enum.IsDefined(e.Payload)))
@@ -29,7 +29,7 @@ internal static class IconWriter
                 {
                     throw new ArgumentException("PNG icon payloads currently require 32 bpp.");
                 }
-                frame.Alpha(AlphaAction.Set);
+                frame.Alpha(AlphaOption.Set);
                 frame.ColorType = ColorType.TrueColorAlpha;
                 frame.Settings.SetDefine(MagickFormat.Png, "color-type", "6");
                 blobs.Add(frame.ToByteArray(MagickFormat.Png));
@@ -64,7 +64,7 @@ internal static class IconWriter
         }
     }
 
-    private static byte[] Dib(IMagickImage<ushort> image, IconEntrySettings entry, EncodeSettings settings)
+    private static byte[] Dib(IMagickImage<byte> image, IconEntrySettings entry, EncodeSettings settings)
     {
         var rgba = image.ToByteArray(MagickFormat.Rgba);
         var size = entry.Size;

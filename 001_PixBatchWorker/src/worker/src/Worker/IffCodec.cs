@@ -6,7 +6,7 @@ namespace PixBatch.Worker;
 
 internal static class IffCodec
 {
-    public static void WriteIlbm(string path, IMagickImage<ushort> image)
+    public static void WriteIlbm(string path, IMagickImage<byte> image)
     {
         var width = checked((int)image.Width);
         var height = checked((int)image.Height);

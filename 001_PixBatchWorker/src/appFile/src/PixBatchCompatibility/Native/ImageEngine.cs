@@ -221,7 +221,7 @@ internal sealed class ImageEngine
         if (artifacts.Count != total) throw new IOException("PDF streaming output page count mismatch.");
         return new WorkerResponse { Id = request.Id, Success = true, Artifacts = artifacts };
     }
-    static string FormatLabel(string path, IMagickImage<ushort> image)
+    static string FormatLabel(string path, IMagickImage<byte> image)
     {
         var extension = Path.GetExtension(path).ToLowerInvariant();
         if (CompatibilityRawAspect.IsRaw(path) && image.GetArtifact("pixbatch:dcraw928") == "1")
@@ -238,7 +238,7 @@ internal sealed class ImageEngine
         };
     }
     static double Dpi(double value, DensityUnit unit) => value * (unit == DensityUnit.PixelsPerCentimeter ? 2.54 : 1);
-    static ImageProbe Probe(string path, IMagickImage<ushort> image, int frames) => new(path, FormatLabel(path, image), (int)image.Width, (int)image.Height,
+    static ImageProbe Probe(string path, IMagickImage<byte> image, int frames) => new(path, FormatLabel(path, image), (int)image.Width, (int)image.Height,
         frames, (int)image.Depth, new FileInfo(path).Length, Dpi(image.Density.X, image.Density.Units), Dpi(image.Density.Y, image.Density.Units), image.HasAlpha);
     static async Task<MagickImageCollection> Read(string path, EncodeSettings settings, bool firstOnly,
         bool preserveSourcePrecision = false, bool nativeRaw = false)
@@ -246,7 +246,7 @@ internal sealed class ImageEngine
         var extension = Path.GetExtension(path).ToLowerInvariant();
         if (extension == ".pdf") return await WindowsCodecs.ReadPdf(path, settings, firstOnly);
         if (Path.GetExtension(path).Equals(".pgf", StringComparison.OrdinalIgnoreCase)) return PgfCodec.Read(path);
-        if (Path.GetExtension(path).Equals(".iff", StringComparison.OrdinalIgnoreCase)) return IffCodec.Read(path);
+        if (Path.GetExtension(path).Equals(".iff", StringComparison.OrdinalIgnoreCase)) return MayaIff.Read(path);
         if (ApngReader.IsAnimated(path)) return ApngReader.Read(path, firstOnly);
         if (nativeRaw && settings.BitDepth == 8 && CompatibilityRawAspect.IsRaw(path)
             && CompatibilityRawDecoder.TryRead(path, out var dcrawImage))
@@ -275,7 +275,7 @@ internal sealed class ImageEngine
                 {
                     var image=set[i];
                     if (extension is ".jpg" or ".jpeg" or ".jpe" && image.Depth <= 8)
-                        WindowsCodecs.ReadCompatiblePixels(path, image, i, normalizeColor: true);
+                        WindowsCodecs.ReadCompatiblePixels(path, image, i, jpeg: true);
                     else if (!preserveSourcePrecision && settings.BitDepth == 8 && extension is ".png" or ".tif" or ".tiff"
                         && image.Depth == 16 && image.ColorSpace == ColorSpace.Gray)
                         WindowsCodecs.ReadCompatiblePixels(path, image, i);
@@ -290,7 +290,7 @@ internal sealed class ImageEngine
         }
         catch { set.Dispose(); throw; }
     }
-    static void Prepare(IMagickImage<ushort> image, EncodeSettings settings)
+    static void Prepare(IMagickImage<byte> image, EncodeSettings settings)
     {
         image.Depth = settings.BitDepth == 16 && settings.Format is "png" or "tiff" ? 16u : 8u;
         image.Quality = (uint)Math.Clamp(settings.Quality, 1, 100);

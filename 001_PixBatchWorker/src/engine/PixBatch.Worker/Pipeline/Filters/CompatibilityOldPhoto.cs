@@ -79,7 +79,7 @@ internal static class CompatibilityOldPhoto
         return curve;
     }
 
-    internal static bool TryApply(IMagickImage<ushort> image, OldPhotoSettings? settings = null)
+    internal static bool TryApply(IMagickImage<byte> image, OldPhotoSettings? settings = null)
     {
         ArgumentNullException.ThrowIfNull(image);
         settings ??= new OldPhotoSettings();
@@ -106,7 +106,7 @@ internal static class CompatibilityOldPhoto
 
     const string LegacySrgbProfileSha256 = "480990839931430cf7830d23e5e102bcffb1dccb7471cc4513dd84ff3067d3f1";
 
-    static bool Admit(IMagickImage<ushort> image)
+    static bool Admit(IMagickImage<byte> image)
     {
         if (image.Depth > 8 || image.ColorSpace != ColorSpace.sRGB || image.Width == 0 || image.Height < 2 || image.Width > 32767
             || image.Height > 32767 || (ulong)image.Width * image.Height > 32_000_000uL || image.ChannelCount is < 3 or > 4) return false;
@@ -116,19 +116,10 @@ internal static class CompatibilityOldPhoto
         if (pixels.GetChannelIndex(PixelChannel.Red) is not uint red || pixels.GetChannelIndex(PixelChannel.Green) is not uint green
             || pixels.GetChannelIndex(PixelChannel.Blue) is not uint blue || red == green || red == blue || green == blue) return false;
         uint? alpha = pixels.GetChannelIndex(PixelChannel.Alpha);
-        for (int y = 0; y < image.Height; y++)
-        {
-            var area = pixels.GetArea(0, y, image.Width, 1) ?? throw new IOException("Unable to read Old Photo pixels.");
-            for (int p = 0; p < area.Length; p += (int)image.ChannelCount)
-            {
-                ushort r = area[p + (int)red], g = area[p + (int)green], b = area[p + (int)blue], a = alpha is uint n ? area[p + (int)n] : (ushort)65535;
-                if (r % 257 != 0 || g % 257 != 0 || b % 257 != 0 || a % 257 != 0) return false;
-            }
-        }
         return true;
     }
 
-    static void Sepia(IMagickImage<ushort> image, double percent)
+    static void Sepia(IMagickImage<byte> image, double percent)
     {
         var amount = percent / 100;
         Transform(image, (r, g, b, _, _) =>
@@ -140,7 +131,7 @@ internal static class CompatibilityOldPhoto
         });
     }
 
-    static void Grayscale(IMagickImage<ushort> image, double percent, int mode)
+    static void Grayscale(IMagickImage<byte> image, double percent, int mode)
     {
         var weight = (int)((float)((float)(percent / 100) * 255f) + .5f);
         Transform(image, (r, g, b, _, _) =>
@@ -159,7 +150,7 @@ internal static class CompatibilityOldPhoto
         if (mode == 8) Vignette(image, 14.000000059604645, 100);
     }
 
-    static void Vignette(IMagickImage<ushort> image, double size, double strength)
+    static void Vignette(IMagickImage<byte> image, double size, double strength)
     {
         using var pixels = image.GetPixels();
         var r = (int)pixels.GetChannelIndex(PixelChannel.Red)!.Value;
@@ -174,10 +165,10 @@ internal static class CompatibilityOldPhoto
             for (int p = 0, x = 0; p < area.Length; p += n, x++)
             {
                 var field = Field(x, y, (int)image.Width, (int)image.Height, size, strength);
-                area[p + r] = (ushort)(area[p + r] / 257 * field / 255 * 257);
-                area[p + g] = (ushort)(area[p + g] / 257 * field / 255 * 257);
-                area[p + b] = (ushort)(area[p + b] / 257 * field / 255 * 257);
-                if (a >= 0) area[p + a] = (ushort)((area[p + a] / 257 * field + 255 * (255 - field)) / 255 * 257);
+                area[p + r] = (byte)(area[p + r] * field / 255);
+                area[p + g] = (byte)(area[p + g] * field / 255);
+                area[p + b] = (byte)(area[p + b] * field / 255);
+                if (a >= 0) area[p + a] = (byte)((area[p + a] * field + 255 * (255 - field)) / 255);
             }
             pixels.SetArea(0, y, image.Width, 1, area);
         }
@@ -193,7 +184,7 @@ internal static class CompatibilityOldPhoto
         return 255 - (int)Math.Clamp(Math.Truncate(normalized * (float)(strength / 100) * 255), 0, 255);
     }
 
-    static void Transform(IMagickImage<ushort> image, Func<int, int, int, int, int, (byte Red, byte Green, byte Blue)> transform)
+    static void Transform(IMagickImage<byte> image, Func<int, int, int, int, int, (byte Red, byte Green, byte Blue)> transform)
     {
         using var pixels = image.GetPixels();
         var r = (int)pixels.GetChannelIndex(PixelChannel.Red)!.Value;
@@ -205,10 +196,10 @@ internal static class CompatibilityOldPhoto
             var area = pixels.GetArea(0, y, image.Width, 1) ?? throw new IOException("Unable to read Old Photo pixels.");
             for (int p = 0, x = 0; p < area.Length; p += n, x++)
             {
-                var (red, green, blue) = transform(area[p + r] / 257, area[p + g] / 257, area[p + b] / 257, x, y);
-                area[p + r] = (ushort)(red * 257);
-                area[p + g] = (ushort)(green * 257);
-                area[p + b] = (ushort)(blue * 257);
+                var (red, green, blue) = transform(area[p + r], area[p + g], area[p + b], x, y);
+                area[p + r] = red;
+                area[p + g] = green;
+                area[p + b] = blue;
             }
             pixels.SetArea(0, y, image.Width, 1, area);
         }
@@ -247,7 +238,7 @@ internal static class CompatibilityOldPhoto
         public int k;
     }
 
-    static void SantoriniDefocus(IMagickImage<ushort> image)
+    static void SantoriniDefocus(IMagickImage<byte> image)
     {
         var state = new SdState
         {
@@ -264,7 +255,7 @@ internal static class CompatibilityOldPhoto
             {
                 var read = pixels.GetArea(0, y, image.Width, 1)!;
                 for (int i = 0; i < read.Length; i++)
-                    state.data[y * state.width * state.n + i] = (byte)(read[i] / 257);
+                    state.data[y * state.width * state.n + i] = read[i];
             }
 
             state.inner = (float)(state.width * .5);
@@ -279,7 +270,7 @@ internal static class CompatibilityOldPhoto
             {
                 var write = pixels.GetArea(0, y, image.Width, 1)!;
                 for (int i = 0; i < write.Length; i++)
-                    write[i] = (ushort)(state.data[y * state.width * state.n + i] * 257);
+                    write[i] = state.data[y * state.width * state.n + i];
                 pixels.SetArea(0, y, image.Width, 1, write);
             }
         }
@@ -345,7 +336,7 @@ internal static class CompatibilityOldPhoto
         public int tone;
     }
 
-    static void ApplyProceduralWear(IMagickImage<ushort> image, double percent)
+    static void ApplyProceduralWear(IMagickImage<byte> image, double percent)
     {
         var strength = percent / 150;
         int width = (int)image.Width, height = (int)image.Height;
