@@ -23,6 +23,7 @@ public sealed class PdfDocument
 
     public bool IsPasswordProtected { get; }
 
+    // A document needing a user password fails to load; an encrypted one names /Encrypt in its trailer.
     public static Task<PdfDocument> LoadFromFileAsync(StorageFile file) => Task.Run(() =>
     {
         using var reader = DocLib.Instance.GetDocReader(file.Path, new PageDimensions(1));

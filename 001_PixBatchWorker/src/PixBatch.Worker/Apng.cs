@@ -66,6 +66,7 @@ internal static class ApngReader
                 var previous = dispose == 2 && index > 0 ? canvas.Clone() : null;
                 canvas.Composite(part, x, y, blend == 0 ? CompositeOperator.Copy : CompositeOperator.Over);
                 var output = canvas.Clone();
+                output.Format = MagickFormat.APng;
                 output.Density = part.Density;
                 output.AnimationDelay = delay;
                 output.AnimationTicksPerSecond = ticks == 0 ? 100 : ticks;

@@ -9,7 +9,7 @@ internal static partial class ImageEffects
     // Otherwise, and for Redwood without its measured table: the filter blended with the original by Strength.
     static void ApplyFilterState(IMagickImage<byte> image,FilterSettings filter,BehaviorProfile behavior)
     {
-        var type=filter.Type;var strength=filter.NativeStrength??FilterState.NativeDefaultStrength(type)*filter.Strength/100;
+        image.Evaluate(Channels.All,EvaluateOperator.Add,0);var type=filter.Type;var strength=filter.NativeStrength??FilterState.NativeDefaultStrength(type)*filter.Strength/100;
         if(behavior==BehaviorProfile.Pixillion13_02&&type==FilterPreset.Redwood&&CompatibilityRedwood.TryApply(image,strength))return;
         if(behavior==BehaviorProfile.Pixillion13_02&&type!=FilterPreset.Redwood)
         {

@@ -39,8 +39,8 @@ internal static class PngTextMetadata
             int zero = Array.IndexOf(data, (byte)0);
             if (zero < 1) continue;
             var keyword = Encoding.Latin1.GetString(data, 0, zero);
-            // Embedded EXIF, XMP and ICC text stays with the decoder's own profiles.
-            if (keyword.StartsWith("Raw profile type", StringComparison.Ordinal) || keyword == "XML:com.adobe.xmp") continue;
+            // Embedded EXIF, XMP and ICC text stays with the decoder's own profiles, file dates with its own dates.
+            if (keyword.StartsWith("Raw profile type", StringComparison.Ordinal) || keyword.StartsWith("date:", StringComparison.Ordinal) || keyword == "XML:com.adobe.xmp") continue;
             image.RemoveAttribute(keyword);
             WriteChunk(chunks, type, data, false);
         }
@@ -53,7 +53,7 @@ internal static class PngTextMetadata
         var profile = image.GetProfile(Profile)?.ToByteArray();
         if (profile is null) return [];
         using var chunks = new MemoryStream();
-        foreach (var (type, data) in Chunks(profile, 0)) WriteChunk(chunks, type, data, true);
+        foreach (var (type, data) in Chunks(profile, true)) WriteChunk(chunks, type, data, true);
         return chunks.ToArray();
     }
 
@@ -84,7 +84,7 @@ internal static class PngTextMetadata
     {
         var kept = image.GetArtifact(Artifact);
         if (string.IsNullOrEmpty(kept)) return;
-        var lines = Chunks(Convert.FromBase64String(kept), 0).Select(chunk => Text(chunk.Type, chunk.Data));
+        var lines = Chunks(Convert.FromBase64String(kept), true).Select(chunk => Text(chunk.Type, chunk.Data));
         var comment = Encoding.UTF8.GetBytes(string.Join("\n", lines));
         var gif = File.ReadAllBytes(path);
         int start = 13 + ((gif[10] & 0x80) != 0 ? 3 << ((gif[10] & 7) + 1) : 0);
@@ -120,15 +120,17 @@ internal static class PngTextMetadata
         return output.ToArray();
     }
 
-    /// <summary>The chunks of a PNG file (from offset 8) or of a kept list (offset 0, without CRCs).</summary>
-    internal static IEnumerable<(string Type, byte[] Data)> Chunks(byte[] png, int offset = 8)
+    /// <summary>The chunks of a PNG file, or of a kept list (no signature, no CRCs).</summary>
+    internal static IEnumerable<(string Type, byte[] Data)> Chunks(byte[] png, bool kept = false)
     {
-        int crc = offset == 8 ? 4 : 0;
-        for (int position = offset; position + 8 <= png.Length;)
+        int crc = kept ? 0 : 4;
+        for (int position = kept ? 0 : 8; position + 8 <= png.Length;)
         {
             int length = checked((int)BinaryPrimitives.ReadUInt32BigEndian(png.AsSpan(position)));
             if (length > png.Length - position - 8 - crc) throw new IOException("PNG 块长度超出文件。");
-            yield return (Encoding.ASCII.GetString(png, position + 4, 4), png.AsSpan(position + 8, length).ToArray());
+            var type = Encoding.ASCII.GetString(png, position + 4, 4);
+            yield return (type, png.AsSpan(position + 8, length).ToArray());
+            if (type == "IEND") yield break;
             position += 8 + length + crc;
         }
     }

@@ -274,7 +274,7 @@ internal static class WindowsCodecs
             try { result = action(); }
             catch (Exception ex) { failure = ex; }
         });
-        thread.SetApartmentState(ApartmentState.STA);
+        thread.TrySetApartmentState(ApartmentState.STA);
         thread.Start();
         thread.Join();
         if (failure is not null)

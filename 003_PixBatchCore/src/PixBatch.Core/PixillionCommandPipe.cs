@@ -99,7 +99,7 @@ public static class PixillionCommandPipe
     public static async Task ServeAsync(string session, Func<IReadOnlyList<string>, string, CancellationToken, Task<PixillionSessionReply>> process, CancellationToken token = default, Action? ready = null)
     {
         string name=PipeName(session);
-        using Semaphore ownership=new(1,1,$"{name}-owner");
+        using Semaphore ownership=OperatingSystem.IsWindows()?new(1,1,$"{name}-owner"):new(1,1);
         if (!ownership.WaitOne(0)) throw new IOException("A PixBatch CLI session with this name is already running.");
         bool announced=false;
         try

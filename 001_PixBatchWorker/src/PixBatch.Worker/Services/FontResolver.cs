@@ -99,8 +99,8 @@ internal static class FontResolver
 
         try
         {
-            using RegistryKey? key = Registry.CurrentUser.OpenSubKey(
-                @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Fonts");
+            using RegistryKey? key = OperatingSystem.IsWindows() ? Registry.CurrentUser.OpenSubKey(
+                @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Fonts") : null;
             if (key is not null)
                 foreach (string valueName in key.GetValueNames())
                     if (key.GetValue(valueName) is string value)

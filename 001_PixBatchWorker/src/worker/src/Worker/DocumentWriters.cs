@@ -18,7 +18,7 @@ internal static class DocumentWriters
         string text = null;
         if (behavior == BehaviorProfile.Pixillion13_02)
             try { text = CompatibilityAscii.Generate(image, settings); }
-            catch (FileNotFoundException) { }
+            catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException) { }
         File.WriteAllText(path, text ?? RankedAscii(image, settings), new UTF8Encoding(false));
     }
 

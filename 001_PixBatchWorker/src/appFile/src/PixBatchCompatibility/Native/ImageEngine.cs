@@ -299,6 +299,7 @@ internal sealed class ImageEngine
             (settings.Format is not ("bmp" or "dib") || settings.Bmp.PixelFormat!=BmpPixelFormat.Rgba32))
             ImageEffects.Flatten(image, settings);
         if (settings.Format is "png" or "apng") { image.ColorType = image.HasAlpha ? ColorType.TrueColorAlpha : ColorType.TrueColor; image.Settings.SetDefine(MagickFormat.Png, "color-type", image.HasAlpha ? "6" : "2"); }
+        if (settings.Format == "png" && image.Depth == 16) image.Settings.SetDefine(MagickFormat.Png, "bit-depth", "16");
         if (settings.Format == "tiff") image.Settings.Compression = CompressionMethod.LZW;
         if (settings.Format == "webp") image.Settings.SetDefine(MagickFormat.WebP, "lossless", settings.Lossless ? "true" : "false");
         if (settings.Format == "pbm") image.ColorType = ColorType.Bilevel;
