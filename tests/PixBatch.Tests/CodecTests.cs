@@ -23,8 +23,9 @@ public class CodecTests
     static string Png(bool alpha)
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "in.png");
-        using var image = new MagickImage("gradient:red-blue", 40, 30);
-        if (alpha) { image.Alpha(AlphaOption.Set); image.Evaluate(Channels.Alpha, new MagickGeometry(0, 0, 20, 30), EvaluateOperator.Set, 0); }
+        using var image = new MagickImage(alpha ? "xc:none" : "gradient:red-blue", 40, 30);
+        using var right = new MagickImage("gradient:red-blue", 20, 30);
+        image.Composite(right, 20, 0, CompositeOperator.Over);
         image.Write(path);
         return path;
     }

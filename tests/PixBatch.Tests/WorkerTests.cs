@@ -13,11 +13,11 @@ public class WorkerTests
         Worker.RunAsync(new WorkerRequest { Operation = operation, Inputs = inputs, StageDirectory = Directory.CreateTempSubdirectory().FullName,
             Encoding = encoding ?? new(), Effects = effects ?? new(), PreviewSize = 100 });
 
-    // White left half, black right half.
+    // White left half, blue right half.
     static string Input(string extension)
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "in." + extension);
-        using var image = new MagickImage(MagickColors.Black, 200, 120);
+        using var image = new MagickImage(MagickColors.Blue, 200, 120);
         image.Draw(new ImageMagick.Drawing.Drawables().FillColor(MagickColors.White).Rectangle(0, 0, 99, 119));
         image.Write(path);
         return path;
@@ -61,7 +61,7 @@ public class WorkerTests
         using var pixels = result.GetPixels();
         Assert.Equal((300u, 180u), (result.Width, result.Height));
         Assert.True(pixels.GetPixel(50, 170).ToColor()!.R < 30 && pixels.GetPixel(250, 170).ToColor()!.R > 225, "negated halves");
-        Assert.Contains(Enumerable.Range(0, 40).SelectMany(y => Enumerable.Range(0, 120).Select(x => pixels.GetPixel(x, y).ToColor()!)), c => c.R > 150 && c.G < 100);
+        Assert.Contains(Enumerable.Range(0, 40).SelectMany(y => Enumerable.Range(0, 120).Select(x => pixels.GetPixel(x, y).ToColor()!)), c => c.R > c.G + 60);
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-#nullable enable
 using System.IO.Compression;
 
 namespace PixBatch.Worker;
@@ -6,9 +5,9 @@ namespace PixBatch.Worker;
 // The measured Redwood table, embedded as a Brotli resource and verified by its SHA-256; null (unavailable) when it is absent.
 internal static partial class CompatibilityRedwood
 {
-    private static Oracle? Load()
+    private static Oracle Load()
     {
-        using Stream? resource = typeof(CompatibilityRedwood).Assembly.GetManifestResourceStream(TableResourceName);
+        using Stream resource = typeof(CompatibilityRedwood).Assembly.GetManifestResourceStream(TableResourceName);
         if (resource is null)
         {
             return null;
