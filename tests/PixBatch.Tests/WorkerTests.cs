@@ -9,12 +9,12 @@ public class WorkerTests
 {
     static readonly WorkerClient Worker = new(Path.Combine(AppContext.BaseDirectory, "PixBatch.Worker.dll"));
 
-    static Task<WorkerResponse> Run(Operation operation, string[] inputs, EncodeSettings encoding = null, EffectSettings effects = null) =>
+    internal static Task<WorkerResponse> Run(Operation operation, string[] inputs, EncodeSettings encoding = null, EffectSettings effects = null) =>
         Worker.RunAsync(new WorkerRequest { Operation = operation, Inputs = inputs, StageDirectory = Directory.CreateTempSubdirectory().FullName,
             Encoding = encoding ?? new(), Effects = effects ?? new(), PreviewSize = 100 });
 
     // White left half, blue right half.
-    static string Input(string extension)
+    internal static string Input(string extension)
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "in." + extension);
         using var image = new MagickImage(MagickColors.Blue, 200, 120);

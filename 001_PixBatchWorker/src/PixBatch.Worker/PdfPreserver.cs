@@ -31,7 +31,7 @@ internal static class PdfPreserver
     if(document.PageCount+pages.Count>MaxVectorPages)throw new IOException($"Vector PDF page budget is {MaxVectorPages} pages.");
     for(var page=0;page<document.PageCount;page++)pages.Add((document.Pages[page],effectivePath,page+1));
    }
-   var virtualFrames=request.Encoding.Frames==FrameMode.Preserve;var separateFrames=request.Encoding.Frames==FrameMode.Split;var outputPageCount=virtualFrames?1:pages.Count;var artifacts=new List<StagedArtifact>();
+   var virtualFrames=request.Encoding.Frames==FrameMode.First;var separateFrames=request.Encoding.Frames==FrameMode.Split;var outputPageCount=virtualFrames?1:pages.Count;var artifacts=new List<StagedArtifact>();
    var effectsWithoutDpiEquivalent=vectorEffects with{OutputDpi=0};
    var noPdfEffects=effectsWithoutDpiEquivalent.IsEmpty&&request.Encoding.PdfLayout==null&&request.Encoding.PreserveMetadata;
    if(request.Inputs.Length==1&&IsPdf(request.Inputs[0])&&!separateFrames&&!virtualFrames&&noPdfEffects)

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using ImageMagick;
+using ImageMagick.Drawing;
 using PixBatch.Contracts;
 
 namespace PixBatch.Worker;
@@ -32,7 +33,7 @@ internal static class CompatibilityAscii
         return characters;
     }
 
-    internal static string Generate(IMagickImage<byte> source, EncodeSettings settings)
+    internal static string Generate(IMagickImage<byte> source, EncodeSettings settings, bool drawnGlyphs = false)
     {
         string characters = Characters(settings);
         int width = settings.AsciiWidth;
@@ -67,7 +68,7 @@ internal static class CompatibilityAscii
         }
         if (low == high) { low = 0; high = 255; }
         if (settings.AsciiInvert) (low, high) = (high, low);
-        var (densityWeights, quadrants) = Measure(settings.AsciiFontFamily, characters);
+        var (densityWeights, quadrants) = Measure(settings.AsciiFontFamily, characters, drawnGlyphs);
         char[] cells = quadrant ? BuildQuadrants(quadrants, characters) : BuildDensity(densityWeights, characters);
         double factor = (quadrant ? 7 : 510) / (high - low);
         int Bin(double value, int max) => Math.Clamp((int)((value - low) * factor), 0, max);
@@ -127,12 +128,35 @@ internal static class CompatibilityAscii
         return cells;
     }
 
-    private static (int[] Weights, int[][] Quadrants) Measure(string font, string chars)
+    /// <summary>Without the font helper: the white left in each quadrant of a glyph Magick draws in the font, scaled as the helper's sums are.</summary>
+    private static (int[] Weights, int[][] Quadrants) Drawn(string font, string chars)
+    {
+        string file = FontResolver.Resolve(font, false).FilePath;
+        const int Width = 27, Height = 49;
+        var sums = chars.Select(c =>
+        {
+            using var cell = new MagickImage(MagickColors.White, Width, Height);
+            new Drawables().Font(file).FontPointSize(45).FillColor(MagickColors.Black).Text(0, 37, c.ToString()).Draw(cell);
+            using var pixels = cell.GetPixels();
+            var red = pixels.ToByteArray("R")!;
+            var quadrant = new int[4];
+            for (int i = 0; i < red.Length; i++) quadrant[i / Width * 2 / Height * 2 + i % Width * 2 / Width] += red[i];
+            return quadrant;
+        }).ToArray();
+        int[] weights = [.. sums.Select(q => q.Sum())];
+        int minimum = weights.Min(), maximum = weights.Max(), quadrantMinimum = sums.Min(q => q.Min()), quadrantMaximum = sums.Max(q => q.Max());
+        if (minimum == maximum || quadrantMinimum == quadrantMaximum) throw new ArgumentException("Selected characters have no measurable contrast.");
+        return ([.. weights.Select(w => (int)((w - minimum) * 510d / (maximum - minimum)))],
+            [.. sums.Select(q => q.Select(v => (int)((v - quadrantMinimum) * 7d / (quadrantMaximum - quadrantMinimum))).ToArray())]);
+    }
+
+    private static (int[] Weights, int[][] Quadrants) Measure(string font, string chars, bool drawnGlyphs)
     {
         string key = font + "\0" + chars;
         lock (CacheLock) if (Cache.TryGetValue(key, out var cached)) return cached;
         string helper = Path.Combine(Path.GetDirectoryName(typeof(CompatibilityAscii).Assembly.Location)!,
             "codecs", "PixBatch.AsciiGlyph32.exe");
+        if (drawnGlyphs || !File.Exists(helper)) return Drawn(font, chars);
         using var stream = new FileStream(helper, FileMode.Open, FileAccess.Read, FileShare.Read);
         if (!string.Equals(Convert.ToHexStringLower(SHA256.HashData(stream)), ExpectedHelperSha256, StringComparison.Ordinal))
             throw new IOException("ASCII font helper identity differs from its build record.");

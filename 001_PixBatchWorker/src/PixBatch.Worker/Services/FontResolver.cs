@@ -30,7 +30,7 @@ internal static class FontResolver
                     $"Font family '{requested}' has no verified collection face at index 0. This text renderer cannot reliably select a nonzero collection face; use a standalone TTF/OTF containing the requested face.");
             return Select(zeroRequestedFaces, requested, bold, italic, false);
         }
-        foreach (string fallback in new[] { "Arial", "Segoe UI" })
+        foreach (string fallback in new[] { "Arial", "Segoe UI", FontconfigSubstitute("Arial") })
         {
             Face[] fallbackFaces = [.. faces.Where(face =>
                 face.FaceIndex is 0 && Matches(face, fallback))];
@@ -46,6 +46,14 @@ internal static class FontResolver
             throw new IOException("No supported installed font face is available.");
         string lastFamily = any[0].Families[0];
         return Select(any.Where(face => Matches(face, lastFamily)), lastFamily, bold, italic, true);
+    }
+
+    // Off Windows the fallback names may exist only as fontconfig aliases: the family fontconfig substitutes for them.
+    private static string FontconfigSubstitute(string family)
+    {
+        if (OperatingSystem.IsWindows()) return null;
+        using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("fc-match", ["--format=%{family[0]}", family]) { RedirectStandardOutput = true })!;
+        return process.StandardOutput.ReadToEnd();
     }
 
     private static bool Matches(Face face, string family)

@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Text;
 using ImageMagick;
-using ImageMagick.Drawing;
 using PixBatch.Contracts;
 
 namespace PixBatch.Worker;
@@ -11,51 +10,10 @@ internal static class DocumentWriters
 {
     /// <summary>
     /// ASCII art as UTF-8 text. The Pixillion profile measures glyphs with the pinned font helper; without that helper,
-    /// and for PixBatch's own profile, glyphs are ranked by the ink Magick draws for them in the selected font.
+    /// and for PixBatch's own profile, glyphs are measured in the ink Magick draws for them in the selected font.
     /// </summary>
     public static void Ascii(string path, IMagickImage<byte> image, EncodeSettings settings, BehaviorProfile behavior)
-    {
-        string text = null;
-        if (behavior == BehaviorProfile.Pixillion13_02)
-            try { text = CompatibilityAscii.Generate(image, settings); }
-            catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException) { }
-        File.WriteAllText(path, text ?? RankedAscii(image, settings), new UTF8Encoding(false));
-    }
-
-    static string RankedAscii(IMagickImage<byte> source, EncodeSettings settings)
-    {
-        string characters = CompatibilityAscii.Characters(settings);
-        string font = FontResolver.Resolve(settings.AsciiFontFamily, false).FilePath;
-        var ink = new Dictionary<char, double>();
-        foreach (char c in characters)
-        {
-            using var cell = new MagickImage(MagickColors.White, 40, 60);
-            new Drawables().Font(font).FontPointSize(48).FillColor(MagickColors.Black).Text(6, 46, c.ToString()).Draw(cell);
-            ink[c] = 255 - cell.Statistics().GetChannel(PixelChannel.Red)!.Mean;
-        }
-        var ramp = characters.OrderBy(c => ink[c]).ToArray();
-        int width = settings.AsciiWidth, height = checked((int)(width * (long)source.Height / (int)(source.Width * 1.8)));
-        if (height < 1 || (long)width * height > CompatibilityAscii.MaxCells) throw new ArgumentException("ASCII output exceeds the supported grid budget or has no rows.");
-        using var sample = source.Clone();
-        sample.ColorSpace = ColorSpace.sRGB;
-        sample.Resize(new MagickGeometry((uint)width, (uint)height) { IgnoreAspectRatio = true });
-        byte[] pixels;
-        using (var collection = sample.GetPixels()) pixels = collection.ToByteArray(PixelMapping.RGBA);
-        var luma = new double[width * height];
-        for (int i = 0; i < luma.Length; i++)
-            luma[i] = pixels[i * 4 + 3] == 0 ? 255 : pixels[i * 4] * 0.2126 + pixels[i * 4 + 1] * 0.7152 + pixels[i * 4 + 2] * 0.0722;
-        double low = luma.Min(), high = luma.Max();
-        if (low == high) { low = 0; high = 255; }
-        if (settings.AsciiInvert) (low, high) = (high, low);
-        var result = new StringBuilder((width + 2) * height);
-        for (int y = 0; y < height; y++)
-        {
-            for (int x = 0; x < width; x++)
-                result.Append(ramp[(int)Math.Round((1 - Math.Clamp((luma[y * width + x] - low) / (high - low), 0, 1)) * (ramp.Length - 1))]);
-            result.Append("\r\n");
-        }
-        return result.ToString();
-    }
+        => File.WriteAllText(path, CompatibilityAscii.Generate(image, settings, behavior != BehaviorProfile.Pixillion13_02), new UTF8Encoding(false));
 
     /// <summary>A Word package: each image inline in its own paragraph, on its own page, at its density (96 DPI if none), shrunk to fit a Letter page's text area.</summary>
     public static void Docx(string path, MagickImageCollection images)

@@ -6,6 +6,67 @@ namespace PixBatch.Worker;
 
 internal static class IffCodec
 {
+    /// <summary>Maya IFF (FOR4) through MayaIff; ILBM (FORM): 1-8 planes with CMAP or 24 planes, optional mask plane, uncompressed or ByteRun1.</summary>
+    public static MagickImageCollection Read(string path)
+    {
+        var data = File.ReadAllBytes(path);
+        if (data.AsSpan().StartsWith("FOR4"u8))
+        {
+            return MayaIff.Read(path);
+        }
+        if (data.Length < 12 || !data.AsSpan().StartsWith("FORM"u8) || !data.AsSpan(8, 4).SequenceEqual("ILBM"u8))
+        {
+            throw new IOException("Invalid IFF container.");
+        }
+        byte[] header = null, palette = [], body = null;
+        for (var p = 12; p + 8 <= data.Length;)
+        {
+            var length = checked((int)BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(p + 4)));
+            if (length > data.Length - p - 8) throw new IOException("IFF chunk outside container.");
+            var chunk = data.AsSpan(p + 8, length).ToArray();
+            if (data.AsSpan(p, 4).SequenceEqual("BMHD"u8)) header = chunk;
+            else if (data.AsSpan(p, 4).SequenceEqual("CMAP"u8)) palette = chunk;
+            else if (data.AsSpan(p, 4).SequenceEqual("BODY"u8)) body = chunk;
+            p += 8 + length + (length & 1);
+        }
+        if (header is null || header.Length < 20 || body is null) throw new IOException("ILBM header or body is missing.");
+        int width = BinaryPrimitives.ReadUInt16BigEndian(header), height = BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(2)), planes = header[8];
+        var mask = header[9] == 1;
+        if (width == 0 || height == 0 || planes is not (>= 1 and <= 8 or 24) || header[10] > 1) throw new IOException("Unsupported ILBM size, depth or compression.");
+        var row = (width + 15) / 16 * 2;
+        var stride = row * (planes + (mask ? 1 : 0));
+        var raw = new byte[checked(stride * height)];
+        var used = header[10] == 0 ? Math.Min(raw.Length, body.Length) : 0;
+        body.AsSpan(0, used).CopyTo(raw);
+        for (var i = 0; header[10] == 1 && used < raw.Length && i < body.Length;)
+        {
+            int n = (sbyte)body[i++], count = n >= 0 ? n + 1 : 1 - n;
+            if (n == -128) continue;
+            if (count > raw.Length - used || (n >= 0 ? count : 1) > body.Length - i) throw new IOException("ILBM ByteRun1 data exceeds the image.");
+            if (n >= 0) { body.AsSpan(i, count).CopyTo(raw.AsSpan(used)); i += count; }
+            else raw.AsSpan(used, count).Fill(body[i++]);
+            used += count;
+        }
+        if (used < raw.Length) throw new IOException("Truncated ILBM body.");
+        var pixels = new byte[checked(width * height * 4)];
+        for (var y = 0; y < height; y++)
+        {
+            for (var x = 0; x < width; x++)
+            {
+                bool Bit(int plane) => (raw[y * stride + plane * row + x / 8] & (0x80 >> x % 8)) != 0;
+                var value = 0;
+                for (var plane = 0; plane < planes; plane++) value |= Bit(plane) ? 1 << plane : 0;
+                var target = (y * width + x) * 4;
+                for (var c = 0; c < 3; c++) pixels[target + c] = planes == 24 ? (byte)(value >> c * 8) : value * 3 + c < palette.Length ? palette[value * 3 + c] : (byte)(value * 255 / ((1 << planes) - 1));
+                pixels[target + 3] = mask && !Bit(planes) ? (byte)0 : (byte)255;
+            }
+        }
+        var image = new MagickImage(MagickColors.Transparent, (uint)width, (uint)height);
+        image.ImportPixels(pixels, new PixelImportSettings((uint)width, (uint)height, StorageType.Char, PixelMapping.RGBA));
+        if (!mask) image.Alpha(AlphaOption.Off);
+        return [image];
+    }
+
     public static void WriteIlbm(string path, IMagickImage<byte> image)
     {
         var width = checked((int)image.Width);

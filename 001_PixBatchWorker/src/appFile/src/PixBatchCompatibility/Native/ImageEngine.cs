@@ -99,7 +99,7 @@ internal sealed class ImageEngine
             for (int i = 0; i < request.Inputs.Length; i++)
             {
                 var inputSettings = request.InputEffects?[i] ?? request.Effects;
-                var read = await Read(request.Inputs[i], request.Encoding, request.Operation == Operation.Preview, false, inputSettings.Behavior == BehaviorProfile.Pixillion13_02);
+                var read = await Read(request.Inputs[i], request.Encoding, request.Operation == Operation.Preview || request.Operation != Operation.Ascii && request.Encoding.Frames == FrameMode.First, false, inputSettings.Behavior == BehaviorProfile.Pixillion13_02);
                 try
                 {
                     if (images.Count + read.Count > 256) throw new IOException("单个任务最多处理 256 页或帧。");
@@ -159,7 +159,6 @@ internal sealed class ImageEngine
             if (request.Operation == Operation.Combine && (!animated || format == "ico")) throw new NotSupportedException("当前输出格式不能合并多张图片。");
             var effective = request.Encoding with { Format = format };
             foreach (var image in images) Prepare(image, effective);
-            if (effective.Frames == FrameMode.First) { while (images.Count > 1) images.RemoveAt(images.Count - 1); }
             var saveAnimated = animated && effective.Frames != FrameMode.Split;
             var artifacts = new List<StagedArtifact>();
             if (saveAnimated)
@@ -246,7 +245,7 @@ internal sealed class ImageEngine
         var extension = Path.GetExtension(path).ToLowerInvariant();
         if (extension == ".pdf") return await WindowsCodecs.ReadPdf(path, settings, firstOnly);
         if (Path.GetExtension(path).Equals(".pgf", StringComparison.OrdinalIgnoreCase)) return PgfCodec.Read(path);
-        if (Path.GetExtension(path).Equals(".iff", StringComparison.OrdinalIgnoreCase)) return MayaIff.Read(path);
+        if (Path.GetExtension(path).Equals(".iff", StringComparison.OrdinalIgnoreCase)) return IffCodec.Read(path);
         if (ApngReader.IsAnimated(path)) return ApngReader.Read(path, firstOnly);
         if (nativeRaw && settings.BitDepth == 8 && CompatibilityRawAspect.IsRaw(path)
             && CompatibilityRawDecoder.TryRead(path, out var dcrawImage))
@@ -298,7 +297,7 @@ internal sealed class ImageEngine
         if (settings.Format is "jpeg" or "wbmp" or "bmp" or "dib" or "pbm" or "pgm" or "ppm" or "eps" or "wmf" &&
             (settings.Format is not ("bmp" or "dib") || settings.Bmp.PixelFormat!=BmpPixelFormat.Rgba32))
             ImageEffects.Flatten(image, settings);
-        if (settings.Format is "png" or "apng") { image.ColorType = image.HasAlpha ? ColorType.TrueColorAlpha : ColorType.TrueColor; image.Settings.SetDefine(MagickFormat.Png, "color-type", image.HasAlpha ? "6" : "2"); }
+        if (settings.Format is "png" or "apng" or "psd") { image.ColorType = image.HasAlpha ? ColorType.TrueColorAlpha : ColorType.TrueColor; image.Settings.SetDefine(MagickFormat.Png, "color-type", image.HasAlpha ? "6" : "2"); }
         if (settings.Format == "png" && image.Depth == 16) image.Settings.SetDefine(MagickFormat.Png, "bit-depth", "16");
         if (settings.Format == "tiff") image.Settings.Compression = CompressionMethod.LZW;
         if (settings.Format == "webp") image.Settings.SetDefine(MagickFormat.WebP, "lossless", settings.Lossless ? "true" : "false");
