@@ -21,6 +21,18 @@ public class FormatTests
         return path;
     }
 
+    // WorkerTests' input with a transparent corner (a palette image with alpha).
+    static string Transparent()
+    {
+        var path = WorkerTests.Input("png");
+        using var image = new MagickImage(path);
+        using var corner = new MagickImage(MagickColors.Transparent, 10, 10);
+        image.Alpha(AlphaOption.Set);
+        image.Composite(corner, CompositeOperator.Copy);
+        image.Write(path);
+        return path;
+    }
+
     static async Task<List<StagedArtifact>> Artifacts(string input, EncodeSettings encoding, Operation operation = Operation.Convert)
     {
         var response = await WorkerTests.Run(operation, [input], encoding);
@@ -100,7 +112,7 @@ public class FormatTests
     [InlineData("""{"format":"eps"}""", "^252150532D41646F6265", 200)]
     public async Task SpecialFormatsWriteTheirVariantAndReadBack(string settings, string header, int width)
     {
-        var output = (await Artifacts(WorkerTests.Input("png"), JsonSerializer.Deserialize<EncodeSettings>(settings, Protocol.Json))).Single().Path;
+        var output = (await Artifacts(Transparent(), JsonSerializer.Deserialize<EncodeSettings>(settings, Protocol.Json))).Single().Path;
         Assert.Matches(header, Convert.ToHexString(File.ReadAllBytes(output)[..32]));
         using var image = new MagickImage((await Artifacts(output, new() { Format = "png" })).Single().Path);
         using var pixels = image.GetPixels();

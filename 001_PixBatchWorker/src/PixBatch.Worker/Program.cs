@@ -160,7 +160,7 @@ internal static partial class ImageEffects
         watermark.Evaluate(Channels.Alpha,EvaluateOperator.Multiply,Math.Clamp(e.ImageOpacity,0,100)/100.0);
         var (x,y)=Position(e.ImageAnchor,(int)image.Width,(int)image.Height,(int)watermark.Width,(int)watermark.Height,
             Offset(e.ImageOffsetX,e.ImageOffsetUnit,image.Width,image),Offset(e.ImageOffsetY,e.ImageOffsetUnit,image.Height,image));
-        image.Composite(watermark,x,y,CompositeOperator.Over);
+        if(image.ColorSpace==ColorSpace.Gray)image.ColorSpace=ColorSpace.sRGB;image.Composite(watermark,x,y,CompositeOperator.Over);
     }
 
     static string FindFont(string family,bool bold,bool italic=false)
@@ -211,7 +211,7 @@ internal static partial class ImageEffects
                 drawing.StrokeColor(textColor).StrokeWidth(Math.Max(1,fontSize/16)).Line(x,baseline+fontSize*.08,x+metrics.TextWidth,baseline+fontSize*.08).StrokeColor(MagickColors.None);
             }
         }
-        drawing.Draw(layer);image.Composite(layer,CompositeOperator.Over);
+        drawing.Draw(layer);if(image.ColorSpace==ColorSpace.Gray)image.ColorSpace=ColorSpace.sRGB;image.Composite(layer,CompositeOperator.Over);
     }
 
     static double Density(IMagickImage<byte> image)

@@ -128,7 +128,7 @@ internal static class CompatibilityAscii
         return cells;
     }
 
-    /// <summary>Without the font helper: the white left in each quadrant of a glyph Magick draws in the font, scaled as the helper's sums are.</summary>
+    /// <summary>Without the font helper: the white left in each quadrant of a cell where Magick draws the glyph in the font, scaled as the helper's sums are.</summary>
     private static (int[] Weights, int[][] Quadrants) Drawn(string font, string chars)
     {
         string file = FontResolver.Resolve(font, false).FilePath;

@@ -31,7 +31,7 @@ internal static class CompatibilityColor
         if (!double.IsFinite(value) || value is < -100 or > 100)
             throw new ArgumentException("Saturation must be between -100 and 100.");
         double adjustment = value / 100;
-        Transform(image, (r,g,b) => { var hsl = CompatibilityHsl.FromRgb(r,g,b); hsl = hsl with { Saturation = Math.Clamp(hsl.Saturation + adjustment, 0, 1) }; return CompatibilityHsl.ToRgb(hsl); });
+        Transform(image, (r,g,b) => { var hsl = CompatibilityHsl.FromRgb(r,g,b); if (hsl.Saturation > 0) hsl = hsl with { Saturation = Math.Clamp(hsl.Saturation + adjustment, 0, 1) }; return CompatibilityHsl.ToRgb(hsl); });
     }
 
     public static void Grayscale(IMagickImage<byte> image) => Transform(image, static (r,g,b) => { byte y = (byte)((r * 76 + g * 155 + b * 25) >> 8); return (y,y,y); });
