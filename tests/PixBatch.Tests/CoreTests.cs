@@ -85,6 +85,17 @@ public class CoreTests
         await Assert.ThrowsAsync<PixillionCliUnavailableException>(() => PixillionCommandPipe.SendAsync(session, ["--compat-pixillion", "-exit"], dir, default, 200));
     }
 
+    [Theory]
+    [InlineData("https://welvoria.cc/pixbatch", true)]
+    [InlineData("https://WELVORIA.cc:443/", true)]
+    [InlineData("http://welvoria.cc/", false)]
+    [InlineData("https://user@welvoria.cc/", false)]
+    [InlineData("https://welvoria.cc:8443/", false)]
+    [InlineData("https://welvoria.cc.example.org/", false)]
+    [InlineData("welvoria.cc/pixbatch", false)]
+    [InlineData(" ", false)]
+    public void DiscoveryUrlGateAllowsOnlyTheHomeSiteOverHttps(string url, bool allowed) => Assert.Equal(allowed, Core.Discovery.WelvoriaUrlGate.IsAllowed(url));
+
     [Fact]
     public void GuiLeaseCountsLiveOwners()
     {
