@@ -30,5 +30,5 @@ public static class FilePlanner
             if (!Exists(path)) return path;
         }
     }
-    public static bool Exists(string path) => File.Exists(path) || Directory.Exists(path);
+    static bool Exists(string path) => File.Exists(path) || Directory.Exists(path);
 }

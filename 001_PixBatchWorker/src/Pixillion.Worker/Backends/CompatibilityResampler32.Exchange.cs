@@ -10,10 +10,7 @@ internal static partial class CompatibilityResampler32
     internal static bool TryResize(IMagickImage<byte> image, int width, int height)
     {
         ArgumentNullException.ThrowIfNull(image);
-        if(!OperatingSystem.IsWindows() || image.Depth > 8 || image.ColorSpace != ColorSpace.sRGB
-            || width is < 1 or > ushort.MaxValue || height is < 1 or > ushort.MaxValue
-            || image.Width is < 1 or > ushort.MaxValue || image.Height is < 1 or > ushort.MaxValue
-            || ((long)image.Width * image.Height + (long)width * height) > MaxTotalPixels) return false;
+        if(Outside(image, width, height)) return false;
         var sourceProfile = image.GetColorProfile();
         if(sourceProfile is not null && !IsNativeSrgbProfile(sourceProfile.ToByteArray())) return false;
         string helper = HelperPath;
@@ -25,11 +22,7 @@ internal static partial class CompatibilityResampler32
             input = pixels.ToByteArray(PixelMapping.BGRA) ?? throw new IOException("Unable to export resampler BGRA pixels.");
         var output = ExchangeAsync(helper, input, (int)image.Width, (int)image.Height, width, height).GetAwaiter().GetResult();
         if(output is null) return false;
-        bool alpha = image.HasAlpha;
-        image.Extent((uint)width, (uint)height, Gravity.Northwest); image.ColorType = alpha ? ColorType.TrueColorAlpha : ColorType.TrueColor;
-        image.ImportPixels(output, new PixelImportSettings((uint)width, (uint)height, StorageType.Char, PixelMapping.BGRA));
-        if(!alpha) image.Alpha(AlphaOption.Off);
-        image.Depth = 8; image.ResetPage(); return true;
+        Import(image, output, width, height); return true;
     }
 
     // The legacy profile itself, or any ICC profile whose colour tags hash to the native sRGB signature.

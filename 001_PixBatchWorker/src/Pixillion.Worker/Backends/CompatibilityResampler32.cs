@@ -154,10 +154,7 @@ internal static partial class CompatibilityResampler32
     internal static bool TryResizeSharp(IMagickImage<byte> image, int width, int height)
     {
         ArgumentNullException.ThrowIfNull(image);
-        if(!OperatingSystem.IsWindows() || image.Depth > 8 || image.ColorSpace != ColorSpace.sRGB
-            || width is < 1 or > ushort.MaxValue || height is < 1 or > ushort.MaxValue
-            || image.Width is < 1 or > ushort.MaxValue || image.Height is < 1 or > ushort.MaxValue
-            || ((long)image.Width * image.Height + (long)width * height) > MaxTotalPixels) return false;
+        if(Outside(image, width, height)) return false;
         var sourceProfile = image.GetColorProfile();
         if(sourceProfile is not null && Convert.ToHexStringLower(SHA256.HashData(sourceProfile.ToByteArray())) != LegacySrgbProfileSha256) return false;
         int sw = (int)image.Width, sh = (int)image.Height;
@@ -178,10 +175,21 @@ internal static partial class CompatibilityResampler32
             int source=(int)((2L*y+1)*sh/(2L*height));
             for(int x=0;x<width;x++) input.AsSpan((source*sw+xmap[x])*4,4).CopyTo(output.AsSpan((y*width+x)*4,4));
         }
+        Import(image, output, width, height); return true;
+    }
+
+    static bool Outside(IMagickImage<byte> image, int width, int height) =>
+        !OperatingSystem.IsWindows() || image.Depth > 8 || image.ColorSpace != ColorSpace.sRGB
+            || width is < 1 or > ushort.MaxValue || height is < 1 or > ushort.MaxValue
+            || image.Width is < 1 or > ushort.MaxValue || image.Height is < 1 or > ushort.MaxValue
+            || ((long)image.Width * image.Height + (long)width * height) > MaxTotalPixels;
+
+    static void Import(IMagickImage<byte> image, byte[] output, int width, int height)
+    {
         bool alpha=image.HasAlpha;
         image.Extent((uint)width,(uint)height,Gravity.Northwest); image.ColorType=alpha?ColorType.TrueColorAlpha:ColorType.TrueColor;
         image.ImportPixels(output,new PixelImportSettings((uint)width,(uint)height,StorageType.Char,PixelMapping.BGRA));
         if(!alpha) image.Alpha(AlphaOption.Off);
-        image.Depth=8; image.ResetPage(); return true;
+        image.Depth=8; image.ResetPage();
     }
 }
