@@ -36,6 +36,16 @@ public class BatchRunnerTests
         if (written is not null) Assert.Equal(MagickFormat.Jpeg, new MagickImageInfo(outcome.Files[0]).Format);
     }
 
+    [Fact(Timeout = 60000)]
+    public async Task ANumberTemplateWithoutNumberStillGivesAFreeName()
+    {
+        string dir = Temp(), source = Image(Path.Combine(dir, "a.png"));
+        File.WriteAllText(Path.Combine(dir, "a.jpeg"), "old");
+        File.WriteAllText(Path.Combine(dir, "a_copy.jpeg"), "old");
+        var outcome = await Runner.ConvertAsync(source, new() { Format = "jpeg" }, new(), new() { Folder = dir, Overwrite = OverwriteMode.AppendNumber, NumberTemplate = "%filename%_copy" }, default);
+        Assert.Equal([Path.Combine(dir, "a_copy-1.jpeg")], outcome.Files);
+    }
+
     [Theory]
     [InlineData(false, false, "", "out/a.jpeg")]
     [InlineData(true, false, "", "in/sub/a.jpeg")]

@@ -120,6 +120,15 @@ public class FormatTests
         Assert.True(pixels.GetPixel(width / 4, (int)image.Height / 2).ToColor()!.R > 200 && pixels.GetPixel(width * 3 / 4, (int)image.Height / 2).ToColor()!.R < 60);
     }
 
+    [Fact]
+    public async Task APalettePngKeepsItsTransparency()
+    {
+        var output = (await Artifacts(Transparent(), new() { Format = "png", Png = new() { ColorMode = PngColorMode.Palette, PaletteColors = 16 } })).Single().Path;
+        using var image = new MagickImage(output);
+        using var pixels = image.GetPixels();
+        Assert.Equal((0, 255), (pixels.GetPixel(5, 5).ToColor()!.A, pixels.GetPixel(50, 60).ToColor()!.A));
+    }
+
     [Theory]
     [InlineData("gif")]
     [InlineData("tiff")]

@@ -109,4 +109,15 @@ public class PdfTests
         Assert.True(Pixel(page, redX, redY).R > 200 && Pixel(page, redX, redY).B < 60);
         Assert.Equal(255, Pixel(page, 5, 5).B);
     }
+
+    [Fact]
+    public async Task AGrayImageFillsItsLossyPdfPage()
+    {
+        var source = Path.Combine(Directory.CreateTempSubdirectory().FullName, "in.png");
+        using (var image = new MagickImage(new MagickColor(128, 128, 128), 100, 60)) image.Write(source);
+        var response = await Run(Operation.Convert, source, new() { Format = "pdf" });
+        Assert.True(response.Success, response.Error);
+        using var page = await Rasterize(response.Artifacts[0].Path);
+        Assert.All(new[] { Pixel(page, 258, 396), Pixel(page, 297, 420), Pixel(page, 337, 445) }, p => Assert.True(Math.Abs(p.R - 128) < 8 && Math.Abs(p.B - 128) < 8, p.ToString()));
+    }
 }

@@ -72,6 +72,7 @@ internal static class PdfWriter
             if (!settings.Lossless)
             {
                 image.Alpha(AlphaOption.Off);
+                image.Settings.ColorType = ColorType.TrueColor;
                 image.Quality = (uint)Math.Clamp(settings.Quality, 1, 100);
                 imageBytes = image.ToByteArray(MagickFormat.Jpeg);
                 filter = "/DCTDecode";

@@ -24,9 +24,10 @@ public static class FilePlanner
         string path = Path.Combine(folder, name + "." + extension);
         if (!Exists(path) || output.Overwrite == OverwriteMode.Replace) return path;
         if (output.Overwrite == OverwriteMode.Skip) return null;
+        string template = output.NumberTemplate.Contains("%number%") ? output.NumberTemplate : output.NumberTemplate + "-%number%";
         for (int number = 1; ; number++)
         {
-            path = Path.Combine(folder, output.NumberTemplate.Replace("%filename%", name).Replace("%number%", number.ToString(System.Globalization.CultureInfo.InvariantCulture)) + "." + extension);
+            path = Path.Combine(folder, template.Replace("%filename%", name).Replace("%number%", number.ToString(System.Globalization.CultureInfo.InvariantCulture)) + "." + extension);
             if (!Exists(path)) return path;
         }
     }

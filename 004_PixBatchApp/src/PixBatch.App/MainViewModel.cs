@@ -258,7 +258,7 @@ public sealed class MainViewModel : Observable
                 format.Available = capability?.CanWrite == true;
                 format.Note = capability?.Note ?? UiText.T("status.format_unavailable");
             }
-            EngineVersion = response.EngineVersion;
+            EngineVersion = response.EngineVersion; Changed(nameof(EngineVersion));
             Changed(nameof(FormatNote));
             Changed(nameof(CanRun));
         }

@@ -34,7 +34,8 @@ internal static class FormatOptions
                 Quantize(image, settings.Png.PaletteColors, settings.Png.Dither);
                 image.Depth = 8;
                 image.ColorType = image.HasAlpha ? ColorType.PaletteAlpha : ColorType.Palette;
-                image.Settings.SetDefine(MagickFormat.Png, "color-type", "3");
+                if (image.HasAlpha) image.Settings.RemoveDefine(MagickFormat.Png, "color-type");
+                else image.Settings.SetDefine(MagickFormat.Png, "color-type", "3");
                 break;
         }
         if (settings.Format == "tiff" && settings.Tiff.PaletteColors != 0)
