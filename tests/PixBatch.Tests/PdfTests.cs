@@ -20,19 +20,24 @@ public class PdfTests
         public byte[] GetFont(string face) => File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf");
     }
 
-    // Page 1: 400x300 pt, red box at the top left, text, a line. Page 2: 200x400 pt.
+    // Page 1: 400x300 pt, red box at the top left, text (shown by the " operator), a line. Page 2: 200x400 pt.
     static string MakePdf()
     {
         GlobalFontSettings.FontResolver ??= new DejaVu();
         var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "in.pdf");
         using var document = new PdfDocument();
+        document.Options.ColorMode = PdfColorMode.Undefined;
         foreach (var (width, height) in new[] { (400, 300), (200, 400) })
         {
             var page = document.AddPage(); page.Width = XUnit.FromPoint(width); page.Height = XUnit.FromPoint(height);
-            using var graphics = XGraphics.FromPdfPage(page);
-            graphics.DrawRectangle(XBrushes.Red, 10, 10, 100, 80);
-            graphics.DrawString("PixBatch", new XFont("DejaVu Sans", 24), XBrushes.Black, 20, 150);
-            graphics.DrawLine(new XPen(XColors.Green, 4), 0, height, width, 0);
+            using (var graphics = XGraphics.FromPdfPage(page))
+            {
+                graphics.DrawRectangle(XBrushes.Red, 10, 10, 100, 80);
+                graphics.DrawString("PixBatch", new XFont("DejaVu Sans", 24), XBrushes.Black, 20, 150);
+                graphics.DrawLine(new XPen(XColors.Green, 4), 0, height, width, 0);
+            }
+            if (width > 200) { page.Contents.Elements.Clear(); page.Contents.AppendContent().CreateStream(System.Text.Encoding.Latin1.GetBytes(
+                "1 0 0 rg 10 210 100 80 re f 0 0 0 rg BT /F0 24 Tf 20 150 Td 0 0 (PixBatch) \" ET 0 0.502 0 RG 4 w 0 0 m 400 300 l S")); }
         }
         document.Save(path);
         return path;
@@ -63,6 +68,8 @@ public class PdfTests
         Assert.Equal(sizes, response.Artifacts.SelectMany(a => { using var page = new MagickImage(a.Path); return new[] { (int)page.Width, (int)page.Height }; }));
         using var first = new MagickImage(response.Artifacts[0].Path);
         Assert.True(Pixel(first, (int)first.Width / 8, (int)first.Height / 8).R > 200 && Pixel(first, (int)first.Width / 8, (int)first.Height / 8).G < 60);
+        using var text = first.CloneArea((int)first.Width / 20, (int)first.Height * 44 / 100, first.Width / 4, first.Height / 20);
+        Assert.True(text.Statistics().GetChannel(PixelChannel.Red)!.Minimum < 100);
     }
 
     [Theory]

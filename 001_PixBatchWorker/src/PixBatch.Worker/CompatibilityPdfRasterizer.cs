@@ -772,7 +772,7 @@ internal sealed class CompatibilityPdfRasterizer : IDisposable
                     break;
                 case "\"":
                     Count(3);
-                    if (!_text || args[2] is not CString)
+                    if (!_text || args[2] is not CString shown)
                     {
                         throw Unsupported();
                     }
@@ -785,6 +785,8 @@ internal sealed class CompatibilityPdfRasterizer : IDisposable
                             CharacterSpacing = charSpacing
                         };
                     }
+                    MoveTextLine(0, -_state.Leading);
+                    Text(shown);
                     break;
                 case "Tc":
                     Count(1);

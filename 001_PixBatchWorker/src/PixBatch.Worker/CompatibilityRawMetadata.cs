@@ -34,7 +34,7 @@ internal static class CompatibilityRawMetadata
     {
         try
         {
-            ExifProfile? profile = Read(path);
+            ExifProfile? profile = path is null ? null : Read(path);
             if (profile is not null)
             {
                 profile.SetValue(ExifTag.Orientation, (ushort)OrientationType.TopLeft);
