@@ -20,7 +20,8 @@ public class PdfTests
         public byte[] GetFont(string face) => File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf");
     }
 
-    // Page 1: 400x300 pt, red box at the top left, text (shown by the " operator), a line. Page 2: 200x400 pt.
+    // Page 1: 400x300 pt, red box at the top left, text (shown by the " operator), a line; no gs and no /Group, so the worker's own
+    // rasterizer draws it. Page 2: 200x400 pt.
     static string MakePdf()
     {
         GlobalFontSettings.FontResolver ??= new DejaVu();
