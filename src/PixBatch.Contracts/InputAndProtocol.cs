@@ -78,11 +78,11 @@ public static class GeometryResolver
             ratio = crop.Orientation == CropOrientation.Landscape ? Math.Max(ratio, 1 / ratio) : Math.Min(ratio, 1 / ratio);
             rh = rw / ratio;
         }
-        int left = Round(rw), top = Round(rh);
-        var (x, y) = Position(crop.Anchor, width, height, left, top, Round(Pixels(crop.OffsetX, crop.Unit, width, dpi) * propX), Round(Pixels(crop.OffsetY, crop.Unit, height, dpi) * propY));
-        if (left <= 0 || top <= 0 || x < 0 || y < 0 || (long)x + left > width || (long)y + top > height)
+        int cropWidth = Round(rw), cropHeight = Round(rh);
+        var (x, y) = Position(crop.Anchor, width, height, cropWidth, cropHeight, Round(Pixels(crop.OffsetX, crop.Unit, width, dpi) * propX), Round(Pixels(crop.OffsetY, crop.Unit, height, dpi) * propY));
+        if (cropWidth <= 0 || cropHeight <= 0 || x < 0 || y < 0 || (long)x + cropWidth > width || (long)y + cropHeight > height)
             throw new ArgumentException("Committed crop rectangle is outside the image.");
-        return new(x, y, left, top);
+        return new(x, y, cropWidth, cropHeight);
     }
     public static (int Width, int Height) Resize(EffectSettings e, int width, int height)
     {
@@ -109,7 +109,7 @@ public static class GeometryResolver
             case ResizeMode.Stretch:
                 w = Dimension(e.Width); h = Dimension(e.Height); break;
             case ResizeMode.LongSide:
-                double many = (double)Dimension(e.LongSide) / Math.Max(width, height); w *= many; h *= many; break;
+                double longScale = (double)Dimension(e.LongSide) / Math.Max(width, height); w *= longScale; h *= longScale; break;
             case ResizeMode.SuperResolution when e.SuperResolutionScale is 2 or 4:
                 w *= e.SuperResolutionScale; h *= e.SuperResolutionScale; break;
             case ResizeMode.SuperResolution: throw new ArgumentException("Super resolution scale must be 2 or 4.");
