@@ -67,7 +67,7 @@ public sealed record OutputSettings
 /// <summary>The single authoritative request sent to the persistent engine worker.</summary>
 public sealed record WorkerRequest
 {
-    public int ProtocolVersion { get; init; } = 2;
+    public int ProtocolVersion { get; init; } = Protocol.Version;
     public string Id { get; init; } = Guid.NewGuid().ToString("N");
     public Operation Operation { get; init; }
     public string[] Inputs { get; init; } = [];

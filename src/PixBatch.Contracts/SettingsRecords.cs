@@ -5,7 +5,7 @@ namespace PixBatch.Contracts;
 
 public sealed record AppPreferences
 {
-    public int SchemaVersion { get; init; } = 2;
+    public int SchemaVersion { get; init; } = SettingsSchema.Version;
     public EffectSettings Effects { get; init; } = new();
     // Retain unknown keys from a newer schema unchanged rather than discarding them.
     // Unknown properties and extension values are retained verbatim on rewrites.

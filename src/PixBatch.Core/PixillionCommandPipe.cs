@@ -76,7 +76,7 @@ public static class PixillionCommandPipe
 
     public static async Task<PixillionPipeReply> SendAsync(string session, IReadOnlyList<string> arguments, string workingDirectory, CancellationToken token = default, int connectTimeoutMs = 5000)
     {
-        if ((arguments=arguments as string[] ?? [.. arguments]).Count>1024 || workingDirectory.Length>32767 || arguments.Sum(a=>a.Length+1L)>524288-workingDirectory.Length)
+        if ((arguments=arguments as string[] ?? [.. arguments]).Count>PixillionCommandLine.MaxArguments || workingDirectory.Length>32767 || arguments.Sum(a=>a.Length+1L)>RequestBytes-workingDirectory.Length)
             throw new ArgumentException("CLI session request exceeds its byte budget.");
         using NamedPipeClientStream pipe=new(".", PipeName(session), PipeDirection.InOut, PipeOptions.CurrentUserOnly|PipeOptions.Asynchronous);
         using CancellationTokenSource connecting=CancellationTokenSource.CreateLinkedTokenSource(token);

@@ -11,7 +11,7 @@ public sealed class PixillionCommandState
     public EffectSettings EffectsFor(string source) => JsonSerializer.Deserialize<EffectSettings>(JsonSerializer.Serialize(Items.First(x => StringComparer.OrdinalIgnoreCase.Equals(x.Source, source)).Effects, Protocol.Json), Protocol.Json)!;
     public static PixillionCommandState Capture(IEnumerable<(string Source, bool Selected, EffectSettings Effects)> items, EncodeSettings encoding, OutputSettings output, EffectSettings newItemEffects, IEnumerable<string>? protectedSources = null)
     {
-        var bounded = items.Select(x => new PixillionCommandItem(Path.GetFullPath(x.Source), x.Selected, x.Effects)).ToArray(); if (bounded.Length > 256) throw new ArgumentException("The GUI list exceeds the bounded CLI input budget.");
+        var bounded = items.Select(x => new PixillionCommandItem(Path.GetFullPath(x.Source), x.Selected, x.Effects)).ToArray(); if (bounded.Length > PixillionCommandLine.MaxInputs) throw new ArgumentException("The GUI list exceeds the bounded CLI input budget.");
         return new(bounded, bounded.Select(x => x.Source).Concat(bounded.Select(x => x.Effects.WatermarkImage).Where(x => !string.IsNullOrWhiteSpace(x))).Concat(protectedSources ?? []).Distinct(StringComparer.OrdinalIgnoreCase), new(encoding), encoding.Format, Path.GetFullPath(output.Folder), output.SameFolder, output.Overwrite, output, newItemEffects);
     }
     internal IReadOnlyList<PixillionCommandItem> Items { get; }
