@@ -18,10 +18,10 @@ public sealed partial record EncodeSettings
     public int? Cbd { get; init; }
     public int? Radius { get; init; }                // %radius%
     public int? Minify { get; init; }
-    public int? Mipmap { get; init; }                // 0.2.6 %mipmap%
-    public string? CurveQuality { get; init; }       // 0.2.8 %curveQuality%
-    public double? BezierSpacing { get; init; }      // 0.2.7 %bezierSpacing%
-    public FormatSplit? Split { get; init; }         // 0.2.9
+    public int? Mipmap { get; init; }                // %mipmap%
+    public string? CurveQuality { get; init; }       // %curveQuality%
+    public double? BezierSpacing { get; init; }      // %bezierSpacing%
+    public FormatSplit? Split { get; init; }
     public bool ExtractAlpha { get; init; }
     public bool DeinterlaceImage { get; init; }
     public int DpiX { get; init; }
@@ -48,7 +48,7 @@ public sealed record Palette
     public int? Quantity { get; init; }
 }
 
-/// <summary>0.3.5 output-stage settings (folder routing, naming, promotion).</summary>
+/// <summary>Output-stage settings (folder routing, naming, promotion).</summary>
 public sealed record OutputSettings
 {
     [JsonExtensionData] public Dictionary<string, JsonElement>? AdditionalSettings { get; init; }
