@@ -34,8 +34,8 @@ internal static class WindowsCodecs
         string format,
         IReadOnlyList<EffectSettings> frameEffects)
     {
-        if (format != "tiff" || frameEffects.All(static dh =>
-            dh.Behavior != BehaviorProfile.Pixillion13_02 || dh.OutputDpi <= 0))
+        if (format != "tiff" || frameEffects.All(static effects =>
+            effects.Behavior != BehaviorProfile.Pixillion13_02 || effects.OutputDpi <= 0))
         {
             return;
         }
@@ -291,12 +291,12 @@ internal static class WindowsCodecs
                 System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat,
                 System.Windows.Media.Imaging.BitmapCacheOption.OnLoad).Frames[0];
             var stride = checked(source.PixelWidth * source.Format.BitsPerPixel + 7) / 8;
-            var prefs = new byte[checked(stride * source.PixelHeight)];
-            source.CopyPixels(prefs, stride, 0);
+            var pixels = new byte[checked(stride * source.PixelHeight)];
+            source.CopyPixels(pixels, stride, 0);
             var compacted = System.Windows.Media.Imaging.BitmapSource.Create(
                 source.PixelWidth, source.PixelHeight,
                 source.DpiX > 0 ? source.DpiX : 96, source.DpiY > 0 ? source.DpiY : 96,
-                source.Format, source.Palette, prefs, stride);
+                source.Format, source.Palette, pixels, stride);
             var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
             encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(compacted));
             using var output = new MemoryStream();
@@ -307,7 +307,7 @@ internal static class WindowsCodecs
 
     public static void ReadCompatiblePixels(string path, IMagickImage<byte> image, int frameIndex, bool jpeg = false)
     {
-        byte[] prefs;
+        byte[] bgra;
         if (jpeg && image.ColorSpace != ColorSpace.CMYK)
         {
             using var bitmap = new System.Drawing.Bitmap(path);
@@ -320,11 +320,11 @@ internal static class WindowsCodecs
                 System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             try
             {
-                prefs = new byte[checked(bitmap.Width * bitmap.Height * 4)];
+                bgra = new byte[checked(bitmap.Width * bitmap.Height * 4)];
                 for (var y = 0; y < bitmap.Height; y++)
                     Marshal.Copy(
                         IntPtr.Add(locked.Scan0, y * locked.Stride),
-                        prefs,
+                        bgra,
                         y * bitmap.Width * 4,
                         bitmap.Width * 4);
             }
@@ -335,7 +335,7 @@ internal static class WindowsCodecs
         }
         else
         {
-            prefs = OnSta(() =>
+            bgra = OnSta(() =>
             {
                 using var input = File.OpenRead(path);
                 var source = System.Windows.Media.Imaging.BitmapDecoder.Create(
@@ -355,7 +355,7 @@ internal static class WindowsCodecs
         var hasAlpha = image.HasAlpha;
         if (image.ColorSpace is ColorSpace.CMYK or ColorSpace.Gray)
             image.ColorSpace = ColorSpace.sRGB;
-        image.ImportPixels(prefs, new PixelImportSettings(
+        image.ImportPixels(bgra, new PixelImportSettings(
             image.Width, image.Height, StorageType.Char, PixelMapping.BGRA));
         if (!hasAlpha)
             image.Alpha(AlphaOption.Off);
