@@ -53,8 +53,8 @@ internal static class WindowsCodecs
         }
 
         var header = Read(0, 8);
-        var little = header[0] == (byte)'I' && header[1] == (byte)'I';
-        if (!little && (header[0] != (byte)'M' || header[1] != (byte)'M'))
+        var little = header[0] == 'I' && header[1] == 'I';
+        if (!little && (header[0] != 'M' || header[1] != 'M'))
             throw new IOException("Invalid TIFF density byte order.");
 
         ushort ReadU16(ReadOnlySpan<byte> data) => little
@@ -66,24 +66,22 @@ internal static class WindowsCodecs
         if (ReadU16(header.AsSpan(2)) != 42)
             throw new IOException("Native TIFF density requires a standard TIFF directory.");
 
-        var offsetData = Read(4, 4);
-        var primaryOffset = ReadU32(offsetData);
+        var directoryOffset = ReadU32(Read(4, 4));
         var seen = new HashSet<uint>();
         var tags = new List<(long Value, uint Rational)>();
         var directories = new List<(long Start, long End)>();
         var protectedPayloads = new List<long>();
         var directoryCount = 0;
-        while (primaryOffset != 0)
+        while (directoryOffset != 0)
         {
-            if (++directoryCount > expectedFrames || !seen.Add(primaryOffset))
+            if (++directoryCount > expectedFrames || !seen.Add(directoryOffset))
                 throw new IOException("TIFF density directory count or cycle is invalid.");
 
-            var countData = Read(primaryOffset, 2);
-            var count = ReadU16(countData);
-            var end = primaryOffset + 2L + count * 12L + 4L;
+            var count = ReadU16(Read(directoryOffset, 2));
+            var end = directoryOffset + 2L + count * 12L + 4L;
             if (end > file.Length)
                 throw new IOException("TIFF density directory is truncated.");
-            directories.Add((primaryOffset, end));
+            directories.Add((directoryOffset, end));
 
             var seenTags = new HashSet<ushort>();
             var expectedEffects = frameEffects[directoryCount - 1];
@@ -94,7 +92,7 @@ internal static class WindowsCodecs
                 throw new IOException("Native TIFF density exceeds the rational metadata range.");
             for (var i = 0; i < count; i++)
             {
-                var entryOffset = primaryOffset + 2L + i * 12L;
+                var entryOffset = directoryOffset + 2L + i * 12L;
                 var entry = Read(entryOffset, 12);
                 var tag = ReadU16(entry);
                 if (tag is not (282 or 283 or 296))
@@ -112,14 +110,14 @@ internal static class WindowsCodecs
                 if (type != 5 || valueOffset < 8 || valueOffset + 8L > file.Length)
                     throw new IOException("Invalid TIFF resolution rational.");
                 if (densityActive)
-                    tags.Add(((long)valueOffset, (uint)rational));
+                    tags.Add((valueOffset, (uint)rational));
                 else
-                    protectedPayloads.Add((long)valueOffset);
+                    protectedPayloads.Add(valueOffset);
             }
 
             if (densityActive && seenTags.Count != 3)
                 throw new IOException("Encoded TIFF omitted requested density tags.");
-            primaryOffset = ReadU32(Read(end - 4, 4));
+            directoryOffset = ReadU32(Read(end - 4, 4));
         }
 
         if (directoryCount != expectedFrames)
