@@ -71,12 +71,12 @@ internal static partial class HeifCodec
             if (settings.PreserveMetadata)
             {
                 if (image.GetColorProfile() is { } icc)
-                    { var bytesValue = icc.ToByteArray(); Check(heif_image_set_raw_color_profile(frame, "prof", bytesValue, (nuint)bytesValue.Length)); }
+                    { var iccData = icc.ToByteArray(); Check(heif_image_set_raw_color_profile(frame, "prof", iccData, (nuint)iccData.Length)); }
             }
             Check(heif_context_encode_image(context, frame, encoder, 0, out handle));
             if (settings.PreserveMetadata)
                 if (image.GetExifProfile() is { } exif)
-                    { var bytes2 = exif.ToByteArray(); Check(heif_context_add_exif_metadata(context, handle, bytes2, bytes2.Length)); }
+                    { var exifData = exif.ToByteArray(); Check(heif_context_add_exif_metadata(context, handle, exifData, exifData.Length)); }
             Check(heif_context_write_to_file(context, path));
         }
         finally
