@@ -37,15 +37,15 @@ internal sealed class ImageEngine
     public async Task<WorkerResponse> Run(WorkerRequest request)
     {
         HeifCodec.Configure(request.Encoding.HeifLibrary);
-        if (request.ProtocolVersion != 2 && request.ProtocolVersion != 1) throw new InvalidOperationException("工作进程协议版本不一致。");
-        if (request.ProtocolVersion == 1 && SettingsContract.RequiresVersion2(request.Encoding, request.Effects))
+        if (request.ProtocolVersion != Protocol.Version && request.ProtocolVersion != Protocol.LegacyVersion) throw new InvalidOperationException("工作进程协议版本不一致。");
+        if (request.ProtocolVersion == Protocol.LegacyVersion && SettingsContract.RequiresVersion2(request.Encoding, request.Effects))
             throw new InvalidOperationException("New alignment settings require worker protocol version 2.");
         if (request.Operation == Operation.Capabilities)
             return new WorkerResponse { Id = request.Id, Success = true, Capabilities = Capabilities(), EngineVersion = MagickNET.Version };
         if (request.Inputs.Length == 0) throw new ArgumentException("没有输入文件。");
         if (request.InputEffects is { } inputEffects)
         {
-            if (request.ProtocolVersion != 2) throw new ArgumentException("Per-input effects require worker protocol version 2.");
+            if (request.ProtocolVersion != Protocol.Version) throw new ArgumentException("Per-input effects require worker protocol version 2.");
             if (inputEffects.Length != request.Inputs.Length || inputEffects.Any(x => x is null))
                 throw new ArgumentException("Per-input effects must match the complete input list.");
             if (request.Operation != Operation.Combine || FormatCatalog.Normalize(request.Encoding.Format) != "html5")
