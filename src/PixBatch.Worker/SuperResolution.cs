@@ -28,7 +28,7 @@ static class SuperResolution
 
     private static byte[]? CaptureDirectAlpha(IMagickImage<byte> image, int scale)
     {
-        if (!image.HasAlpha || (ulong)image.Width * image.Height * (uint)(1 + scale * scale) > 32_000_000) return null;
+        if (!image.HasAlpha || (ulong)image.Width * image.Height * (uint)(1 + scale * scale) > CompatibilityResampler32.MaxTotalPixels) return null;
         using var native = image.Clone();
         if (!CompatibilityResampler32.TryResize(native, (int)image.Width * scale, (int)image.Height * scale)) return null;
         using var pixels = native.GetPixels();
@@ -46,7 +46,7 @@ static class SuperResolution
         for (var y = 0; y < image.Height; y++)
         {
             var area = pixels.GetArea(0, y, image.Width, 1);
-            for (var x = 0; x < width; x++) area[x * channels + (int)index] = alpha[y * width + x];
+            for (var x = 0; x < width; x++) area[x * channels + index] = alpha[y * width + x];
             pixels.SetArea(0, y, image.Width, 1, area);
         }
     }
