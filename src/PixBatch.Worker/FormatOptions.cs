@@ -45,8 +45,7 @@ internal static class FormatOptions
             image.Depth = 8;
             image.ColorType = ColorType.Palette;
         }
-        var format = settings.Format;
-        if ((format is "pbm" or "pgm" or "ppm" or "pnm") && settings.Pnm != PnmVariant.Auto)
+        if ((settings.Format is "pbm" or "pgm" or "ppm" or "pnm") && settings.Pnm != PnmVariant.Auto)
         {
             var needed = settings.Pnm is PnmVariant.P1 or PnmVariant.P4 ? "pbm"
                 : settings.Pnm is PnmVariant.P2 or PnmVariant.P5 ? "pgm" : "ppm";
