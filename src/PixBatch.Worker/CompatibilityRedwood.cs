@@ -20,7 +20,7 @@ internal static partial class CompatibilityRedwood
         "480990839931430cf7830d23e5e102bcffb1dccb7471cc4513dd84ff3067d3f1";
     private const string ReferenceSha256 =
         "47497624ae61b24fdde176f58bfc8865364cc06647e5264a3dcbc06e97c95f49";
-    private static readonly Lazy<Oracle> Measured = new(Load);
+    private static readonly Lazy<Table> Measured = new(Load);
 
     internal static bool TryApply(
         IMagickImage<byte> image,
@@ -65,7 +65,7 @@ internal static partial class CompatibilityRedwood
             return true;
         }
 
-        if (Measured.Value is not Oracle oracle) return false;
+        if (Measured.Value is not Table table) return false;
         for (int y = 0; y < (int)image.Height; y++)
         {
             byte[] samples = pixels.GetArea(0, y, image.Width, 1)
@@ -75,7 +75,7 @@ internal static partial class CompatibilityRedwood
                 int inputRed = samples[index + redIndex];
                 int inputGreen = samples[index + greenIndex];
                 int inputBlue = samples[index + blueIndex];
-                var output = Lookup(oracle, inputRed, inputGreen, inputBlue);
+                var output = Lookup(table, inputRed, inputGreen, inputBlue);
                 samples[index + redIndex] = (byte)((((255 - weight) * inputRed) + (weight * output.Red)) / 255);
                 samples[index + greenIndex] = (byte)((((255 - weight) * inputGreen) + (weight * output.Green)) / 255);
                 samples[index + blueIndex] = (byte)((((255 - weight) * inputBlue) + (weight * output.Blue)) / 255);
@@ -91,23 +91,23 @@ internal static partial class CompatibilityRedwood
         Lookup(Measured.Value, red, green, blue);
 
     private static (byte Red, byte Green, byte Blue) Lookup(
-        Oracle oracle,
+        Table table,
         int red,
         int green,
         int blue)
     {
-        if (oracle.Layout == 1)
+        if (table.Layout == 1)
         {
             int offset = ((red << 16) | (green << 8) | blue) * 3;
-            return (oracle.Bytes[offset], oracle.Bytes[offset + 1], oracle.Bytes[offset + 2]);
+            return (table.Bytes[offset], table.Bytes[offset + 1], table.Bytes[offset + 2]);
         }
 
         int minimum = Math.Min(red, Math.Min(green, blue));
         int maximum = Math.Max(red, Math.Max(green, blue));
         return (
-            oracle.Bytes[Index(red, minimum, maximum)],
-            oracle.Bytes[FactorEntries + Index(green, minimum, maximum)],
-            oracle.Bytes[(2 * FactorEntries) + Index(blue, minimum, maximum)]);
+            table.Bytes[Index(red, minimum, maximum)],
+            table.Bytes[FactorEntries + Index(green, minimum, maximum)],
+            table.Bytes[(2 * FactorEntries) + Index(blue, minimum, maximum)]);
     }
 
     private static int Index(int channel, int min, int max) =>
@@ -123,5 +123,5 @@ internal static partial class CompatibilityRedwood
         }
     }
 
-    private sealed record Oracle(int Layout, byte[] Bytes);
+    private sealed record Table(int Layout, byte[] Bytes);
 }
