@@ -7,7 +7,7 @@ internal static class CompatibilitySunglow
 {
     private const string LegacySrgbProfileSha256 = "480990839931430cf7830d23e5e102bcffb1dccb7471cc4513dd84ff3067d3f1";
     private static readonly byte[][] Curves = [Curve(0, 255, .46f, 0, 255), Curve(0, 255, .5f, 27, 255), Curve(34, 205, .5f, 0, 255), Curve(0, 235, .517f, 0, 255)];
-internal static (byte Red, byte Green, byte Blue) Transform(byte red,byte green,byte blue,int x,int y,int width,int height) { var q=Core(red,green,blue);int layer=Vignette(x,y,width,height);int Finish(int c,int tint){int d=Math.Clamp(255-(255-c)*256/layer,0,255);int b=(d+254*(d*layer>>8))/255;return (b+254*(b*tint>>8))/255;}return ((byte)Finish(q.Red,252),(byte)Finish(q.Green,243),(byte)Finish(q.Blue,214));}
+internal static (byte Red, byte Green, byte Blue) Transform(byte red,byte green,byte blue,int x,int y,int width,int height) { var toned=Tone(red,green,blue);int layer=Vignette(x,y,width,height);int Finish(int c,int tint){int d=Math.Clamp(255-(255-c)*256/layer,0,255);int b=(d+254*(d*layer>>8))/255;return (b+254*(b*tint>>8))/255;}return ((byte)Finish(toned.Red,252),(byte)Finish(toned.Green,243),(byte)Finish(toned.Blue,214));}
 
 internal static bool TryApply(IMagickImage<byte> image)
 {
@@ -27,7 +27,7 @@ for(var y=0;y<image.Height;y++)
 }
 return true;
 }
-private static (byte Red, byte Green, byte Blue) Core(byte r,byte g,byte b)
+private static (byte Red, byte Green, byte Blue) Tone(byte r,byte g,byte b)
 {
 	var h=CompatibilityHsl.FromRgb(r,g,b);h=h with{Saturation=Math.Max(h.Saturation-0.12,0),Lightness=Math.Min(h.Lightness+0.005,1)};(r,g,b)=CompatibilityHsl.ToRgb(h);r=Curves[1][r];r=Curves[2][Curves[0][r]];g=Curves[2][Curves[0][g]];b=Curves[2][Curves[0][b]];h=CompatibilityHsl.FromRgb(r,g,b);h=h with{Saturation=Math.Max(h.Saturation-0.05,0)};(r,g,b)=CompatibilityHsl.ToRgb(h);return (Curves[3][r],Curves[3][g],Curves[3][b]);
 }
