@@ -44,8 +44,8 @@ internal static class FontResolver
             .ThenBy(face => face.Families[0], StringComparer.Ordinal)];
         if (any.Length == 0)
             throw new IOException("No supported installed font face is available.");
-        string lastFamily = any[0].Families[0];
-        return Select(any.Where(face => Matches(face, lastFamily)), lastFamily, bold, italic, true);
+        string firstFamily = any[0].Families[0];
+        return Select(any.Where(face => Matches(face, firstFamily)), firstFamily, bold, italic, true);
     }
 
     // Off Windows the fallback names may exist only as fontconfig aliases: the family fontconfig substitutes for them.
@@ -188,9 +188,9 @@ internal static class FontResolver
         {
             int record = 6 + index * 12;
             ushort platform = U16(name, record), encoding = U16(name, record + 2);
-            bool windows = U16(name, record + 6) is 1 && (platform is 0 ||
+            bool familyRecord = U16(name, record + 6) is 1 && (platform is 0 ||
                 platform is 3 && encoding is <= 1 or 10);
-            if (!windows) continue;
+            if (!familyRecord) continue;
             ushort length = U16(name, record + 8); int offset = storage + U16(name, record + 10);
             if (length % 2 != 0 || offset + length > name.Length) return null;
             string value = Encoding.BigEndianUnicode.GetString(name, offset, length).TrimEnd('\0');
