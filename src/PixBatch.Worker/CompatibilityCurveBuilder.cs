@@ -4,7 +4,7 @@ internal static class CompatibilityCurveBuilder
 {
     internal static byte[] Levels(int minimum, int maximum, float midpoint, int low, int high)
     {
-        var exponent = (float)Math.Pow(2.2f, ((double)midpoint - .5) * 6);
+        var exponent = (float)Math.Pow(2.2f, (midpoint - .5) * 6);
         var values = new byte[256];
         for (var index = 0; index < 256; ++index)
             if (index <= minimum)

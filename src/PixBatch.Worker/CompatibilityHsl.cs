@@ -8,8 +8,7 @@ internal static class CompatibilityHsl
     {
         var maximum = Math.Max(red, Math.Max(green, blue));
         var minimum = Math.Min(red, Math.Min(green, blue));
-        var sum = maximum + minimum;
-        var lightness = (double)sum * (1.0 / 510);
+        var lightness = (maximum + minimum) * (1.0 / 510);
         double hue = 0, saturation = 0;
         if (maximum != minimum)
         {

@@ -38,8 +38,7 @@ internal static class CompatibilityNativeFilters
             Transform(image, (r, g, b) => { var target = type == FilterPreset.Electric ? ElectricTarget(r, g, b) : AquaTarget(r, g, b); return (Blend(r, target.R, weightByte), Blend(g, target.G, weightByte), Blend(b, target.B, weightByte)); });
         else
         {
-            float brightnessValue = (float)(1 - (float)(brightness / 100));
-            byte[] gamma = CompatibilityCurveBuilder.Levels(0, 255, brightnessValue, 0, 255);
+            byte[] gamma = CompatibilityCurveBuilder.Levels(0, 255, 1 - (float)(brightness / 100), 0, 255);
             if (type == FilterPreset.ColorBoost)
             {
                 Transform(image, (r, g, b) => (gamma[r], gamma[g], gamma[b]));

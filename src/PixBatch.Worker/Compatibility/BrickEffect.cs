@@ -52,7 +52,7 @@ internal static class BrickEffect
             }
         }
 
-        image.ImportPixels(output, new PixelImportSettings((uint)image.Width, (uint)image.Height,
+        image.ImportPixels(output, new PixelImportSettings(image.Width, image.Height,
             StorageType.Char, PixelMapping.RGBA));
     }
 }
