@@ -28,7 +28,7 @@ internal static partial class CompatibilityResampler32
         "x86 system gdiplus.dll; HQBicubic/Default/TileFlipXY/SourceCopy/Default; BGRA8",
         "Pixillion13.02: old BEH11 full; fresh committed-size observations in recorded top25 regions; effective sampler state and watermark stage not fully established");
 
-    private static async Task<byte[]?> ExchangeAsync(string helper, byte[] input, int sw, int sh, int dw, int dh)
+    private static async Task<byte[]?> ExchangeAsync(string helper, byte[] input, int sourceWidth, int sourceHeight, int width, int height)
     {
         using var deadline = new CancellationTokenSource(TimeoutMilliseconds);
         var token = deadline.Token;
@@ -39,8 +39,8 @@ internal static partial class CompatibilityResampler32
         {
             started = process.Start();
             if(!started) return null;
-            BinaryPrimitives.WriteUInt32LittleEndian(header, RequestMagic); BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(4), 1); BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(8), (uint)sw);
-            BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(12), (uint)sh); BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(16), (uint)dw); BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(20), (uint)dh);
+            BinaryPrimitives.WriteUInt32LittleEndian(header, RequestMagic); BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(4), 1); BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(8), (uint)sourceWidth);
+            BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(12), (uint)sourceHeight); BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(16), (uint)width); BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(20), (uint)height);
             BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(24), (uint)input.Length);
             var writing = WriteInputAsync();
             var reading = ReadOutputAsync();
@@ -72,12 +72,12 @@ internal static partial class CompatibilityResampler32
             var stream = process.StandardOutput.BaseStream;
             var reply = new byte[20];
             await stream.ReadExactlyAsync(reply, token).ConfigureAwait(false);
-            int output = checked(dw * dh * 4);
+            int length = checked(width * height * 4);
             if(BinaryPrimitives.ReadUInt32LittleEndian(reply) != ResponseMagic || BinaryPrimitives.ReadUInt32LittleEndian(reply.AsSpan(4)) != 1
-                || BinaryPrimitives.ReadUInt32LittleEndian(reply.AsSpan(8)) != dw || BinaryPrimitives.ReadUInt32LittleEndian(reply.AsSpan(12)) != dh
-                || BinaryPrimitives.ReadUInt32LittleEndian(reply.AsSpan(16)) != output)
+                || BinaryPrimitives.ReadUInt32LittleEndian(reply.AsSpan(8)) != width || BinaryPrimitives.ReadUInt32LittleEndian(reply.AsSpan(12)) != height
+                || BinaryPrimitives.ReadUInt32LittleEndian(reply.AsSpan(16)) != length)
                 throw new InvalidDataException("Invalid resampler response header.");
-            var bytes = new byte[output];
+            var bytes = new byte[length];
             await stream.ReadExactlyAsync(bytes, token).ConfigureAwait(false);
             var probe = new byte[1];
             if(await stream.ReadAsync(probe, token).ConfigureAwait(false) != 0)
@@ -96,34 +96,34 @@ internal static partial class CompatibilityResampler32
         {
             var sourceProfile = image.GetColorProfile();
             if(sourceProfile is not null && !IsNativeSrgbProfile(sourceProfile.ToByteArray())) return false;
-            int sw = (int)image.Width, sh = (int)image.Height; bool alpha = image.HasAlpha; byte[] input;
+            int sourceWidth = (int)image.Width, sourceHeight = (int)image.Height; bool alpha = image.HasAlpha; byte[] input;
             if(gray)
             {
                 if(!CompatibilityGray16Decoder.TryDecode(image, out input)) return false;
             }
             else
             {
-                input = new byte[checked(sw * sh * 4)];
+                input = new byte[checked(sourceWidth * sourceHeight * 4)];
                 using var pixels = image.GetPixels();
                 var r = pixels.GetChannelIndex(PixelChannel.Red); var g = pixels.GetChannelIndex(PixelChannel.Green); var blue = pixels.GetChannelIndex(PixelChannel.Blue); var a = pixels.GetChannelIndex(PixelChannel.Alpha);
                 int channels = (int)image.ChannelCount;
                 if(r is null || g is null || blue is null || r == g || r == blue || g == blue || channels is < 3 or > 4 || (alpha && a is null)) return false;
-                for(int y=0;y<sh;y++)
+                for(int y=0;y<sourceHeight;y++)
                 {
                     var row = pixels.GetArea(0, y, image.Width, 1);
-                    if(row is null || row.Length != checked(sw * channels)) return false;
-                    for(int x=0;x<sw;x++)
+                    if(row is null || row.Length != checked(sourceWidth * channels)) return false;
+                    for(int x=0;x<sourceWidth;x++)
                     {
                         int p = x * channels;
                         byte red = row[p + (int)r.Value], green = row[p + (int)g.Value], blueValue = row[p + (int)blue.Value], alphaValue = a is { } alphaChannel ? row[p + (int)alphaChannel] : byte.MaxValue;
-                        int o = (y * sw + x) * 4;
+                        int o = (y * sourceWidth + x) * 4;
                         input[o]=blueValue; input[o+1]=green; input[o+2]=red; input[o+3]=alphaValue;
                     }
                 }
             }
-            using var frame = new MagickImage(MagickColors.Transparent, (uint)sw, (uint)sh);
+            using var frame = new MagickImage(MagickColors.Transparent, (uint)sourceWidth, (uint)sourceHeight);
             frame.ColorType = alpha ? ColorType.TrueColorAlpha : ColorType.TrueColor;
-            frame.ImportPixels(input, new PixelImportSettings((uint)sw, (uint)sh, StorageType.Char, PixelMapping.BGRA));
+            frame.ImportPixels(input, new PixelImportSettings((uint)sourceWidth, (uint)sourceHeight, StorageType.Char, PixelMapping.BGRA));
             if(!alpha) frame.Alpha(AlphaOption.Off);
             frame.Depth = 8;
             if((sampler == 0 ? !TryResizeSharp(frame, width, height) : !TryResize(frame, width, height))) return false;
@@ -157,7 +157,7 @@ internal static partial class CompatibilityResampler32
         if(Outside(image, width, height)) return false;
         var sourceProfile = image.GetColorProfile();
         if(sourceProfile is not null && Convert.ToHexStringLower(SHA256.HashData(sourceProfile.ToByteArray())) != LegacySrgbProfileSha256) return false;
-        int sw = (int)image.Width, sh = (int)image.Height;
+        int sourceWidth = (int)image.Width, sourceHeight = (int)image.Height;
         byte[] input;
         using (var pixels = image.GetPixels())
         {
@@ -166,14 +166,14 @@ internal static partial class CompatibilityResampler32
             if(r is null || g is null || b is null || r==g || r==b || g==b || channels is <3 or >4 || (image.HasAlpha && a is null)) return false;
             input=pixels.ToByteArray(PixelMapping.BGRA) ?? throw new IOException("Unable to export sharp resampler BGRA pixels.");
         }
-        if(input.Length!=checked(sw*sh*4)) return false;
+        if(input.Length!=checked(sourceWidth*sourceHeight*4)) return false;
         var output=new byte[checked(width*height*4)];
         var xmap=new int[width];
-        for(int x=0;x<width;x++) xmap[x]=(int)((2L*x+1)*sw/(2L*width));
+        for(int x=0;x<width;x++) xmap[x]=(int)((2L*x+1)*sourceWidth/(2L*width));
         for(int y=0;y<height;y++)
         {
-            int source=(int)((2L*y+1)*sh/(2L*height));
-            for(int x=0;x<width;x++) input.AsSpan((source*sw+xmap[x])*4,4).CopyTo(output.AsSpan((y*width+x)*4,4));
+            int source=(int)((2L*y+1)*sourceHeight/(2L*height));
+            for(int x=0;x<width;x++) input.AsSpan((source*sourceWidth+xmap[x])*4,4).CopyTo(output.AsSpan((y*width+x)*4,4));
         }
         Import(image, output, width, height); return true;
     }
