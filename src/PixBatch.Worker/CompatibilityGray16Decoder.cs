@@ -38,7 +38,7 @@ internal static class CompatibilityGray16Decoder
         }
 
         using var png = new MemoryStream();
-        png.Write([137, 80, 78, 71, 13, 10, 26, 10]);
+        png.Write(ImageValidation.PngSignature);
         var header = new byte[13];
         BinaryPrimitives.WriteInt32BigEndian(header, width);
         BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
