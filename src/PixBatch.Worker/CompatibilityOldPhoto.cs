@@ -13,7 +13,7 @@ internal static class CompatibilityOldPhoto
         for (int mode = 0; mode < 9; mode++)
         {
             float contrast = mode switch { 4 or 8 => 0.9f, 5 => 0.8f, 6 or 7 => -0.37f, _ => 0f };
-            var curve = contrast == 0 ? Enumerable.Range(0, 256).Select(x => (byte)x).ToArray() : Cast(contrast);
+            var curve = contrast == 0 ? Enumerable.Range(0, 256).Select(x => (byte)x).ToArray() : ContrastCurve(contrast);
             float gamma = mode switch { 6 => -0.24f, 7 => 0.23f, _ => 0f };
             if (gamma != 0)
             {
@@ -26,7 +26,7 @@ internal static class CompatibilityOldPhoto
         return curves;
     }
 
-    static byte[] Cast(float amount)
+    static byte[] ContrastCurve(float amount)
     {
         var delta = (int)Math.Round(amount * 16f, MidpointRounding.AwayFromZero);
         (int X, int Y)[] control =
