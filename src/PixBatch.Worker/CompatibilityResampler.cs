@@ -130,9 +130,9 @@ internal static class CompatibilityResampler
         }
 
         PixelFormat format = settings.InputFormat;
-        void ValidateAlpha(PixelFormat outcome, string message)
+        void ValidateAlpha(PixelFormat pixelFormat, string message)
         {
-            if (HasAlpha(outcome)) return;
+            if (HasAlpha(pixelFormat)) return;
             for (int i = 3; i < rgba.Length; i += 4)
             {
                 if (rgba[i] != ushort.MaxValue)
