@@ -184,17 +184,17 @@ internal static class CompatibilityRawMetadata
         var directories = new[] { main, exif, gps };
 
         var offsets = new int[3];
-        int data = 8;
+        int dataOffset = 8;
         for (int i = 0; i < directories.Length; i++)
         {
             if (directories[i].Count > 0)
             {
-                offsets[i] = data;
-                data += 6 + directories[i].Count * 12;
+                offsets[i] = dataOffset;
+                dataOffset += 6 + directories[i].Count * 12;
             }
         }
 
-        byte[] metadata = new byte[checked(data + 6 + MetadataLimit - remaining + 6)];
+        byte[] metadata = new byte[checked(dataOffset + 6 + MetadataLimit - remaining + 6)];
         metadata[0] = (byte)'E';
         metadata[1] = (byte)'x';
         metadata[2] = (byte)'i';
@@ -230,14 +230,14 @@ internal static class CompatibilityRawMetadata
                 }
                 else
                 {
-                    WriteU32(record[8..], (uint)data);
-                    entry.Data.CopyTo(tiffData[data..]);
-                    data += entry.Data.Length;
+                    WriteU32(record[8..], (uint)dataOffset);
+                    entry.Data.CopyTo(tiffData[dataOffset..]);
+                    dataOffset += entry.Data.Length;
                 }
             }
         }
 
-        return new ExifProfile(metadata.AsSpan(0, data + 6).ToArray());
+        return new ExifProfile(metadata.AsSpan(0, dataOffset + 6).ToArray());
     }
 
     private static byte[] ReadAt(FileStream input, long offset, int count)
