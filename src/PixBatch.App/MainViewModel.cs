@@ -3,8 +3,7 @@ using System.IO;
 using System.Text.Json;
 using PixBatch.Contracts;
 using PixBatch.Core;
-using WpfImage = System.Windows.Media.Imaging.BitmapImage;
-using WpfImageSource = System.Windows.Media.Imaging.BitmapSource;
+using System.Windows.Media.Imaging;
 
 namespace PixBatch.App;
 
@@ -23,8 +22,8 @@ public sealed class MainViewModel : Observable
     private IReadOnlyList<string> _cliProtectedSources = Array.Empty<string>();
     private InputItem? _current;
     private EffectSettings _globalEffects = new();
-    private WpfImageSource? _originalImage;
-    private WpfImageSource? _outputImage;
+    private BitmapSource? _originalImage;
+    private BitmapSource? _outputImage;
     private int _previewTab;
     private string _status = UiText.T("status.begin");
     private string _previewDetails = "";
@@ -234,7 +233,7 @@ public sealed class MainViewModel : Observable
     public bool HasCurrent => Current is not null;
     public bool EmptyPreview => Current is null;
     public int PreviewTab { get => _previewTab; set { Set(ref _previewTab, value); Changed(nameof(PreviewImage)); } }
-    public WpfImageSource? PreviewImage => PreviewTab == 1 ? _originalImage : _outputImage;
+    public BitmapSource? PreviewImage => PreviewTab == 1 ? _originalImage : _outputImage;
     public string PreviewDetails { get => _previewDetails; private set { if (Set(ref _previewDetails, value)) Changed(nameof(PreviewDetailsText)); } }
     public string PreviewDetailsText => string.IsNullOrEmpty(_previewDetails) ? "" : UiText.Tf("preview.output_prefix", _previewDetails);
     public string PreviewError { get => _previewError; private set => Set(ref _previewError, value); }
@@ -509,7 +508,7 @@ public sealed class MainViewModel : Observable
         catch (Exception ex) { Status = UiText.Tf("status.settings_save_failed", ex.Message); }
     }
 
-    public async Task<(WpfImageSource Image, ImageProbe? Probe)> Preview(InputItem item, EffectSettings effects, bool original, CancellationToken token)
+    public async Task<(BitmapSource Image, ImageProbe? Probe)> Preview(InputItem item, EffectSettings effects, bool original, CancellationToken token)
     {
         using var stage = new StageScope(_cache);
         var input = File.Exists(item.PathName) ? item.PathName : item.Outputs.FirstOrDefault(File.Exists) ?? item.PathName;
@@ -522,7 +521,7 @@ public sealed class MainViewModel : Observable
         if (!response.Success) throw new IOException(response.Error);
         var path = Path.GetFullPath(response.PreviewPath);
         if (!FilePlanner.IsWithin(path, stage.DirectoryPath)) throw new IOException("Invalid preview response.");
-        var image = new WpfImage();
+        var image = new BitmapImage();
         using var file = File.OpenRead(path);
         image.BeginInit(); image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad; image.StreamSource = file; image.EndInit(); image.Freeze();
         return (image, response.Probe);
