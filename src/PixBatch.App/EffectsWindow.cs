@@ -69,11 +69,10 @@ public sealed class EffectsWindow:Window{
   return next;}).ToArray();}
  static FilterSettings ResetFilter(FilterSettings old)
  {
-  var defaults=old with{Enabled=false,Strength=100,
+  return old with{Enabled=false,Strength=100,
    NativeStrength=old.Type==FilterPreset.AutoLevels?old.NativeStrength:old.NativeStrength is not null?FilterState.NativeDefaultStrength(old.Type):null,
    Brightness=old.Brightness is not null?50d:null,Vintage=old.Vintage is null?null:old.Vintage with{BleachEnabled=true,BleachStrength=75,VignetteEnabled=true,VignetteSize=20,VignetteStrength=40},
    OldPhoto=old.OldPhoto is null?null:old.OldPhoto with{GrayscaleStrength=50,GrayscaleFilter=0,VignetteSize=25,VignetteStrength=100,SepiaStrength=75,DustStrength=30,BleachStrength=20}};
-  return defaults;
  }
  void ResetAll()
  {

@@ -512,12 +512,11 @@ public sealed class MainViewModel : Observable
     {
         using var stage = new StageScope(_cache);
         var input = File.Exists(item.PathName) ? item.PathName : item.Outputs.FirstOrDefault(File.Exists) ?? item.PathName;
-        var request = new WorkerRequest
+        var response = await Worker.RunAsync(new WorkerRequest
         {
             Operation = Operation.Preview, Inputs = [input], StageDirectory = stage.DirectoryPath,
             Encoding = Encoding, Effects = effects, OriginalPreview = original || input != item.PathName,
-        };
-        var response = await Worker.RunAsync(request, token);
+        }, token);
         if (!response.Success) throw new IOException(response.Error);
         var path = Path.GetFullPath(response.PreviewPath);
         if (!FilePlanner.IsWithin(path, stage.DirectoryPath)) throw new IOException("Invalid preview response.");

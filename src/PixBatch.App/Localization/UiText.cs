@@ -160,8 +160,7 @@ public static class UiText
 
     public static string FormatDescription(string key, string fallback)
     {
-        string formatKey = "format." + key;
-        string text = T(formatKey);
+        string text = T("format." + key);
         return text.StartsWith("format.", StringComparison.Ordinal) ? fallback : text;
     }
 
@@ -191,9 +190,8 @@ public static class UiText
 
         try
         {
-            string json = File.ReadAllText(path);
             Dictionary<string, string>? values =
-                JsonSerializer.Deserialize<Dictionary<string, string>>(json, JsonOptions);
+                JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path), JsonOptions);
             return values is null
                 ? new Dictionary<string, string>(StringComparer.Ordinal)
                 : new Dictionary<string, string>(values, StringComparer.Ordinal);
