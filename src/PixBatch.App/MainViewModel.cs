@@ -13,7 +13,7 @@ public sealed class MainViewModel : Observable
     private readonly string _cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PixBatch", "preview");
     private readonly SemaphoreSlim _probeSlots = new(2);
     private CancellationTokenSource? _operation;
-    private CancellationTokenSource? _preview;
+    private CancellationTokenSource? _previewCancellation;
     private AppPreferences _preferences;
     private bool _busy;
     private double _progress;
@@ -58,7 +58,7 @@ public sealed class MainViewModel : Observable
         }
         IsBusy = true;
         Changed(nameof(FolderEnabled));
-        _preview?.Cancel();
+        _previewCancellation?.Cancel();
         _operation = CancellationTokenSource.CreateLinkedTokenSource(token);
         var previous = Items.ToDictionary(x => x.PathName, StringComparer.OrdinalIgnoreCase);
         try
@@ -318,7 +318,7 @@ public sealed class MainViewModel : Observable
         Items.Clear();
         _selection = Array.Empty<InputItem>();
         Current = null;
-        _preview?.Cancel();
+        _previewCancellation?.Cancel();
         _outputImage = _originalImage = null;
         Changed(nameof(PreviewImage));
         CountsChanged();
@@ -435,7 +435,7 @@ public sealed class MainViewModel : Observable
         Changed(nameof(FolderEnabled));
         _operation = new CancellationTokenSource();
         var token = _operation.Token;
-        _preview?.Cancel();
+        _previewCancellation?.Cancel();
         Progress = 0;
         foreach (var item in items) { item.Status = ItemStatus.Scheduled; item.Error = ""; }
         var converted = 0; var failed = 0; var skipped = 0;
@@ -500,7 +500,7 @@ public sealed class MainViewModel : Observable
     }
 
     public void Cancel() => _operation?.Cancel();
-    public void CancelPreviews() => _preview?.Cancel();
+    public void CancelPreviews() => _previewCancellation?.Cancel();
 
     public void SavePreferences()
     {
@@ -528,11 +528,11 @@ public sealed class MainViewModel : Observable
 
     private async void UpdatePreview()
     {
-        _preview?.Cancel();
+        _previewCancellation?.Cancel();
         if (IsBusy || Current is null) return;
         var item = Current;
         var source = new CancellationTokenSource();
-        _preview = source;
+        _previewCancellation = source;
         var token = source.Token;
         try
         {
@@ -559,7 +559,7 @@ public sealed class MainViewModel : Observable
         }
         finally
         {
-            if (ReferenceEquals(_preview, source)) _preview = null;
+            if (ReferenceEquals(_previewCancellation, source)) _previewCancellation = null;
             source.Dispose();
         }
     }
