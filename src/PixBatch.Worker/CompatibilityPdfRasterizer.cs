@@ -1179,7 +1179,7 @@ internal sealed class CompatibilityPdfRasterizer : IDisposable
             }
         }
 
-        internal static bool TryDraw(int sw, int sh, int dw, int dh,
+        internal static bool TryDraw(int sourceWidth, int sourceHeight, int targetWidth, int targetHeight,
             byte[] bgr, byte[] background, float[] matrix, byte[] clip,
             out byte[]? output)
         {
@@ -1189,7 +1189,7 @@ internal sealed class CompatibilityPdfRasterizer : IDisposable
             {
                 return false;
             }
-            if ((long)sw * sh + (long)dw * dh > 32_000_000 ||
+            if ((long)sourceWidth * sourceHeight + (long)targetWidth * targetHeight > 32_000_000 ||
                 matrix.Length != 6 || clip.Length > 1_048_576)
             {
                 return false;
@@ -1229,7 +1229,7 @@ internal sealed class CompatibilityPdfRasterizer : IDisposable
                 Task write = Task.Run(async () =>
                 {
                     byte[] header = new byte[60];
-                    int[] values = {0x31494250, 1, sw, sh, dw, dh,
+                    int[] values = {0x31494250, 1, sourceWidth, sourceHeight, targetWidth, targetHeight,
                         bgr.Length, background.Length, clip.Length};
                     for (int index = 0; index < values.Length; index++)
                     {
@@ -1260,8 +1260,8 @@ internal sealed class CompatibilityPdfRasterizer : IDisposable
                     if (BinaryPrimitives.ReadInt32LittleEndian(header) !=
                             0x314F4250 ||
                         BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(4)) != 1 ||
-                        BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(8)) != dw ||
-                        BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(12)) != dh ||
+                        BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(8)) != targetWidth ||
+                        BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(12)) != targetHeight ||
                         BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(16)) !=
                             background.Length)
                     {
