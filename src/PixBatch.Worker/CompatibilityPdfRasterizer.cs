@@ -910,9 +910,8 @@ internal sealed class CompatibilityPdfRasterizer : IDisposable
                     using (Matrix deviceWorld = _graphics.Transform)
                     {
                         clip.Transform(deviceWorld);
-                        byte[] exactClip = clip.GetRegionData()?.Data ??
+                        clipData = clip.GetRegionData()?.Data ??
                             throw Unsupported();
-                        clipData = exactClip;
                         if (clipData.Length > 1_048_576)
                         {
                             throw Unsupported();
