@@ -31,10 +31,10 @@ internal static class PdfPreserver
     if(document.PageCount+pages.Count>MaxVectorPages)throw new IOException($"Vector PDF page budget is {MaxVectorPages} pages.");
     for(var page=0;page<document.PageCount;page++)pages.Add((document.Pages[page],effectivePath,page+1));
    }
-   var virtualFrames=request.Encoding.Frames==FrameMode.First;var separateFrames=request.Encoding.Frames==FrameMode.Split;var outputPageCount=virtualFrames?1:pages.Count;var artifacts=new List<StagedArtifact>();
+   var firstFrameOnly=request.Encoding.Frames==FrameMode.First;var separateFrames=request.Encoding.Frames==FrameMode.Split;var outputPageCount=firstFrameOnly?1:pages.Count;var artifacts=new List<StagedArtifact>();
    var effectsWithoutDpiEquivalent=vectorEffects with{OutputDpi=0};
    var noPdfEffects=effectsWithoutDpiEquivalent.IsEmpty&&request.Encoding.PdfLayout==null&&request.Encoding.PreserveMetadata;
-   if(request.Inputs.Length==1&&IsPdf(request.Inputs[0])&&!separateFrames&&!virtualFrames&&noPdfEffects)
+   if(request.Inputs.Length==1&&IsPdf(request.Inputs[0])&&!separateFrames&&!firstFrameOnly&&noPdfEffects)
    {var destination=Path.Combine(request.StageDirectory,"output.pdf");File.Copy(request.Inputs[0],destination,false);Validate(destination,outputPageCount);artifacts.Add(Artifact(destination,pages[0].Page,outputPageCount,""));}
    else if(separateFrames)
    {for(var index=0;index<outputPageCount;index++){using var target=new PdfDocument();AddPage(target,pages[index],effects,request.Encoding,forms);var destination=Path.Combine(request.StageDirectory,$"output-{index+1:D4}.pdf");target.Save(destination);Validate(destination,1);artifacts.Add(Artifact(destination,target.Pages[0],1,outputPageCount>1?$"-page{index+1}":""));}}
