@@ -32,8 +32,7 @@ internal static class PdfPreserver
     for(var page=0;page<document.PageCount;page++)pages.Add((document.Pages[page],effectivePath,page+1));
    }
    var firstFrameOnly=request.Encoding.Frames==FrameMode.First;var separateFrames=request.Encoding.Frames==FrameMode.Split;var outputPageCount=firstFrameOnly?1:pages.Count;var artifacts=new List<StagedArtifact>();
-   var effectsWithoutDpiEquivalent=vectorEffects with{OutputDpi=0};
-   var noPdfEffects=effectsWithoutDpiEquivalent.IsEmpty&&request.Encoding.PdfLayout==null&&request.Encoding.PreserveMetadata;
+   var noPdfEffects=(vectorEffects with{OutputDpi=0}).IsEmpty&&request.Encoding.PdfLayout==null&&request.Encoding.PreserveMetadata;
    if(request.Inputs.Length==1&&IsPdf(request.Inputs[0])&&!separateFrames&&!firstFrameOnly&&noPdfEffects)
    {var destination=Path.Combine(request.StageDirectory,"output.pdf");File.Copy(request.Inputs[0],destination,false);Validate(destination,outputPageCount);artifacts.Add(Artifact(destination,pages[0].Page,outputPageCount,""));}
    else if(separateFrames)
