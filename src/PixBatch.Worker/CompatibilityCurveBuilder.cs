@@ -55,7 +55,7 @@ internal static class CompatibilityCurveBuilder
                 }
                 var input = Math.Clamp((int)((float)Coordinate(true) + .5f), 0, 255);
                 var output = Math.Clamp((int)((float)Coordinate(false) + .5f), 0, 255);
-                values[input] = (byte)(input == previous ? (values[input] + output) / 2 : output);
+                values[input] = (byte)(input == previous && (segment > 0 || step > 0) ? (values[input] + output) / 2 : output);
                 for (var fill = previous + 1; fill < input; ++fill) values[fill] = (byte)((values[previous] + values[input]) / 2);
                 previous = input;
             }

@@ -134,14 +134,14 @@ internal sealed class ImageEngine
             }
             if (request.Operation == Operation.Preview)
             {
-                var first = images[0]; var sourceW=first.Width; var sourceH=first.Height;
+                var first = images[0]; var sourceW=first.Width; var sourceH=first.Height; var sourceDepth=first.Depth;
                 if (!request.OriginalPreview && request.Encoding.Format is "jpeg" or "wbmp" or "bmp" or "dib" or "pbm" or "pgm" or "ppm")
                     ImageEffects.Flatten(first, request.Encoding);
                 uint maximum = (uint)Math.Clamp(request.PreviewSize, 100, 1600);
                 if (first.Width > maximum || first.Height > maximum) first.Resize(new MagickGeometry(maximum, maximum));
                 first.Depth = 8; string preview = Path.Combine(request.StageDirectory, "preview.png");
                 PngTextMetadata.Write(preview, first); ImageValidation.ValidatePng(preview);
-                return new WorkerResponse { Id = request.Id, Success = true, PreviewPath = preview, Probe = new ImageProbe(request.Inputs[0], FormatLabel(request.Inputs[0], first), (int)sourceW, (int)sourceH, images.Count, (int)first.Depth, new FileInfo(request.Inputs[0]).Length, Dpi(first.Density.X, first.Density.Units), Dpi(first.Density.Y, first.Density.Units), first.HasAlpha) };
+                return new WorkerResponse { Id = request.Id, Success = true, PreviewPath = preview, Probe = new ImageProbe(request.Inputs[0], FormatLabel(request.Inputs[0], first), (int)sourceW, (int)sourceH, images.Count, (int)sourceDepth, new FileInfo(request.Inputs[0]).Length, Dpi(first.Density.X, first.Density.Units), Dpi(first.Density.Y, first.Density.Units), first.HasAlpha) };
             }
             if (request.Operation == Operation.Ascii)
             {

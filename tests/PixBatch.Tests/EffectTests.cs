@@ -60,7 +60,7 @@ public class EffectTests
     [InlineData("{'filters':[{'type':'Negative','strength':50}]}", "#7f7f7f", "#80807f")]
     [InlineData("{'behavior':'Pixillion13_02','filters':[{'type':'Negative','nativeStrength':30}]}", "#b2b2b2", "#4d4db2")]
     [InlineData("{'behavior':'Pixillion13_02','filters':[{'type':'BlackAndWhite'},{'type':'Negative','enabled':false}]}", "#ffffff", "#181818")]
-    [InlineData("{'behavior':'Pixillion13_02','filters':[{'type':'Amber','brightness':10}]}", "#ffd59f", "#160b9f")]
+    [InlineData("{'behavior':'Pixillion13_02','filters':[{'type':'Amber','brightness':10}]}", "#ffd59f", "#2e179f")]
     [InlineData("{'behavior':'Pixillion13_02','filters':[{'type':'Vintage','vintage':{'bleachEnabled':false,'vignetteSize':50,'vignetteStrength':100}}]}", "#3c3c36", "#1320ab")]
     [InlineData("{'filters':[{'type':'Vintage','vintage':{'bleachEnabled':false,'vignetteSize':50,'vignetteStrength':100}}]}", "#b5b4a4", "#1726cc")]
     [InlineData("{'behavior':'Pixillion13_02','filters':[{'type':'OldPhoto','oldPhoto':{'grayscaleFilter':3,'sepiaStrength':0,'bleachStrength':0,'dustStrength':0}}]}", "#3e3e3e", "#7272e4")]

@@ -42,11 +42,13 @@ public class WorkerTests
     }
 
     [Fact]
-    public async Task PreviewWritesAScaledPng()
+    public async Task PreviewWritesAScaledPngAndProbesTheSource()
     {
-        var response = await Run(Operation.Preview, [Input("png")]);
+        var input = Input("png");
+        using (var source = new MagickImage(input)) source.Write(input, MagickFormat.Png48);
+        var response = await Run(Operation.Preview, [input]);
         using var preview = new MagickImage(response.PreviewPath);
-        Assert.Equal((MagickFormat.Png, 100u, 60u, 200), (preview.Format, preview.Width, preview.Height, response.Probe.Width));
+        Assert.Equal((MagickFormat.Png, 100u, 60u, 200, 16), (preview.Format, preview.Width, preview.Height, response.Probe.Width, response.Probe.BitDepth));
     }
 
     [Theory]

@@ -152,7 +152,7 @@ internal static class CompatibilityAscii
 
     private static (int[] Weights, int[][] Quadrants) Measure(string font, string chars, bool drawnGlyphs)
     {
-        string key = font + "\0" + chars;
+        string key = font + "\0" + chars + "\0" + drawnGlyphs;
         lock (CacheLock) if (Cache.TryGetValue(key, out var cached)) return cached;
         string helper = Path.Combine(Path.GetDirectoryName(typeof(CompatibilityAscii).Assembly.Location)!,
             "codecs", "PixBatch.AsciiGlyph32.exe");
