@@ -68,7 +68,8 @@ public static class PixillionCommandPipe
         int length=session.Length;
         if (length<1 || length>64 || session.Any(c=>!char.IsAsciiLetterOrDigit(c) && c!='-' && c!='_'))
             throw new ArgumentException("CLI session name must contain 1 to 64 ASCII letters, digits, '-' or '_'.");
-        string user = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName : Environment.UserName;
+        string user = Environment.UserName;
+        if (OperatingSystem.IsWindows()) { using var identity = WindowsIdentity.GetCurrent(); user = identity.User?.Value ?? user; }
         string install = Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar).ToUpperInvariant();
         string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(user + "\n" + install)))[..24];
         return $"PixBatch-CLI-{hash}-{session}";
