@@ -40,7 +40,7 @@ public static class UiLocales
         }
 
         CultureInfo culture = CultureInfo.CurrentUICulture;
-        return Match(culture.Name) ?? Match(culture.TwoLetterISOLanguageName) ??
+        return Match(culture.Name) ?? (culture.TwoLetterISOLanguageName == "zh" ? null : Match(culture.TwoLetterISOLanguageName)) ??
             MatchChinese(culture) ?? Default;
     }
 
